@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace FendaVel
+{
+    public sealed class DeltaSourceParticle : MonoBehaviour
+    {
+        public string NodeId;
+    }
+}
