@@ -161,6 +161,8 @@ namespace FendaVel
             DeltaImpactEffects.Init();
             DeltaKineticHud.Init();
             DeltaBodyRendering.Init();
+            DeltaSceneDepth.Init();
+            DeltaRedItem.Init();
             Logger.LogInfo("FendaVel Delta: native independent survivor provider registered. " + DeltaMeters.CheckInvariants());
         }
         private void RegisterContent(ContentManager.AddContentPackProviderDelegate add) => add(content);
@@ -266,6 +268,10 @@ namespace FendaVel
             DeltaSceneDepth.Shutdown();
             DeltaFracture.Uninstall();
             DeltaRenderBridge.Shutdown();
+            DeltaRedItem.Shutdown();
+            DeltaFractureAudio.Shutdown();
+            DeltaParryEffects.Shutdown();
+            DeltaDodgeEffects.Shutdown();
         }
     }
 }

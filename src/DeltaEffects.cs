@@ -11,7 +11,7 @@ namespace FendaVel {
   public static class DeltaEffects {
     private static JObject document; private static string directory;
     private static GameObject holder; private static bool loaded, exactShaders, sourceGammaSampling;
-    private static AssetBundle shaderBundle; private static bool reportedPlaybackFailure;
+    private static AssetBundle shaderBundle; private static bool reportedPlaybackFailure, reportedHairFailure;
     private static readonly Dictionary<string, Shader> sourceShaders = new Dictionary<string, Shader>();
     private static readonly Dictionary<string, GameObject> prefabs = new Dictionary<string, GameObject>();
     private static readonly Dictionary<string, Material> materials = new Dictionary<string, Material>();
@@ -144,22 +144,10 @@ namespace FendaVel {
       if (!body || !Load()) return;
       if (key == "dodgeBackward") key = "dodge";
       if (key == "counterAuto") key = "counter";
-      JToken aliases = document["mapping"][key]; if (aliases == null) aliases = new JArray(key);
-      foreach (string prefabName in aliases.Select(S)) {
+      foreach (string prefabName in Aliases(key)) {
       if (!prefabs.TryGetValue(prefabName, out GameObject prefab)) continue;
       DeltaRig currentRig = GetBodyRig(body);
-      followKeys.TryGetValue(prefabName, out string followKey);
-      Transform attachment = currentRig
-        ? currentRig.GetSourceAttachment(followKey)
-        : null;
-      if (!attachment)
-        throw new InvalidDataException("Original effect attachment unavailable: " +
-          prefabName + " / " + followKey);
-      GameObject instance = UnityEngine.Object.Instantiate(prefab, attachment);
-      instance.name = prefab.name;
-      instance.transform.localPosition = prefab.transform.localPosition;
-      instance.transform.localRotation = prefab.transform.localRotation;
-      instance.transform.localScale = prefab.transform.localScale;
+      GameObject instance = Spawn(prefab, Attachment(currentRig, prefabName));
       Vector3 sourceRelativePosition = instance.transform.localPosition;
       instance.transform.position += emissionPositionDelta;
       var identity = instance.AddComponent<DeltaOriginalEffectInstance>();
@@ -189,6 +177,27 @@ namespace FendaVel {
       UnityEngine.Object.Destroy(instance, Mathf.Max(0.1f,
         duration - warmupClipSeconds / Mathf.Max(0.01f, speed)));
       }
+    }
+
+    private static IEnumerable<string> Aliases(string key) => (document["mapping"][key] ?? new JArray(key)).Select(S);
+    private static List<GameObject> Mapped(string key) {
+      if (!Load()) throw new InvalidDataException("Original effect collection unavailable: " + key);
+      return Aliases(key).Select(name => prefabs.TryGetValue(name, out GameObject prefab) ? prefab :
+        throw new InvalidDataException("Original effect prefab missing: " + key + " / " + name)).ToList();
+    }
+    private static Transform Attachment(DeltaRig rig, string prefabName) {
+      followKeys.TryGetValue(prefabName, out string followKey);
+      Transform attachment = rig ? rig.GetSourceAttachment(followKey) : null;
+      return attachment ? attachment : throw new InvalidDataException(
+        "Original effect attachment unavailable: " + prefabName + " / " + followKey);
+    }
+    private static GameObject Spawn(GameObject prefab, Transform parent) {
+      GameObject instance = UnityEngine.Object.Instantiate(prefab, parent);
+      instance.name = prefab.name;
+      instance.transform.localPosition = prefab.transform.localPosition;
+      instance.transform.localRotation = prefab.transform.localRotation;
+      instance.transform.localScale = prefab.transform.localScale;
+      return instance;
     }
 
     private static void WarmupParticle(ParticleSystem particle, float sourceSeconds, float playRate) {
@@ -328,6 +337,38 @@ namespace FendaVel {
     }
     public static GameObject GetSourcePrefab(string name) {
       Load(); return prefabs.TryGetValue(name, out GameObject value) ? value : null;
+    }
+
+    // Frenzy hair particles: every prefab of mapping "frenzyHair", on its follow attachment of the rig.
+    public static void PreloadHairParticles(DeltaRig rig) {
+      foreach (GameObject prefab in Mapped("frenzyHair")) Attachment(rig, prefab.name);
+    }
+    public static void SpawnHairParticles(DeltaRig rig, List<GameObject> instances) {
+      foreach (GameObject prefab in Mapped("frenzyHair")) {
+        GameObject instance = Spawn(prefab, Attachment(rig, prefab.name)); instances.Add(instance);
+        var identity = instance.AddComponent<DeltaOriginalEffectInstance>();
+        identity.SourceName = prefab.name; identity.PlayOnStart = true;
+        instance.SetActive(true);
+      }
+    }
+    public static void ReportHairParticles(Exception error) {
+      if (!reportedHairFailure) UnityEngine.Debug.LogError("Delta original frenzy hair particles failed: " + error);
+      reportedHairFailure = true;
+    }
+
+    // Time fracture start/end transition ("fractureStart"/"fractureEnd", one prefab each) on the owner's camera.
+    public static GameObject SpawnFractureTransition(CharacterBody body, Camera camera, bool starting) {
+      try {
+        if (!body || !camera) return null;
+        GameObject prefab = Mapped(starting ? "fractureStart" : "fractureEnd").Single();
+        GameObject instance = Spawn(prefab, camera.transform);
+        instance.SetActive(true);
+        foreach (ParticleSystem particle in instance.GetComponentsInChildren<ParticleSystem>(true)) particle.Play(false);
+        instance.AddComponent<DeltaFractureWaveCamera>().Bind(camera);
+        instance.AddComponent<DeltaOwnerCameraPaint>().Bind(camera);
+        UnityEngine.Object.Destroy(instance, Lifetime(prefab));
+        return instance;
+      } catch (Exception error) { ReportPlaybackFailure(error); return null; }
     }
 
     public static string ValidateSourceShaders() {

@@ -52,6 +52,7 @@ namespace FendaVel
             // A null or destroyed renderer, or one already in the set, returns here, so the
             // lifetime component and the event hooks are set up only on the first add.
             if (!renderer || !registered.Add(renderer)) return;
+            DeltaSceneDepth.Register(renderer);
             var lifetime = renderer.GetComponent<DeltaRenderBridgeLifetime>();
             if (!lifetime) lifetime = renderer.gameObject.AddComponent<DeltaRenderBridgeLifetime>();
             lifetime.Track(renderer);
@@ -67,6 +68,7 @@ namespace FendaVel
             // already destroyed still reaches Remove and its stale entry leaves the set.
             if (ReferenceEquals(renderer, null)) return;
             registered.Remove(renderer);
+            DeltaSceneDepth.Unregister(renderer);
             // Blocks are restored and events unhooked only once the set is empty; RestoreFrom(0)
             // writes back every block still saved by cameras that are mid-render.
             if (registered.Count != 0) return;

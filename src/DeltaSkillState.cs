@@ -10,7 +10,7 @@ namespace FendaVel{
 /// <summary>
 /// Tags each hit for crit bonuses, impact effects and the controller's damage scope.
 /// </summary>
-public enum DeltaSourceKind{Normal,Frenzy,Charge,Counter,PerfectCounter,Weapon}
+public enum DeltaSourceKind{Normal,Frenzy,Charge,Counter,PerfectCounter,Weapon,None}
 public abstract class DeltaSkillState:BaseSkillState{
  protected DeltaController delta;int animationOwner;DeltaRig motionRig;string motionKey;float motionRate;float motionStartAge;float motionOffset;float motionDuration;DeltaSkillAnimationSnapshot receivedAnimation;bool hasReceivedAnimation;float receivedStateAge;Vector3 previousMotion;bool hasMotion;bool primaryReleased,bufferedPrimaryPress,ownsAimMode;float aimUntil;
  protected float PresentationAge{get{return fixedAge+receivedStateAge;}}
