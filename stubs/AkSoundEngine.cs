@@ -7,7 +7,8 @@ using System.Runtime.InteropServices;
 using System.Text;
 using UnityEngine;
 
-namespace AK.Wwise { public static class WwiseMarker { } }
+// The plug-in imports this namespace without using a member of it; the marker type lets the `using` resolve.
+namespace AK.Wwise { public static class SoundEngineMarker { } }
 
 public enum AKRESULT { AK_Success = 1, AK_Fail = 2, AK_InvalidFile = 3, AK_IDNotFound = 4 }
 

@@ -17,7 +17,8 @@ namespace UnityEngine {
 
         static Camera() { HostLoop.Render += RenderAll; }
 
-        readonly Dictionary<CameraEvent, List<CommandBuffer>> buffers = new Dictionary<CameraEvent, List<CommandBuffer>>();
+        // Replaced, never changed in place, so a cloned camera keeps its own command buffers.
+        Dictionary<CameraEvent, CommandBuffer[]> buffers = new Dictionary<CameraEvent, CommandBuffer[]>();
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
@@ -48,17 +49,15 @@ namespace UnityEngine {
         public Matrix4x4 nonJitteredProjectionMatrix => projectionMatrix;
         public Matrix4x4 cullingMatrix => projectionMatrix * worldToCameraMatrix;
 
-        public Camera() { lock (all) all.Add(this); }
-        public void AddCommandBuffer(CameraEvent evt, CommandBuffer buffer) {
-            if (!buffers.TryGetValue(evt, out var list)) buffers[evt] = list = new List<CommandBuffer>();
-            list.Add(buffer);
-        }
-        public void RemoveCommandBuffer(CameraEvent evt, CommandBuffer buffer) { if (buffers.TryGetValue(evt, out var list)) list.Remove(buffer); }
-        public CommandBuffer[] GetCommandBuffers(CameraEvent evt) => buffers.TryGetValue(evt, out var list) ? list.ToArray() : new CommandBuffer[0];
+        public Camera() { all.Add(this); }
+        public void AddCommandBuffer(CameraEvent evt, CommandBuffer buffer) { var list = new List<CommandBuffer>(GetCommandBuffers(evt)) { buffer }; SetBuffers(evt, list); }
+        public void RemoveCommandBuffer(CameraEvent evt, CommandBuffer buffer) { var list = new List<CommandBuffer>(GetCommandBuffers(evt)); list.Remove(buffer); SetBuffers(evt, list); }
+        public CommandBuffer[] GetCommandBuffers(CameraEvent evt) => buffers.TryGetValue(evt, out var list) ? (CommandBuffer[])list.Clone() : new CommandBuffer[0];
+        void SetBuffers(CameraEvent evt, List<CommandBuffer> list) => buffers = new Dictionary<CameraEvent, CommandBuffer[]>(buffers) { [evt] = list.ToArray() };
 
         public static void RenderAll() {
-            Camera[] cameras;
-            lock (all) { all.RemoveAll(c => !c); cameras = all.ToArray(); }
+            all.RemoveAll(c => !c);
+            Camera[] cameras = all.ToArray();
             Array.Sort(cameras, (a, b) => a.depth.CompareTo(b.depth));
             foreach (Camera camera in cameras) if (camera && camera.isActiveAndEnabled) camera.Render();
         }
@@ -92,11 +91,9 @@ namespace UnityEngine {
         }
 
         static MethodInfo ImageEffect(Type type) {
-            lock (effects) {
-                if (!effects.TryGetValue(type, out MethodInfo m))
-                    effects[type] = m = type.GetMethod("OnRenderImage", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { typeof(RenderTexture), typeof(RenderTexture) }, null);
-                return m;
-            }
+            if (!effects.TryGetValue(type, out MethodInfo m))
+                effects[type] = m = type.GetMethod("OnRenderImage", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { typeof(RenderTexture), typeof(RenderTexture) }, null);
+            return m;
         }
     }
 }

@@ -28,7 +28,12 @@ namespace UnityEngine
         private static int nextId;
         private int id = ++nextId;
         internal bool destroyed;
-        public string name { get; set; } = "";
+        private string nameField = "";
+        public string name
+        {
+            get => this is Component c && c.go != null ? c.go.name : nameField;
+            set { if (this is Component c && c.go != null) c.go.name = value; else nameField = value; }
+        }
         public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => id;
 
@@ -124,6 +129,8 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
         {
+            foreach (RequireComponent required in type.GetCustomAttributes(typeof(RequireComponent), true))
+                if (GetComponent(required.m_Type0) == null) AddComponent(required.m_Type0);
             Component c = Create(type);
             Attach(c);
             if (activeInHierarchy) c.Activate();
@@ -278,7 +285,6 @@ namespace UnityEngine
         internal bool awoken, started;
         public GameObject gameObject => go;
         public Transform transform => go.transform;
-        public new string name { get => go.name; set => go.name = value; }
         public string tag { get => go.tag; set => go.tag = value; }
         internal virtual bool Enabled => true;
 

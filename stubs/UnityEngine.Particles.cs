@@ -82,7 +82,6 @@ namespace UnityEngine {
         public TrailModule trails => new TrailModule(this);
         public CustomDataModule customData => new CustomDataModule(this);
 
-        void Awake() { if (!GetComponent<ParticleSystemRenderer>()) gameObject.AddComponent<ParticleSystemRenderer>(); }
         void OnEnable() { if (main.playOnAwake) Play(false); }
 
         void Update() {
@@ -134,7 +133,7 @@ namespace UnityEngine {
                 float t0 = Math.Max(from, 0f), t1 = m.loop ? to : Math.Min(to, duration);
                 float norm = (t0 % duration) / duration;
                 emitCarry += e.rateOverTime.Evaluate(norm) * (t1 - t0);
-                int count = (int)emitCarry; emitCarry -= count;
+                int count = (int)(emitCarry + 1e-4f); emitCarry = Math.Max(emitCarry - count, 0f);
                 ParticleSystem.Burst[] bursts = m.bursts;
                 if (burstsFired.Length != bursts.Length) burstsFired = new int[bursts.Length];
                 for (int i = 0; i < bursts.Length; i++) {

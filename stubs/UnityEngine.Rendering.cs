@@ -2,7 +2,6 @@
 // buffers, blits, frustum tests): plain data holders that keep what the plug-in sets, so its code runs.
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using UnityEngine.Rendering;
 
 namespace UnityEngine {
@@ -28,7 +27,8 @@ namespace UnityEngine {
             if (properties != null) foreach (string p in properties) this.properties.Add(PropertyToID(p));
         }
         public static int PropertyToID(string name) {
-            lock (ids) { if (!ids.TryGetValue(name, out int id)) ids[name] = id = ids.Count + 1; return id; }
+            if (!ids.TryGetValue(name, out int id)) ids[name] = id = ids.Count + 1;
+            return id;
         }
         // The engine's own built-in shaders, reached by name.
         static Shader FindBuiltin(string name) {
@@ -157,7 +157,7 @@ namespace UnityEngine {
             Mesh src = sharedMesh;
             target.Clear();
             if (!src) return;
-            Vector3[] v = src.vertices; BoneWeight[] w = src.boneWeights; Matrix4x4[] bind = src.bindposes;
+            Vector3[] v = src.vertices, n = (Vector3[])src.normals.Clone(); BoneWeight[] w = src.boneWeights; Matrix4x4[] bind = src.bindposes;
             Matrix4x4 toLocal = transform.worldToLocalMatrix;
             if (w.Length == v.Length && bind.Length > 0 && bones.Length == bind.Length) {
                 var skin = new Matrix4x4[bones.Length];
@@ -166,8 +166,11 @@ namespace UnityEngine {
                     BoneWeight b = w[i]; Vector3 p = v[i];
                     v[i] = skin[b.boneIndex0].MultiplyPoint3x4(p) * b.weight0 + skin[b.boneIndex1].MultiplyPoint3x4(p) * b.weight1
                          + skin[b.boneIndex2].MultiplyPoint3x4(p) * b.weight2 + skin[b.boneIndex3].MultiplyPoint3x4(p) * b.weight3;
+                    if (i < n.Length) n[i] = (skin[b.boneIndex0].MultiplyVector(n[i]) * b.weight0 + skin[b.boneIndex1].MultiplyVector(n[i]) * b.weight1
+                         + skin[b.boneIndex2].MultiplyVector(n[i]) * b.weight2 + skin[b.boneIndex3].MultiplyVector(n[i]) * b.weight3).normalized;
                 }
             }
+            target.normals = n; target.uv = src.uv; target.colors = (Color[])src.colors.Clone();
             target.vertices = v;
             target.subMeshCount = src.subMeshCount;
             for (int i = 0; i < src.subMeshCount; i++) target.SetTriangles(src.GetTriangles(i), i, false);

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using FendaVel;
@@ -16,6 +17,7 @@ namespace FendaVel.Tests
         [Fact]
         public void AwakeBindsSettingsHooksAndTokensAndOnDestroyUndoesThem()
         {
+            var before = On.Hooks.Installed();
             Host host = Host.Start(NewConfigDirectory());
             try
             {
@@ -23,12 +25,12 @@ namespace FendaVel.Tests
                 Assert.Equal(52, lines.Count(l => l.Contains(" = ")));
                 var hooks = On.Hooks.Installed();
                 foreach (string hook in new[] { "On.RoR2.Language.LoadStrings", "On.RoR2.HealthComponent.TakeDamageProcess", "On.RoR2.CharacterBody.RecalculateStats", "On.RoR2.HealthComponent.GetBarrierDecayRate", "On.RoR2.GlobalEventManager.OnHitEnemy" })
-                    Assert.Contains(hook, hooks.Keys);
+                    Assert.Equal(before.GetValueOrDefault(hook) + 1, hooks.GetValueOrDefault(hook));
                 Assert.Equal("狂热蓝调Δ", Language.GetString("DELTA_NAME"));
                 Assert.Equal("孪星之徽", Language.GetString("DELTA_CHROMATIC_FINALE_NAME"));
             }
             finally { host.Stop(); }
-            Assert.Empty(On.Hooks.Installed());
+            Assert.Equal(before, On.Hooks.Installed());
         }
 
         [Fact]
