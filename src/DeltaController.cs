@@ -407,7 +407,7 @@ namespace FendaVel
                 Meters.BeginFrenzy(CorePlugin.Positive(CorePlugin.FrenzyInitial, 1f), CorePlugin.Positive(CorePlugin.FrenzyMax, 1f), true);
                 if (passives) passives.SetFrenzyState(Meters.Frenzy);
                 if (entering) ApplyDreamFrenzyEntry();
-                drainAccumulator = 0f; Fracture(CorePlugin.Positive(CorePlugin.PerfectParryFracture, 0f)); Dirty();
+                drainAccumulator = 0f; if (perfect) Fracture(CorePlugin.Positive(CorePlugin.PerfectParryFracture, 0f)); Dirty();
             }
             return perfect;
         }
