@@ -45,6 +45,7 @@ namespace HostExample
             try { ContentManager.LoadAll(); }
             catch (Exception error) { Console.WriteLine("== content load stopped: " + error.GetBaseException().Message); host.Stop(); return 1; }
             PrintContent(ContentManager.allLoadedContentPacks.First(p => p.identifier == CorePlugin.PluginGuid));
+            Play.Show(args, Console.Out);
             Console.WriteLine("== hooks installed: " + string.Join(", ", On.Hooks.Installed().Select(h => h.Key + " x" + h.Value)));
             host.Stop();
             Console.WriteLine("== plug-in destroyed; hooks installed: " + On.Hooks.Installed().Count);

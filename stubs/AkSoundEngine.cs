@@ -37,6 +37,8 @@ public static class AkSoundEngine
     public static readonly Dictionary<GameObject, string> Registered = new Dictionary<GameObject, string>();
     public static readonly Dictionary<GameObject, Vector3> Positions = new Dictionary<GameObject, Vector3>();
     public static readonly HashSet<uint> LoadedBanks = new HashSet<uint>();
+    // Every name the engine was asked to hash, by its id, so a run can show posted events by name.
+    public static readonly Dictionary<uint, string> Names = new Dictionary<uint, string>();
     private static uint nextPlayingId;
 
     static AkSoundEngine() { WriteHostInitBank(); }
@@ -61,6 +63,7 @@ public static class AkSoundEngine
     {
         uint hash = 2166136261u;
         foreach (byte b in Encoding.UTF8.GetBytes(name.ToLowerInvariant())) hash = (hash * 16777619u) ^ b;
+        Names[hash] = name;
         return hash;
     }
 

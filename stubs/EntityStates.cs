@@ -57,8 +57,26 @@ namespace EntityStates {
         public DamageTypeCombo GetSkillDamageSource() => DamageType.Generic;
     }
 
+    // The body's main state: the move input steers the motor and each held skill button executes its slot
+    // (skill1 primary, skill2 secondary, skill3 utility, skill4 special); a mustKeyPress skill needs a fresh press.
     public class GenericCharacterMain : BaseState {
-        // TODO(game, later phase): movement, jumping and skill activation from the input bank.
+        public override void FixedUpdate() {
+            base.FixedUpdate();
+            var input = inputBank;
+            if (!isAuthority || !input) return;
+            if (characterMotor) characterMotor.moveDirection = input.moveVector;
+            // A fresh jump press leaves the ground while the body has jumps left.
+            if (characterMotor && characterBody && input.jump.justPressed && characterMotor.jumpCount < characterBody.maxJumpCount) {
+                characterMotor.Jump(12f); characterBody.InvokeJump();
+            }
+            var skills = skillLocator;
+            if (!skills) return;
+            Execute(skills.primary, input.skill1); Execute(skills.secondary, input.skill2);
+            Execute(skills.utility, input.skill3); Execute(skills.special, input.skill4);
+        }
+        static void Execute(GenericSkill slot, InputBankTest.ButtonState button) {
+            if (slot && slot.skillDef && button.down && (!slot.skillDef.mustKeyPress || button.justPressed)) slot.ExecuteIfReady();
+        }
     }
 
     public class GenericCharacterSpawnState : BaseState {

@@ -165,12 +165,31 @@ namespace RoR2 {
 
         public void TakeDamage(DamageInfo damageInfo) => TakeDamageProcess(damageInfo);
         void TakeDamageProcess(DamageInfo damageInfo) => On.RoR2.HealthComponent.Run_TakeDamageProcess((s, d) => s.TakeDamageProcessBody(d), this, damageInfo);
+        // Rejected hits are skipped; crit multiplies by the attacker's critMultiplier, armour reduces unless
+        // bypassed, then barrier, shield and health take it in turn; NonLethal leaves at least 1 health.
         void TakeDamageProcessBody(DamageInfo damageInfo) {
-            // TODO(game, later phase): full damage rules (crit, armour, NonLethal, reports, events).
             if (!alive || damageInfo.rejected) return;
-            float amount = damageInfo.damage;
-            float fromBarrier = Mathf.Min(barrier, amount); barrier -= fromBarrier; amount -= fromBarrier;
-            health = Mathf.Max(0f, health - amount);
+            var victim = body;
+            var attackerBody = damageInfo.attacker ? damageInfo.attacker.GetComponent<CharacterBody>() : null;
+            float damage = damageInfo.damage;
+            if (damageInfo.crit) damage *= attackerBody ? attackerBody.critMultiplier : 2f;
+            if (victim && !damageInfo.damageType.Has(DamageType.BypassArmor))
+                damage *= victim.armor >= 0f ? 100f / (100f + victim.armor) : 2f - 100f / (100f - victim.armor);
+            float before = combinedHealth, rest = damage, healthBefore = health;
+            float take = Mathf.Min(barrier, rest); barrier -= take; rest -= take;
+            take = Mathf.Min(shield, rest); shield -= take; rest -= take;
+            health = Mathf.Max(0f, health - rest);
+            if (damageInfo.damageType.Has(DamageType.NonLethal)) health = Mathf.Max(health, Mathf.Min(1f, healthBefore));
+            var attackerTeam = damageInfo.attacker ? damageInfo.attacker.GetComponent<TeamComponent>() : null;
+            var team = GetComponent<TeamComponent>();
+            var report = new DamageReport {
+                damageInfo = damageInfo, victim = this, victimBody = victim, attackerBody = attackerBody, damageDealt = damage, combinedHealthBeforeDamage = before,
+                victimTeamIndex = team ? team.teamIndex : TeamIndex.None, attackerTeamIndex = attackerTeam ? attackerTeam.teamIndex : TeamIndex.None,
+            };
+            report.isFriendlyFire = damageInfo.attacker && damageInfo.attacker != gameObject && report.attackerTeamIndex == report.victimTeamIndex && report.victimTeamIndex != TeamIndex.None;
+            GlobalEventManager.ServerDamageDealt(report);
+            GlobalEventManager.ClientDamageNotified(new DamageDealtMessage { victim = gameObject, attacker = damageInfo.attacker, damage = damage, position = damageInfo.position, crit = damageInfo.crit });
+            if (!alive && victim) victim.InvokeDeath();
         }
     }
 
@@ -186,11 +205,33 @@ namespace RoR2 {
 
     public class CharacterMaster : MonoBehaviour {
         public GameObject bodyPrefab, originalBodyPrefab;
+        public TeamIndex teamIndex = TeamIndex.Monster;
         GameObject bodyInstanceObject;
         public Inventory inventory => GetComponent<Inventory>();
         public CharacterBody GetBody() => bodyInstanceObject ? bodyInstanceObject.GetComponent<CharacterBody>() : null;
         public GameObject GetBodyObject() => bodyInstanceObject;
         internal void SetBody(GameObject body) { bodyInstanceObject = body; }
+
+        // Clones the body prefab at a place, joined to this master and its team, then wakes it.
+        public CharacterBody SpawnBody(Vector3 position, Quaternion rotation) {
+            bool wasActive = bodyPrefab.activeSelf;
+            bodyPrefab.SetActive(false);
+            var clone = Instantiate(bodyPrefab);
+            bodyPrefab.SetActive(wasActive);
+            clone.name = bodyPrefab.name;
+            clone.transform.position = position; clone.transform.rotation = rotation;
+            var body = clone.GetComponent<CharacterBody>();
+            body.master = this;
+            var team = clone.GetComponent<TeamComponent>();
+            if (team) team.teamIndex = teamIndex;
+            var direction = clone.GetComponent<CharacterDirection>();
+            if (direction) direction.forward = rotation * Vector3.forward;
+            var input = clone.GetComponent<InputBankTest>();
+            if (input) input.aimDirection = rotation * Vector3.forward;
+            SetBody(clone);
+            clone.SetActive(true);
+            return body;
+        }
     }
 
     public class InputBankTest : MonoBehaviour {
@@ -212,7 +253,21 @@ namespace RoR2 {
         public event MovementHitDelegate onMovementHit;
         public Vector3 velocity, moveDirection, rootMotion;
         public bool isGrounded = true;
+        public int jumpCount;
         internal void InvokeMovementHit(ref MovementHitInfo hit) => onMovementHit?.Invoke(ref hit);
+        // Plain motion: walks along moveDirection at the body's move speed, falls at 30 m/s² while airborne onto the
+        // ground plane y = 0, and adds the animation's root motion once.
+        void FixedUpdate() {
+            float dt = Time.fixedDeltaTime;
+            var body = GetComponent<CharacterBody>();
+            Vector3 walk = moveDirection * (body ? body.moveSpeed : 0f);
+            velocity = new Vector3(walk.x, isGrounded ? 0f : velocity.y - 30f * dt, walk.z);
+            Vector3 next = transform.position + velocity * dt + rootMotion;
+            rootMotion = Vector3.zero;
+            if (!isGrounded && next.y <= 0f) { next.y = 0f; velocity.y = 0f; isGrounded = true; jumpCount = 0; }
+            transform.position = next;
+        }
+        internal void Jump(float speed) { velocity.y = speed; isGrounded = false; jumpCount++; }
     }
 
     public class CharacterDirection : MonoBehaviour {
@@ -303,10 +358,23 @@ namespace RoR2 {
         void FixedUpdate() => ManagedFixedUpdate(Time.fixedDeltaTime);
         void ManagedFixedUpdate(float deltaTime) => On.RoR2.GenericSkill.Run_ManagedFixedUpdate((s, dt) => s.RunRecharge(dt), this, deltaTime);
         void RunRecharge(float deltaTime) {
-            // TODO(game, later phase): skill recharge and activation.
-            if (!skillDef || stock >= maxStock || skillDef.baseRechargeInterval <= 0f) return;
+            if (!skillDef || stock >= maxStock || skillDef.baseRechargeInterval <= 0f) { rechargeStopwatch = 0f; return; }
             rechargeStopwatch += deltaTime;
             if (rechargeStopwatch >= skillDef.baseRechargeInterval) { rechargeStopwatch -= skillDef.baseRechargeInterval; stock = Mathf.Min(maxStock, stock + skillDef.rechargeStock); }
+        }
+
+        // Puts the skill's activation state on its named machine at the skill's interrupt priority and spends stock.
+        public bool ExecuteIfReady() {
+            if (!skillDef || !skillDef.CanExecute(this)) return false;
+            var machine = EntityStateMachine.FindByCustomName(gameObject, skillDef.activationStateMachineName);
+            var state = skillDef.activationState.Instantiate();
+            if (state is BaseSkillState skillState) skillState.activatorSkillSlot = this;
+            if (!machine.SetInterruptState(state, skillDef.interruptPriority)) return false;
+            stock -= skillDef.stockToConsume;
+            if (skillDef.resetCooldownTimerOnUse) rechargeStopwatch = 0f;
+            var owner = characterBody;
+            if (owner) owner.OnSkillActivated(this);
+            return true;
         }
     }
 
@@ -339,9 +407,10 @@ namespace RoR2 {
             state = newState;
             state.OnEnter();
         }
+        public bool CanInterruptState(InterruptPriority priority) => state == null || state.GetMinimumInterruptPriority() <= priority;
         public bool SetInterruptState(EntityState newNextState, InterruptPriority priority) {
-            if (state == null || state.GetMinimumInterruptPriority() <= priority) { SetNextState(newNextState); return true; }
-            return false;
+            if (!CanInterruptState(priority)) return false;
+            SetNextState(newNextState); return true;
         }
     }
 }

@@ -81,9 +81,31 @@ namespace RoR2 {
         public FalloffModel falloffModel;
         public FilterCallback filterCallback;
 
+        // Every live hurt box within the radius whose owner is an enemy of teamIndex (the attacker itself
+        // only when AlwaysHit) and passes filterCallback; each health component is hit once, at full damage.
         public Result Fire() {
-            // TODO(game, later phase): hurt boxes in radius, filterCallback, TakeDamage, OnHitEnemy.
-            return new Result();
+            var hits = new List<(HealthComponent health, Vector3 point)>();
+            var own = attacker ? attacker.GetComponent<HealthComponent>() : null;
+            foreach (var box in UnityEngine.Object.FindObjectsOfType<HurtBox>()) {
+                var health = box.healthComponent;
+                if (!box.enabled || !health || !health.alive || hits.Exists(h => h.health == health)) continue;
+                var collider = box.collider;
+                Vector3 point = collider && collider.enabled ? collider.ClosestPoint(position) : box.transform.position;
+                if ((point - position).sqrMagnitude > radius * radius) continue;
+                var team = health.GetComponent<TeamComponent>();
+                bool hit = health == own ? attackerFiltering == AttackerFiltering.AlwaysHit : teamIndex == TeamIndex.None || !team || team.teamIndex != teamIndex;
+                if (!hit || (filterCallback != null && !filterCallback(new BlastAttackFilterStruct { hurtBox = box, healthComponent = health }))) continue;
+                hits.Add((health, point));
+            }
+            foreach (var (health, point) in hits) {
+                var info = new DamageInfo {
+                    attacker = attacker, inflictor = inflictor, damage = baseDamage, crit = crit, procCoefficient = procCoefficient, damageType = damageType,
+                    position = point, force = (point - position).normalized * baseForce + bonusForce,
+                };
+                health.TakeDamage(info);
+                if (!info.rejected && GlobalEventManager.instance) GlobalEventManager.instance.OnHitEnemy(info, health.gameObject);
+            }
+            return new Result { hitCount = hits.Count };
         }
     }
 

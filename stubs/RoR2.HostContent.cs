@@ -18,7 +18,10 @@ namespace RoR2 {
             { "RoR2/Base/Merc/MercBody.prefab", MakeMercBody },
             { "RoR2/Base/Merc/MercMonsterMaster.prefab", MakeMercMaster },
             { "RoR2/Base/Merc/MercDisplay.prefab", MakeMercDisplay },
+            { TargetBodyAddress, MakeTargetBody },
         };
+        // The stand-in's own address of a plain target body the host example spawns (the plug-in loads none).
+        public const string TargetBodyAddress = "HostStandIn/TargetBody.prefab";
 
         // Returns the content at an address (made once, then shared), or null for an unknown address.
         public static UnityEngine.Object Load(string address) {
@@ -121,6 +124,26 @@ namespace RoR2 {
             root.AddComponent<Inventory>();
             var master = root.AddComponent<CharacterMaster>();
             master.bodyPrefab = master.originalBodyPrefab = (GameObject)Load("RoR2/Base/Merc/MercBody.prefab");
+            return root;
+        }
+
+        // A target in its plainest form: body, health, team, and a model with one hurt box on a capsule collider.
+        static GameObject MakeTargetBody() {
+            var root = Prefab("TargetBody");
+            var body = root.AddComponent<CharacterBody>();
+            body.baseNameToken = "TARGET_BODY_NAME"; body.baseDamage = 0f;
+            var health = root.AddComponent<HealthComponent>();
+            root.AddComponent<TeamComponent>();
+            var model = Child("mdlTarget", root.transform, Vector3.zero);
+            var hurtObject = Child("HurtBox", model.transform, new Vector3(0f, 1f, 0f));
+            hurtObject.layer = LayerIndex.entityPrecise.intVal;
+            var collider = hurtObject.AddComponent<CapsuleCollider>();
+            collider.radius = .5f; collider.height = 2f;
+            var hurtBox = hurtObject.AddComponent<HurtBox>();
+            var group = model.AddComponent<HurtBoxGroup>();
+            hurtBox.healthComponent = health; hurtBox.hurtBoxGroup = group; hurtBox.isBullseye = true;
+            group.hurtBoxes = new[] { hurtBox }; group.mainHurtBox = hurtBox; group.bullseyeCount = 1;
+            root.AddComponent<ModelLocator>().modelTransform = model.transform;
             return root;
         }
 

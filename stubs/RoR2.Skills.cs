@@ -20,7 +20,7 @@ namespace RoR2.Skills {
         public virtual bool IsReady(GenericSkill skillSlot) => skillSlot.stock >= requiredStock;
         public virtual bool CanExecute(GenericSkill skillSlot) {
             var machine = EntityStateMachine.FindByCustomName(skillSlot.gameObject, activationStateMachineName);
-            return IsReady(skillSlot) && machine && (machine.state == null || machine.state.GetMinimumInterruptPriority() <= interruptPriority);
+            return IsReady(skillSlot) && machine && !machine.HasPendingState() && machine.CanInterruptState(interruptPriority);
         }
     }
 
