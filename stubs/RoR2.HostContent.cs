@@ -32,8 +32,7 @@ namespace RoR2 {
         }
 
         static Shader MakeStandardShader() {
-            // TODO(game): make the shader the engine stand-in's way once its Shader lands (name kept here).
-            return new Shader { name = "HGStandard" };
+            return new Shader("HGStandard", 1, true, new[] { "_MainTex", "_Color", "_Cull", "_DitherOn", "_EmPower", "_EnableCutout", "_NormalStrength", "_Smoothness", "_SpecularStrength" });
         }
 
         static ItemTierDef MakeTier3() {

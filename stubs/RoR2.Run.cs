@@ -58,7 +58,6 @@ namespace RoR2 {
             return body;
         }
 
-
         // Stand-in entry: ends the run, removing what it spawned.
         public void End() {
             foreach (var g in spawned) if (g) DestroyImmediate(g);
