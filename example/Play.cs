@@ -25,6 +25,9 @@ namespace HostExample
         // More lines printed after each word's status: other files add them with `static readonly int myLines = Line(play => "...");`.
         private static List<Func<Play, string>> lines;
         private static int Line(Func<Play, string> line) { (lines ??= new List<Func<Play, string>>()).Add(line); return 1; }
+        // Notes added to each hit's line: other files add them with `static readonly int myNotes = HitNote((play, report) => " ...");`.
+        private static List<Func<Play, DamageReport, string>> hitNotes;
+        private static int HitNote(Func<Play, DamageReport, string> note) { (hitNotes ??= new List<Func<Play, DamageReport, string>>()).Add(note); return 1; }
 
         private static readonly int baseWords = Add("wait", 1, (p, a) => p.Wait(Number(a[0])))
             + Add("fill", 0, (p, a) => { p.Meters.Blue = p.Meters.Pink = CorePlugin.MeterMax.Value; })
@@ -62,7 +65,7 @@ namespace HostExample
         {
             HostLoop.BeforeFixedUpdate -= PushInput;
             GlobalEventManager.onServerDamageDealt -= OnDamage;
-            foreach (var (entry, value) in changed) entry.GetType().GetProperty("Value").SetValue(entry, value);
+            foreach (var (entry, value) in Enumerable.Reverse(changed)) entry.GetType().GetProperty("Value").SetValue(entry, value);
             Run.End();
         }
 
@@ -87,7 +90,7 @@ namespace HostExample
                 output.WriteLine("> " + string.Join(" ", arguments.Prepend(word)));
                 entry.Action(this, arguments);
                 output.WriteLine("   " + Status());
-                foreach (var line in lines ?? new List<Func<Play, string>>()) output.WriteLine("   " + line(this));
+                foreach (var text in (lines ?? new List<Func<Play, string>>()).Select(line => line(this)).Where(t => t != null)) output.WriteLine("   " + text);
             }
         }
 
@@ -120,7 +123,7 @@ namespace HostExample
         {
             Hits.Add(report);
             var health = report.victim;
-            output.WriteLine(F($"   t={Time.fixedTime:0.00} hit {report.victimBody.name}: {report.damageDealt:0.##}{(report.damageInfo.crit ? " crit" : "")} -> health {health.health:0.##}/{health.fullHealth:0.##}"));
+            output.WriteLine(F($"   t={Time.fixedTime:0.00} hit {report.victimBody.name}: {report.damageDealt:0.##}{(report.damageInfo.crit ? " crit" : "")} -> health {health.health:0.##}/{health.fullHealth:0.##}") + string.Concat((hitNotes ?? new List<Func<Play, DamageReport, string>>()).Select(n => n(this, report))));
         }
 
         public int BuffCount(BuffDef buff) => Body.GetBuffCount(buff);

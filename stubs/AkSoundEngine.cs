@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using UnityEngine;
@@ -29,6 +30,9 @@ public static class AkSoundEngine
         public GameObject GameObject;
         public float Time;
         public bool Stopped;
+        // The object's RTPC values and output bus volume in force when the event was posted.
+        public (uint Id, float Value)[] Rtpcs;
+        public float BusVolume;
     }
     public static readonly List<Post> Posted = new List<Post>();
     public static readonly List<uint> StoppedIds = new List<uint>();
@@ -85,7 +89,10 @@ public static class AkSoundEngine
 
     public static uint PostEvent(uint eventId, GameObject gameObject, uint flags, AkCallbackManager.EventCallback callback, object cookie)
     {
-        var post = new Post { PlayingId = ++nextPlayingId, EventId = eventId, GameObject = gameObject, Flags = flags, Time = UnityEngine.Time.time };
+        int bus = BusVolumes.FindLastIndex(b => (object)b.Emitter == gameObject);
+        var post = new Post { PlayingId = ++nextPlayingId, EventId = eventId, GameObject = gameObject, Flags = flags, Time = UnityEngine.Time.time,
+            Rtpcs = RtpcValues.Where(r => (object)r.GameObject == gameObject).GroupBy(r => r.Id).Select(g => (g.Key, g.Last().Value)).ToArray(),
+            BusVolume = bus < 0 ? 1f : BusVolumes[bus].Volume };
         Posted.Add(post);
         return post.PlayingId;
     }

@@ -49,7 +49,7 @@ namespace RoR2 {
         public float critMultiplier { get; private set; }
         public int maxJumpCount { get; private set; }
         public float aimTimer { get; private set; }
-        public bool hasEffectiveAuthority => true;
+        public bool hasEffectiveAuthority { get { var identity = GetComponent<UnityEngine.Networking.NetworkIdentity>(); return !identity || identity.hasAuthority; } }
         public bool isPlayerControlled { get; internal set; }
         public CharacterMaster master { get; internal set; }
         public Inventory inventory => master ? master.inventory : null;

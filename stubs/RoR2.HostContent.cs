@@ -143,6 +143,14 @@ namespace RoR2 {
             hurtBox.healthComponent = health; hurtBox.hurtBoxGroup = group; hurtBox.isBullseye = true;
             group.hurtBoxes = new[] { hurtBox }; group.mainHurtBox = hurtBox; group.bullseyeCount = 1;
             root.AddComponent<ModelLocator>().modelTransform = model.transform;
+            // Its running parts: an animator, a main state on "Body", and one skill (2 stocks, 2 s each) on "Weapon".
+            model.AddComponent<Animator>();
+            var main = root.AddComponent<EntityStateMachine>();
+            main.customName = "Body"; main.initialStateType = main.mainStateType = new SerializableEntityStateType(typeof(GenericCharacterMain));
+            var weapon = root.AddComponent<EntityStateMachine>();
+            weapon.customName = "Weapon"; weapon.initialStateType = weapon.mainStateType = new SerializableEntityStateType(typeof(Idle));
+            var skill = (root.AddComponent<SkillLocator>().primary = MakeSlot(root, "TargetStrike", "Weapon")).skillFamily.variants[0].skillDef;
+            skill.baseRechargeInterval = 2f; skill.baseMaxStock = 2;
             return root;
         }
 

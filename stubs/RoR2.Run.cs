@@ -58,6 +58,19 @@ namespace RoR2 {
             return body;
         }
 
+        // Stand-in entry: a second attacker in its plainest form: the plain target body under a master with an
+        // inventory, on the player team, dealing the given damage.
+        public CharacterBody SpawnAttacker(Vector3 position, float damage) {
+            var master = new GameObject("AttackerMaster", typeof(Inventory), typeof(CharacterMaster)).GetComponent<CharacterMaster>();
+            master.bodyPrefab = (GameObject)HostContent.Load(HostContent.TargetBodyAddress);
+            master.teamIndex = TeamIndex.Player;
+            var body = master.SpawnBody(position, Quaternion.identity);
+            body.gameObject.name = "AttackerBody";
+            body.baseDamage = damage;
+            spawned.Add(master.gameObject); spawned.Add(body.gameObject);
+            return body;
+        }
+
         // Stand-in entry: ends the run, removing what it spawned.
         public void End() {
             foreach (var g in spawned) if (g) DestroyImmediate(g);

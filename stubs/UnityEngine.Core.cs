@@ -323,11 +323,13 @@ namespace UnityEngine
             return messages[(type, name)] = found;
         }
 
+        // Stand-in seam: a scope each message runs in (a network peer in this process runs its own objects as itself).
+        internal static Func<Component, IDisposable> MessageScope;
         internal void Send(string message)
         {
             MethodInfo m = Message(GetType(), message);
             if (m == null) return;
-            try { m.Invoke(this, null); }
+            try { using (MessageScope?.Invoke(this)) m.Invoke(this, null); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
         }
     }

@@ -1,5 +1,6 @@
 // Stand-in for the host engine's networking layer: server/client flags, network identity with its
 // asset id, behaviours with dirty bits and serialize hooks, and a writer/reader over a byte buffer.
+// A client peer can share the process: its copies of the server's objects run their code as that client.
 using System;
 using System.Globalization;
 using System.IO;
@@ -15,6 +16,14 @@ namespace UnityEngine.Networking
     public static class NetworkClient
     {
         public static bool active { get; set; }
+        // Stand-in entry: runs code as the client peer of this process (server flag off, client flag on) until disposed.
+        public static IDisposable RunAsClient() => new ClientScope();
+        private sealed class ClientScope : IDisposable
+        {
+            private readonly bool server = NetworkServer.active, client = active;
+            public ClientScope() { NetworkServer.active = false; active = true; }
+            public void Dispose() { NetworkServer.active = server; active = client; }
+        }
     }
 
     public struct NetworkHash128
@@ -29,6 +38,15 @@ namespace UnityEngine.Networking
     {
         [SerializeField] private NetworkHash128 m_AssetId;
         public NetworkHash128 assetId => m_AssetId;
+        private bool clientCopy;
+        // Stand-in: marks the client peer's copy of a server object. It has no authority, and every message of an object
+        // under it runs as the client.
+        public bool isClientCopy
+        {
+            get => clientCopy;
+            set { clientCopy = value; Component.MessageScope ??= c => c.transform.root.GetComponent<NetworkIdentity>() is NetworkIdentity id && id.clientCopy ? NetworkClient.RunAsClient() : null; }
+        }
+        public bool hasAuthority => !clientCopy;
     }
 
     public class NetworkBehaviour : MonoBehaviour
