@@ -146,7 +146,7 @@ namespace FendaVel.Tests
             play.Set("CombatAudioEnabled", "false");
             int start = AkSoundEngine.Posted.Count;
             play.Do("press1", "wait 0.6", "press2", "strike 10", "wait 1");
-            Assert.Empty(AkSoundEngine.Posted.Skip(start).Where(p => !p.GameObject.name.StartsWith(Voice)));
+            Assert.DoesNotContain(AkSoundEngine.Posted.Skip(start), p => !p.GameObject.name.StartsWith(Voice));
             play.Set("CombatAudioEnabled", "true");
             play.Set("CombatAudioVolume", "0");
             start = AkSoundEngine.Posted.Count;
