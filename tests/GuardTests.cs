@@ -10,13 +10,12 @@ using Xunit;
 namespace FendaVel.Tests
 {
     // Dodge and perfect dodge, parry and counter, and the time fracture of enemies, played through the example's words.
-    public class GuardTests : IClassFixture<PlayFixture>, IDisposable
+    public class GuardTests : PlayTestBase
     {
-        readonly List<string> exceptions = new List<string>(), effects = new List<string>();
-        public GuardTests() { UnityEngine.Debug.Logged += Log; EffectManager.onEffectSpawned += Effect; }
-        void Log(string level, string message) { if (level == "Exception") exceptions.Add(message); }
+        readonly List<string> effects = new List<string>();
+        public GuardTests() => EffectManager.onEffectSpawned += Effect;
         void Effect(GameObject prefab, EffectData data) => effects.Add(prefab.name);
-        public void Dispose() { UnityEngine.Debug.Logged -= Log; EffectManager.onEffectSpawned -= Effect; Assert.Empty(exceptions); }
+        public override void Dispose() { EffectManager.onEffectSpawned -= Effect; base.Dispose(); }
 
         static float Barrier(Play play) => play.Body.healthComponent.barrier;
         static float Health(Play play) => play.Body.healthComponent.health;

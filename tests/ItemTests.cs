@@ -10,27 +10,12 @@ using Xunit;
 namespace FendaVel.Tests
 {
     // Weapon active, passives and the red item in a run (jobs 7, 8 and 10).
-    public class ItemTests : IClassFixture<PlayFixture>, IDisposable
+    public class ItemTests : PlayTestBase
     {
-        readonly List<string> exceptions = new List<string>();
-        public ItemTests() => UnityEngine.Debug.Logged += Log;
-        void Log(string level, string message) { if (level == "Exception") exceptions.Add(message); }
-        public void Dispose() { UnityEngine.Debug.Logged -= Log; Assert.Empty(exceptions); }
         sealed class AlwaysCrit : Random { public override double NextDouble() => 0; }
-        static readonly float[] Normal = { 1.2f, 1.4f, 1.6f, 1.8f, 2.8f, 3.0f };
-        static float[] TargetHits(Play play, int skip = 0) => play.Hits.Skip(skip).Where(h => h.victimBody == play.Target).Select(h => h.damageDealt).ToArray();
         static float[] SelfHits(Play play) => play.Hits.Where(h => h.victimBody == play.Body).Select(h => h.damageDealt).ToArray();
         // Each hit of the normal swings' plans, scaled to the configured totals.
-        static float[] Swings(Play play, float multiplier, params int[] swings) => swings.SelectMany(i =>
-        {
-            var plan = DeltaCombatData.Plan("attack" + (i + 1));
-            return plan.events.Select(e => play.Body.damage * e.Coefficient * Normal[i] / plan.totalDamageCoefficient * multiplier);
-        }).ToArray();
-        static void Near(float[] expected, float[] actual)
-        {
-            Assert.Equal(expected.Length, actual.Length);
-            for (int i = 0; i < expected.Length; i++) Assert.Equal(expected[i], actual[i], 2);
-        }
+        static float[] Swings(Play play, float multiplier, params int[] swings) => swings.SelectMany(i => Plan(play, "attack" + (i + 1), Normal[i], multiplier)).ToArray();
         // The target strikes the survivor.
         static void Strike(Play play, float damage) => play.Body.healthComponent.TakeDamage(new DamageInfo { attacker = play.Target.gameObject, inflictor = play.Target.gameObject, damage = damage });
         static void TickUntil(Play play, Func<bool> done) { for (int i = 0; i < 500 && !done(); i++) play.Tick(); }
@@ -45,10 +30,10 @@ namespace FendaVel.Tests
             var self = Assert.Single(play.Hits, h => h.victimBody == play.Body).damageInfo;
             Assert.True(self.damageType.Has(DamageType.NonLethal) && self.damageType.Has(DamageType.BypassArmor));
             Assert.Equal(1, play.Body.healthComponent.health);
-            Assert.Equal(play.Body.damage * CorePlugin.DreamDamage.Value, Assert.Single(TargetHits(play)), 2);
+            Assert.Equal(play.Body.damage * CorePlugin.DreamDamage.Value, Assert.Single(Damages(play)), 2);
             Assert.Equal(0, play.Body.skillLocator.utility.stock);
             play.Do("press1", "wait 0.7");
-            Near(Swings(play, 1f, 0).Append(play.Body.damage * CorePlugin.DreamBonus.Value).ToArray(), TargetHits(play, 2));
+            Near(Swings(play, 1f, 0).Append(play.Body.damage * CorePlugin.DreamBonus.Value).ToArray(), Damages(play, 2));
         }
 
         [Fact]
@@ -59,13 +44,13 @@ namespace FendaVel.Tests
             int before = play.Hits.Count;
             UnityEngine.Vector3 at = play.Target.corePosition;
             play.Delta.TryDreamBonus(at); play.Delta.TryDreamBonus(at);
-            Assert.Single(TargetHits(play, before));
+            Assert.Single(Damages(play, before));
             play.Do("wait 0.9"); play.Delta.TryDreamBonus(at);
-            Assert.Single(TargetHits(play, before));
+            Assert.Single(Damages(play, before));
             play.Do("wait 0.2"); play.Delta.TryDreamBonus(at);
-            Assert.Equal(2, TargetHits(play, before).Length);
+            Assert.Equal(2, Damages(play, before).Length);
             play.Do("wait 4"); play.Delta.TryDreamBonus(at);
-            Assert.Equal(2, TargetHits(play, before).Length);
+            Assert.Equal(2, Damages(play, before).Length);
         }
 
         [Fact]
@@ -134,7 +119,7 @@ namespace FendaVel.Tests
             var passives = play.Body.GetComponent<DeltaPassives>();
             float Multiplier(CharacterBody target, DeltaSourceKind kind) => passives.SourceDamageMultiplier(target, kind);
             play.Do("weaken 1", "press1", "wait 0.7");
-            Near(Swings(play, 1.4f, 0), TargetHits(play));
+            Near(Swings(play, 1.4f, 0), Damages(play));
             play.Do("wait 0.5");
             Assert.Equal(1f, Multiplier(play.Target, DeltaSourceKind.Normal));
             DeltaFracture.Apply(play.Target, 1f);
@@ -161,7 +146,7 @@ namespace FendaVel.Tests
             for (int i = 0; i < 10; i++) passives.OnRegisteredHit(play.Target, false, false);
             int before = play.Hits.Count;
             play.Do("wait 1.5", "press1", "wait 0.7");
-            Near(Swings(play, 1.2f, 0), TargetHits(play, before));
+            Near(Swings(play, 1.2f, 0), Damages(play, before));
             passives.OnRegisteredHit(play.Target, false, false);
             play.Do("wait 4.9");
             Assert.True(passives.ComboCount > 11);
@@ -215,10 +200,10 @@ namespace FendaVel.Tests
             Assert.NotEqual(item.descriptionToken, Language.GetString(item.descriptionToken));
             using var play = new Play();
             play.Do("give delta 1", "press1", "wait 0.7 press1", "wait 0.7 press1", "wait 0.7 press1", "wait 1");
-            Near(Swings(play, 1f, 3, 4, 3, 4), TargetHits(play));
+            Near(Swings(play, 1f, 3, 4, 3, 4), Damages(play));
             int before = play.Hits.Count;
             play.Do("ally 1.5 0", "give ally 2", "ally-hit");
-            Assert.Equal(new[] { play.Ally.damage, 200f }, TargetHits(play, before));
+            Assert.Equal(new[] { play.Ally.damage, 200f }, Damages(play, before));
         }
 
         [Fact]

@@ -10,12 +10,8 @@ using Xunit;
 
 namespace FendaVel.Tests
 {
-    public class NetworkTests : IClassFixture<PlayFixture>, IDisposable
+    public class NetworkTests : PlayTestBase
     {
-        readonly List<string> exceptions = new List<string>();
-        public NetworkTests() => Debug.Logged += Log;
-        void Log(string level, string message) { if (level == "Exception") exceptions.Add(message); }
-        public void Dispose() { Debug.Logged -= Log; Assert.Empty(exceptions); }
 
         static DeltaRig Rig(CharacterBody body) => body.modelLocator.modelTransform.GetComponent<DeltaRig>();
         static string States(CharacterBody body) => string.Join(" ", body.GetComponents<EntityStateMachine>().Select(m => m.customName + "=" + m.state?.GetType().Name));

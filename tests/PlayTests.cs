@@ -26,27 +26,32 @@ namespace FendaVel.Tests
         public void Dispose() { Util.random = random; host.Stop(); }
     }
 
-    public class PlayTests : IClassFixture<PlayFixture>, IDisposable
+    // Play tests on the shared plug-in; any exception the engine logs during a test fails it.
+    public abstract class PlayTestBase : IClassFixture<PlayFixture>, IDisposable
     {
         readonly List<string> exceptions = new List<string>();
-        public PlayTests() => UnityEngine.Debug.Logged += Log;
+        protected PlayTestBase() => UnityEngine.Debug.Logged += Log;
         void Log(string level, string message) { if (level == "Exception") exceptions.Add(message); }
-        public void Dispose() { UnityEngine.Debug.Logged -= Log; Assert.Empty(exceptions); }
+        public virtual void Dispose() { UnityEngine.Debug.Logged -= Log; Assert.Empty(exceptions); }
 
-        static readonly float[] Normal = { 1.2f, 1.4f, 1.6f, 1.8f, 2.8f, 3.0f }, Frenzy = { 2.4f, 2.4f, 5.6f };
-        static float[] Damages(Play play, int skip = 0) => play.Hits.Skip(skip).Where(h => h.victimBody == play.Target).Select(h => h.damageDealt).ToArray();
+        protected static readonly float[] Normal = { 1.2f, 1.4f, 1.6f, 1.8f, 2.8f, 3.0f }, Frenzy = { 2.4f, 2.4f, 5.6f };
+        protected static float[] Damages(Play play, int skip = 0) => play.Hits.Skip(skip).Where(h => h.victimBody == play.Target).Select(h => h.damageDealt).ToArray();
         // Each hit of a plan (Assets/combat.json) scaled so that the plan's hits add up to the configured total.
-        static float[] Plan(Play play, string key, float total, float multiplier = 1f)
+        protected static float[] Plan(Play play, string key, float total, float multiplier = 1f)
         {
             var plan = DeltaCombatData.Plan(key);
             return plan.events.Select(e => play.Body.damage * e.Coefficient * total / plan.totalDamageCoefficient * multiplier).ToArray();
         }
-        static float[] Swings(Play play, params int[] swings) => swings.SelectMany(i => Plan(play, "attack" + (i + 1), Normal[i])).ToArray();
-        static void Near(float[] expected, float[] actual)
+        protected static void Near(float[] expected, float[] actual)
         {
             Assert.Equal(expected.Length, actual.Length);
             for (int i = 0; i < expected.Length; i++) Assert.Equal(expected[i], actual[i], 2);
         }
+    }
+
+    public class PlayTests : PlayTestBase
+    {
+        static float[] Swings(Play play, params int[] swings) => swings.SelectMany(i => Plan(play, "attack" + (i + 1), Normal[i])).ToArray();
         static float FrenzyMultiplier(DeltaSourceKind kind) => DeltaPassiveRules.DamageMultiplier(0, false, true, true, false, kind);
 
         // Full bars, then primary held until the charge begins the frenzy.
