@@ -21,7 +21,6 @@ namespace FendaVel.Tests
         static float Health(Play play) => play.Body.healthComponent.health;
         static bool Has(CharacterBody body, BuffDef buff) => body.HasBuff(buff);
         static EntityStates.EntityState TargetState(Play play) => EntityStateMachine.FindByCustomName(play.Target.gameObject, "Body").state;
-        float[] TargetHits(Play play, int skip) => play.Hits.Skip(skip).Where(h => h.victimBody == play.Target).Select(h => h.damageDealt).ToArray();
 
         [Fact]
         public void APerfectDodgeBlocksTheHitWithPinkBarrierCritEffectAndFracture()
@@ -107,7 +106,7 @@ namespace FendaVel.Tests
                 play.Do("wait 0.7 press2", "wait 0.6");
                 int before = play.Hits.Count;
                 play.Do("press1", "wait 1");
-                Assert.Equal(play.Body.damage * next, TargetHits(play, before).Sum(), 2);
+                Assert.Equal(play.Body.damage * next, Damages(play, before).Sum(), 2);
             }
         }
 
@@ -148,7 +147,7 @@ namespace FendaVel.Tests
             play.Do("wait 1");
             var kind = perfect ? DeltaSourceKind.PerfectCounter : DeltaSourceKind.Counter;
             float total = perfect ? CorePlugin.PerfectCounterDamage.Value : CorePlugin.CounterDamage.Value;
-            Assert.Equal(play.Body.damage * total * DeltaPassiveRules.DamageMultiplier(0, perfect, true, true, true, kind), TargetHits(play, before).Sum(), 2);
+            Assert.Equal(play.Body.damage * total * DeltaPassiveRules.DamageMultiplier(0, perfect, true, true, true, kind), Damages(play, before).Sum(), 2);
             Assert.Equal(155, Health(play));
         }
 
