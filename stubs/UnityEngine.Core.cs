@@ -107,7 +107,7 @@ namespace UnityEngine
             if (was != now) Propagate(now);
         }
 
-        private void Propagate(bool now)
+        internal void Propagate(bool now)
         {
             foreach (Component c in components.ToArray())
             {
@@ -397,7 +397,7 @@ namespace UnityEngine
                 localScaleField = new Vector3(s.x / NonZero(ps.x), s.y / NonZero(ps.y), s.z / NonZero(ps.z));
             }
             bool now = go.activeInHierarchy;
-            if (was != now && !go.destroyed) typeof(GameObject).GetMethod("Propagate", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(go, new object[] { now });
+            if (was != now && !go.destroyed) go.Propagate(now);
         }
         private static float NonZero(float f) => Math.Abs(f) < 1e-12f ? 1f : f;
 
