@@ -59,7 +59,8 @@ namespace FendaVel
             }
             portrait = LoadTexture("portrait.png", "FendaVelDeltaPortrait");
             Dictionary<string, Texture2D> sourceTextures = new Dictionary<string, Texture2D>(StringComparer.Ordinal);
-            JObject sourceMetadata = JObject.Parse(File.ReadAllText(Path.Combine(assetDirectory, "BodyShaders", "source-materials.json")));
+            string sourceMetadataPath = Path.Combine(assetDirectory, "BodyShaders", "source-materials.json");
+            JObject sourceMetadata = File.Exists(sourceMetadataPath) ? JObject.Parse(File.ReadAllText(sourceMetadataPath)) : new JObject(new JProperty("materials", new JArray()));
             foreach (DeltaTextureData data in doc.textures ?? new DeltaTextureData[0])
             {
                 JObject metadata = null;

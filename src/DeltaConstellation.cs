@@ -563,9 +563,9 @@ namespace FendaVel
                 {
                     foreach (Renderer renderer in root.GetComponentsInChildren<Renderer>(false))
                     {
-                        // Only enabled MeshRenderer components with a MeshFilter mesh are masked;
-                        // skinned and other renderer types are skipped.
-                        if (!renderer || !renderer.enabled || renderer.forceRenderingOff || !(renderer is MeshRenderer))
+                        // Only enabled MeshRenderer components with a MeshFilter mesh and skinned
+                        // mesh renderers are masked; other renderer types are skipped.
+                        if (!renderer || !renderer.enabled || renderer.forceRenderingOff || !(renderer is MeshRenderer || renderer is SkinnedMeshRenderer))
                         {
                             continue;
                         }
@@ -575,15 +575,24 @@ namespace FendaVel
                         {
                             continue;
                         }
-                        MeshFilter filter = renderer.GetComponent<MeshFilter>();
-                        Mesh mesh = filter ? filter.sharedMesh : null;
+                        SkinnedMeshRenderer skinned = renderer as SkinnedMeshRenderer;
+                        MeshFilter filter = skinned ? null : renderer.GetComponent<MeshFilter>();
+                        Mesh mesh = skinned ? skinned.sharedMesh : filter ? filter.sharedMesh : null;
                         if (!mesh)
                         {
                             continue;
                         }
                         for (int meshPart = 0; meshPart < mesh.subMeshCount; meshPart++)
                         {
-                            maskCommands.DrawMesh(mesh, renderer.localToWorldMatrix, maskMaterial, meshPart, 0, maskProperties);
+                            // A skinned mesh is drawn through its renderer, in its current pose.
+                            if (skinned)
+                            {
+                                maskCommands.DrawRenderer(renderer, maskMaterial, meshPart, 0);
+                            }
+                            else
+                            {
+                                maskCommands.DrawMesh(mesh, renderer.localToWorldMatrix, maskMaterial, meshPart, 0, maskProperties);
+                            }
                         }
                         drawn += 1;
                     }

@@ -491,6 +491,7 @@ namespace FendaVel
 
         public override bool OnSerialize(NetworkWriter writer, bool initialState)
         {
+            if (!initialState) writer.Write(syncVarDirtyBits);
             if (!initialState && syncVarDirtyBits == 0) return false;
             writer.Write(Meters.Blue);
             writer.Write(Meters.Pink);
@@ -512,6 +513,7 @@ namespace FendaVel
 
         public override void OnDeserialize(NetworkReader reader, bool initialState)
         {
+            if (!initialState && reader.ReadUInt32() == 0) return;
             Meters.Blue = reader.ReadSingle();
             Meters.Pink = reader.ReadSingle();
             Meters.Sp = reader.ReadSingle();

@@ -489,10 +489,12 @@ namespace FendaVel
         private void Dirty() { SetDirtyBit(1U); }
         /// <summary>
         /// Times are sent as remaining durations because each peer has its own fixedTime. The write
-        /// order must match OnDeserialize exactly.
+        /// order must match OnDeserialize exactly. An update starts with the dirty bits, so a
+        /// clean controller writes only those and its reader reads only those.
         /// </summary>
         public override bool OnSerialize(NetworkWriter writer, bool initialState)
         {
+            if (!initialState) writer.Write(syncVarDirtyBits);
             if (!initialState && syncVarDirtyBits == 0U) return false;
             writer.Write(Meters.Blue); writer.Write(Meters.Pink); writer.Write(Meters.Sp); writer.Write(Meters.Energy); writer.Write(Meters.Frenzy);
             writer.Write(Meters.SavedBlue); writer.Write(Meters.SavedPink); writer.Write(normalNext); writer.Write(frenzyNext); writer.Write(lastNormal);
@@ -502,6 +504,7 @@ namespace FendaVel
         }
         public override void OnDeserialize(NetworkReader reader, bool initialState)
         {
+            if (!initialState && reader.ReadUInt32() == 0U) return;
             Meters.Blue = reader.ReadSingle(); Meters.Pink = reader.ReadSingle(); Meters.Sp = reader.ReadSingle(); Meters.Energy = reader.ReadSingle(); Meters.Frenzy = reader.ReadBoolean();
             Meters.SavedBlue = reader.ReadSingle(); Meters.SavedPink = reader.ReadSingle(); normalNext = reader.ReadInt32(); frenzyNext = reader.ReadInt32(); lastNormal = reader.ReadInt32();
             // Each remaining duration is added to this peer's own fixedTime to rebuild the local

@@ -700,7 +700,7 @@ namespace FendaVel {
       main.startColor = Gradient(initial["startColor"]); main.gravityModifier = Curve(initial["gravityModifier"]);
       main.maxParticles = I(initial["maxNumParticles"]);
       main.scalingMode = (ParticleSystemScalingMode)I(data["scalingMode"]);
-      main.simulationSpace = I(data["moveWithTransform"]) == 0
+      main.simulationSpace = I(data["moveWithTransform"]) == 1
         ? ParticleSystemSimulationSpace.World : ParticleSystemSimulationSpace.Local;
       main.cullingMode = (ParticleSystemCullingMode)I(data["cullingMode"]);
       particle.useAutoRandomSeed = B(data["autoRandomSeed"]);

@@ -355,6 +355,12 @@ namespace FendaVel
             RestoreAndStop();
         }
 
+        private void OnEnable()
+        {
+            Stopping = false;
+            RefreshAnimators();
+        }
+
         private void OnDestroy()
         {
             RestoreAndStop();

@@ -262,11 +262,12 @@ namespace FendaVel
 			{
 				throw new FileNotFoundException("The original Delta humanoid animation data is required.", path);
 			}
-			source = JsonConvert.DeserializeObject<DeltaHumanoidDocument>(File.ReadAllText(path));
-			if (source == null || source.version != 1 || source.coordinates != "Unity" || source.muscleNames == null || source.muscleNames.Length != 95 || source.skeleton == null || source.human == null)
+			DeltaHumanoidDocument? parsed = JsonConvert.DeserializeObject<DeltaHumanoidDocument>(File.ReadAllText(path));
+			if (parsed == null || parsed.version != 1 || parsed.coordinates != "Unity" || parsed.muscleNames == null || parsed.muscleNames.Length != 95 || parsed.skeleton == null || parsed.human == null)
 			{
 				throw new InvalidDataException("Unsupported original Delta humanoid data.");
 			}
+			source = parsed;
 		}
 
 		private static Avatar? LoadNativeAvatar()
@@ -294,6 +295,8 @@ namespace FendaVel
 							return item;
 						}
 					}
+					sourceAvatarBundle!.Unload(true);
+					sourceAvatarBundle = null;
 					throw new InvalidDataException("Original Avatar bundle contains no valid human Avatar.");
 				}
 			}

@@ -161,7 +161,7 @@ namespace FendaVel {
                 Fail("Verified source Shader " + id + " failed native loading, support, pass-count, or name checks.");
                 return null;
             }
-            shaders.Add(id, shader);
+            shaders[id] = shader;
             return shader;
         }
 

@@ -359,7 +359,7 @@ namespace FendaVel {
         void OnDestroy() {
             disposing = true;
             foreach (Entry entry in entries) {
-                if (entry.Renderer != null &&
+                if ((object)entry.Renderer != null &&
                     index.TryGetValue(entry.Renderer, out Entry current) &&
                     ReferenceEquals(current, entry)) index.Remove(entry.Renderer);
                 if (entry.Renderer) {

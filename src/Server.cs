@@ -10,6 +10,7 @@ namespace FendaVel {
             if (data == null) {
                 string path = Path.Combine(Path.GetDirectoryName(typeof(DeltaCombatData).Assembly.Location), "Assets", "combat.json");
                 data = JsonConvert.DeserializeObject<DeltaCombatDocument>(File.ReadAllText(path));
+                try
                 {
                     if (data == null || data.schemaVersion != 2 || data.attacks == null || data.attacks.Length != 9) throw new InvalidDataException("Delta source skill coefficients and declared timing evidence are required.");
                     foreach (DeltaHitPlan attack in data.attacks)
@@ -31,6 +32,7 @@ namespace FendaVel {
                         if (pair.Value.clip != DeltaAssets.Aliases.Get(pair.Key)) throw new InvalidDataException("Combat/source animation mismatch: " + pair.Key);
                     }
                 }
+                catch { data = null; throw; }
             }
             DeltaHitPlan result;
             if (!plans.TryGetValue(key, out result)) throw new InvalidDataException("Delta damage plan missing: " + key);

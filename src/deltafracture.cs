@@ -302,6 +302,10 @@ internal sealed class DeltaFractureAnimatorTracker : MonoBehaviour {
 
     private void OnDisable() { RestoreAndStop(); }
     /// <summary>
+    /// A tracker disabled with its object takes up its animators again when the object returns.
+    /// </summary>
+    private void OnEnable() { Stopping = false; RefreshAnimators(); }
+    /// <summary>
     /// Removing itself from the static set keeps Uninstall from handling a destroyed tracker.
     /// </summary>
     private void OnDestroy() { RestoreAndStop(); DeltaFracture.Forget(this); }

@@ -138,12 +138,24 @@ namespace FendaVel.Tests
             Material material = wave.GetComponent<ParticleSystemRenderer>().sharedMaterial;
             Assert.Equal("DeltaVFX (Delta wave camera)", material.name);
             Assert.NotSame(DeltaEffects.GetSourcePrefab("DeltaFractureStart").GetComponent<ParticleSystemRenderer>().sharedMaterial, material);
+            // Its source particle is authored in local space (0), so the transition stays on the camera.
+            Assert.Equal(ParticleSystemSimulationSpace.Local, DeltaEffects.GetSourcePrefab("DeltaFractureStart").GetComponent<ParticleSystem>().main.simulationSpace);
             Assert.Equal(new Color(1f / 1920, 1f / 1080, 1920, 1080), material.GetColor("_CameraDepthTexture_TexelSize"));
             play.Do("wait 0.5");
             var filter = camera.GetComponent<DeltaFractureCameraEffect>();
             Assert.Equal(1f, filter.Intensity);
-            var pass = (Material)typeof(DeltaFractureCameraEffect).GetField("material", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(filter);
+            const System.Reflection.BindingFlags Private = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+            object Field(string name) => typeof(DeltaFractureCameraEffect).GetField(name, Private).GetValue(filter);
+            var pass = (Material)Field("material");
             Assert.Equal(1f - Mathf.GammaToLinearSpace(.5f), pass.GetFloat("_PostProcessRatio"), 4);
+            // With the original skinned renderers kept, as when the CPU presentation fails to start, the body is still
+            // drawn into the mask that keeps its colour.
+            var presentation = play.Body.modelLocator.modelTransform.GetComponent<DeltaMeshPresentation>();
+            typeof(DeltaMeshPresentation).GetMethod("DisposePresentation", Private).Invoke(presentation, new object[] { true });
+            presentation.enabled = false;
+            play.Tick();
+            Assert.Contains("DrawRenderer Body_Part0", ((UnityEngine.Rendering.CommandBuffer)Field("maskCommands")).commands);
+            Assert.True((bool)Field("maskReady"));
             play.Do("wait 2.6");
             Assert.Equal("DeltaFractureEnd on camera SceneCamera", play.Effects.Last());
             play.Do("wait 2");

@@ -181,6 +181,11 @@ namespace FendaVel.Tests
             Assert.Equal(.2f, animator.speed, 3);
             Assert.Equal(0, play.Target.moveSpeed);
             Assert.Equal(energy, play.Meters.Energy);
+            // The enemy's object leaving and coming back keeps one slowdown, not one more per update.
+            play.Target.gameObject.SetActive(false);
+            play.Target.gameObject.SetActive(true);
+            play.Do("wait 0.1");
+            Assert.Equal(.2f, animator.speed, 3);
             play.Do("wait 2.3");
             Assert.False(Has(play.Target, DeltaContent.FractureBuff));
             Assert.Equal(1, animator.speed);

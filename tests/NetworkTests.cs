@@ -71,7 +71,13 @@ namespace FendaVel.Tests
             play.Meters.Sp = 120;
             play.Do("client", "press1", "wait 0.8", "press4", "wait 0.1");
             var controller = play.Delta;
-            Assert.False(controller.OnSerialize(new NetworkWriter(), false));
+            // A clean controller in an update that another component fills writes and reads only its dirty bits.
+            var update = new NetworkWriter();
+            Assert.False(controller.OnSerialize(update, false));
+            update.Write(7);
+            var reader = new NetworkReader(update.ToArray());
+            using (NetworkClient.RunAsClient()) play.Client.Body.GetComponent<DeltaController>().OnDeserialize(reader, false);
+            Assert.Equal(7, reader.ReadInt32());
             Assert.True(controller.OnSerialize(new NetworkWriter(), true));
             play.Body.healthComponent.TakeDamage(new DamageInfo { attacker = play.Target.gameObject, damage = 30f, position = play.Body.corePosition });
             play.Do("wait 0.1");
