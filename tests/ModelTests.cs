@@ -32,13 +32,6 @@ namespace FendaVel.Tests
             }
             return seen;
         }
-        static void Frenzy(Play play)
-        {
-            play.Do("fill");
-            play.Hold(1, 0f);
-            for (int i = 0; i < 200 && !play.Meters.Frenzy; i++) play.Tick();
-            play.Release(1);
-        }
 
         [Fact]
         public void MovingRunsTheLoopAndSprintSwitchesItsClipKeepingThePhase()
@@ -90,7 +83,7 @@ namespace FendaVel.Tests
             using var play = new Play();
             var rig = play.Rig;
             var chain = rig.GetComponent<ChildLocator>().FindChild("Bip001 Ponytail3");
-            Frenzy(play);
+            PlayTests.Charge(play);
             play.Do("wait 0.3");
             Assert.Equal(new[] { "Body", "DreamSword_Offhand", "HairEffect" }, Shown(rig));
             Assert.Equal("Delta_Original_AF01_Prop3_Claymore_H28", rig.GetComponentsInChildren<MeshFilter>(true).Single(f => f.name == "DreamSword_Offhand_Part0").sharedMesh.name);
@@ -155,7 +148,7 @@ namespace FendaVel.Tests
             Assert.Equal(("attack2", .4f, .1f), (rig.CurrentMotionKey, Get<float>(rig, "blendDuration"), rig.StartClipOffset));
             play.Do("wait 1.2");
             Assert.Equal(("idle", .15f), (rig.CurrentMotionKey, Get<float>(rig, "blendDuration")));
-            Frenzy(play);
+            PlayTests.Charge(play);
             Assert.Equal(("chargeRelease", .1f, 0f), (rig.CurrentMotionKey, Get<float>(rig, "blendDuration"), rig.StartClipOffset));
             for (int i = 0; i < 100 && rig.CurrentMotionKey != "idle"; i++) play.Tick();
             Assert.Equal(.2f, Get<float>(rig, "blendDuration"));
@@ -220,7 +213,7 @@ namespace FendaVel.Tests
             Assert.Same(surface, copy.sharedMaterial);
             UnityEngine.Object.DestroyImmediate(rig.GetComponent<DeltaMaterialGuard>());
             Assert.EndsWith("(RoR2 after fog)", copy.sharedMaterial.name);
-            Frenzy(play);
+            PlayTests.Charge(play);
             play.Do("wait 0.1");
             Assert.Contains("HairEffect", Shown(rig));
             play.Body.healthComponent.health = 0f;

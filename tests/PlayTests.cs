@@ -55,7 +55,7 @@ namespace FendaVel.Tests
         static float FrenzyMultiplier(DeltaSourceKind kind) => DeltaPassiveRules.DamageMultiplier(0, false, true, true, false, kind);
 
         // Full bars, then primary held until the charge begins the frenzy.
-        static void Charge(Play play)
+        internal static void Charge(Play play)
         {
             play.Do("fill");
             play.Hold(1, 0f);
