@@ -62,7 +62,7 @@ namespace FendaVel {
             try {
                 if (Time.fixedTime > comboUntil) combo = 0;
                 if (combo < int.MaxValue) combo++;
-                comboUntil = Time.fixedTime + DeltaPassiveRules.CritTriggeredSeconds;
+                comboUntil = Time.fixedTime + ComboTimeoutAdaptation;
                 if (crit) { bool prior = CritTriggeredBuffActive; critUntil = Time.fixedTime + DeltaPassiveRules.CritTriggeredSeconds; if (!prior) MarkStatsDirty(); }
             } finally { registering = false; }
         }
@@ -82,7 +82,7 @@ namespace FendaVel {
             bool isFrenzyPhysical = frenzyActive || kind == DeltaSourceKind.Frenzy;
             return DeltaPassiveRules.DamageMultiplier(effectiveCombo, weakOrTimeSlowed, biological, isFrenzyPhysical, UltimateBuffActive, kind);
         }
-        public float CriticalChanceBonus(DeltaSourceKind kind) { if (!PassivesActive) return 0f; float bonus = NearEnemyRadiusAdaptation; if (UltimateBuffActive) bonus += DeltaPassiveRules.UltimateCritChance; if (kind == DeltaSourceKind.PerfectCounter) bonus += DeltaPassiveRules.PerfectCounterCritChance; return bonus; }
+        public float CriticalChanceBonus(DeltaSourceKind kind) { if (!PassivesActive) return 0f; float bonus = DeltaPassiveRules.BaseCritChance; if (UltimateBuffActive) bonus += DeltaPassiveRules.UltimateCritChance; if (kind == DeltaSourceKind.PerfectCounter) bonus += DeltaPassiveRules.PerfectCounterCritChance; return bonus; }
         public float CriticalDamageBonus(DeltaSourceKind kind) { if (!PassivesActive) return 0f; float bonus = DeltaPassiveRules.BaseCritDamage; if (CritTriggeredBuffActive) bonus += DeltaPassiveRules.CritTriggeredDamage; if (kind == DeltaSourceKind.PerfectCounter) bonus += DeltaPassiveRules.PerfectCounterCritDamage; return bonus; }
         public static bool IsBiologicalAdaptation(CharacterBody target) { return target && (target.bodyFlags & CharacterBody.BodyFlags.Mechanical) == 0; }
         public static bool HasWeakOrTimeSlowAdaptation(CharacterBody target) { return target && ((RoR2Content.Buffs.Weak && target.HasBuff(RoR2Content.Buffs.Weak)) || DeltaFracture.IsAffected(target)); }

@@ -36,8 +36,7 @@ namespace FendaVel
     public sealed class DeltaPassives : MonoBehaviour
     {
         /// <summary>
-        /// Serves as three numbers at once: the enemy search radius in HasNearbyEnemy, the base
-        /// crit chance bonus, and the health healed per second in FixedUpdate.
+        /// The enemy search radius in HasNearbyEnemy.
         /// </summary>
         public const float NearEnemyRadiusAdaptation = 15f;
         public const float ComboTimeoutAdaptation = 5f;
@@ -104,7 +103,7 @@ namespace FendaVel
         public void OnUltimateStarted()
         {
             if (!PassivesActive) return;
-            ultimateUntil = Time.fixedTime + 9f;
+            ultimateUntil = Time.fixedTime + DeltaPassiveRules.UltimateSeconds;
             MarkStatsDirty();
         }
 
@@ -120,13 +119,13 @@ namespace FendaVel
                 // not the old count plus one.
                 if (Time.fixedTime > comboUntil) combo = 0;
                 if (combo < int.MaxValue) combo++;
-                comboUntil = Time.fixedTime + 5f;
+                comboUntil = Time.fixedTime + ComboTimeoutAdaptation;
                 if (crit)
                 {
                     // Stats are marked dirty only when the crit buff starts; refreshing an active
                     // buff changes no stat value.
                     bool wasActive = CritTriggeredBuffActive;
-                    critUntil = Time.fixedTime + 5f;
+                    critUntil = Time.fixedTime + DeltaPassiveRules.CritTriggeredSeconds;
                     if (!wasActive) MarkStatsDirty();
                 }
             }
@@ -152,7 +151,7 @@ namespace FendaVel
         {
             // Incoming damage is cut to 60 percent, but only when the caller reports the
             // normal4To6 case and the passives are active.
-            return PassivesActive && normal4To6 ? 0.6f : 1f;
+            return PassivesActive && normal4To6 ? DeltaPassiveRules.Normal4To6Incoming : 1f;
         }
 
         public float SourceDamageMultiplier(RoR2.CharacterBody target, DeltaSourceKind kind)
@@ -174,9 +173,9 @@ namespace FendaVel
             if (!PassivesActive) return 0f;
             // Chance bonus in percent: 15 always, another 15 during the ultimate buff and 30 more
             // for a PerfectCounter, so a counter during the ultimate gets 60.
-            return NearEnemyRadiusAdaptation +
-                (UltimateBuffActive ? NearEnemyRadiusAdaptation : 0f) +
-                (kind == DeltaSourceKind.PerfectCounter ? 30f : 0f);
+            return DeltaPassiveRules.BaseCritChance +
+                (UltimateBuffActive ? DeltaPassiveRules.UltimateCritChance : 0f) +
+                (kind == DeltaSourceKind.PerfectCounter ? DeltaPassiveRules.PerfectCounterCritChance : 0f);
         }
 
         public float CriticalDamageBonus(DeltaSourceKind kind)
@@ -184,9 +183,9 @@ namespace FendaVel
             if (!PassivesActive) return 0f;
             // Added crit damage: 0.15 always, 0.15 more while the crit buff lasts and 0.2 more for
             // a PerfectCounter, reaching 0.5 when all three apply.
-            return 0.15f +
-                (CritTriggeredBuffActive ? 0.15f : 0f) +
-                (kind == DeltaSourceKind.PerfectCounter ? 0.2f : 0f);
+            return DeltaPassiveRules.BaseCritDamage +
+                (CritTriggeredBuffActive ? DeltaPassiveRules.CritTriggeredDamage : 0f) +
+                (kind == DeltaSourceKind.PerfectCounter ? DeltaPassiveRules.PerfectCounterCritDamage : 0f);
         }
 
         public static bool IsBiologicalAdaptation(RoR2.CharacterBody target)
@@ -259,7 +258,7 @@ namespace FendaVel
             while (healingAccumulator >= 1f)
             {
                 healingAccumulator -= 1f;
-                body.healthComponent.Heal(NearEnemyRadiusAdaptation, default(ProcChainMask), false);
+                body.healthComponent.Heal(DeltaPassiveRules.NearEnemyHealingPerSecond, default(ProcChainMask), false);
             }
         }
 
