@@ -93,24 +93,24 @@ namespace FendaVel {
         }
         private bool HasNearbyEnemy() {
             if (!body || !body.teamComponent) return false;
-            float radius = NearEnemyRadiusAdaptation * NearEnemyRadiusAdaptation;
+            float radiusSqr = NearEnemyRadiusAdaptation * NearEnemyRadiusAdaptation;
             for (int index = 0; index < 6; index++) {
                 TeamIndex team = (TeamIndex)index;
                 if (team == body.teamComponent.teamIndex || team == TeamIndex.None || team == TeamIndex.Neutral) continue;
                 foreach (TeamComponent component in TeamComponent.GetTeamMembers(team)) {
                     CharacterBody candidate = component ? component.GetComponent<CharacterBody>() : null;
-                    if (candidate && candidate.healthComponent && candidate.healthComponent.alive && (candidate.corePosition - body.corePosition).sqrMagnitude <= radius) return true;
+                    if (candidate && candidate.healthComponent && candidate.healthComponent.alive && (candidate.corePosition - body.corePosition).sqrMagnitude <= radiusSqr) return true;
                 }
             }
             return false;
         }
         private void FixedUpdate() {
             if (!PassivesActive) return;
-            bool priorCrit = CritTriggeredBuffActive;
-            bool priorUltimate = UltimateBuffActive;
-            if (priorCrit != priorCritBuff || priorUltimate != priorUltimateBuff) MarkStatsDirty();
-            priorCritBuff = priorCrit;
-            priorUltimateBuff = priorUltimate;
+            bool currentCrit = CritTriggeredBuffActive;
+            bool currentUltimate = UltimateBuffActive;
+            if (currentCrit != priorCritBuff || currentUltimate != priorUltimateBuff) MarkStatsDirty();
+            priorCritBuff = currentCrit;
+            priorUltimateBuff = currentUltimate;
             if (Time.fixedTime > comboUntil) ResetCombo();
             if (!NetworkServer.active || !body.healthComponent || !body.healthComponent.alive) { healingAccumulator = 0f; return; }
             if (!HasNearbyEnemy()) { healingAccumulator = 0f; return; }

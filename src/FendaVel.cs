@@ -204,8 +204,8 @@ namespace FendaVel
             // The target's team is compared with this body's team; targets on the same team, on
             // Neutral or on None are not enemies.
             if (!target || target == body || !body || !body.teamComponent || !target.teamComponent) return false;
-            RoR2.TeamIndex bodyTeam = target.teamComponent.teamIndex;
-            return bodyTeam != body.teamComponent.teamIndex && bodyTeam != TeamIndex.Neutral && bodyTeam != TeamIndex.None;
+            RoR2.TeamIndex targetTeam = target.teamComponent.teamIndex;
+            return targetTeam != body.teamComponent.teamIndex && targetTeam != TeamIndex.Neutral && targetTeam != TeamIndex.None;
         }
         private bool HasNearbyEnemy()
         {
@@ -541,7 +541,7 @@ namespace FendaVel
             // The mesh file must state version 1, Y-up coordinates and a length of 1.2 meters
             // before any vertex data is read.
             if ((int)root["version"] != 1 || (string)root["coordinates"] != "UnityYUp" ||
-                Mathf.Abs((float)(float)root["lengthMeters"] - 1.2f) > 0.00001f)
+                Mathf.Abs((float)root["lengthMeters"] - 1.2f) > 0.00001f)
                 throw new InvalidDataException("Invalid Swan Lake PMX coordinate contract.");
 
             Vector3[] positions = Vectors3((JArray)root["positions"]);
@@ -565,7 +565,7 @@ namespace FendaVel
             mesh.uv = uvs;
             mesh.subMeshCount = materials.Count;
             var loaded = new List<Material>(materials.Count);
-            int triangles = 0;
+            int triangleIndices = 0;
             for (int i = 0; i < materials.Count; i++)
             {
                 JObject data = (JObject)materials[i];
@@ -585,7 +585,7 @@ namespace FendaVel
                 mesh.SetTriangles(indices, i, false);
                 // This counts indices, not triangles, so the 7398 checked below equals 2466
                 // triangles.
-                triangles += indices.Length;
+                triangleIndices += indices.Length;
 
                 Material material = new Material(nativeTemplate);
                 material.name = "DeltaTwinStarEmblem_SwanLake_" + (string)data["name"];
@@ -607,7 +607,7 @@ namespace FendaVel
                 if (material.HasProperty("_Cull")) material.SetInt("_Cull", (bool)data["doubleSided"] ? (int)CullMode.Off : (int)CullMode.Back);
                 loaded.Add(material);
             }
-            if (triangles != 7398) throw new InvalidDataException("Swan Lake PMX triangle count changed.");
+            if (triangleIndices != 7398) throw new InvalidDataException("Swan Lake PMX triangle count changed.");
             mesh.RecalculateBounds();
             Bounds bounds = mesh.bounds;
             // The model must be 1.2 units tall within 0.001 and centered on the origin; a squared
