@@ -189,16 +189,16 @@ namespace FendaVel
                     float amount = dealerPassives.SourceDamageMultiplier(self.body, dealerKind);
                     if (dealerKind == DeltaSourceKind.Frenzy && self.body != dealerPassives.Body)
                     {
-                        float extra = dealerPassives.UltimateBuffActive ? .15f : 0f;
+                        float extra = dealerPassives.UltimateBuffActive ? DeltaPassiveRules.UltimatePhysicalDamage : 0f;
                         amount *= (Positive(FrenzyBonus, .1f) + extra) / (1f + extra);
                     }
                     info.damage *= amount;
                     if (info.crit && dealerKind == DeltaSourceKind.PerfectCounter && self.body != dealer.GetComponent<RoR2.CharacterBody>())
                     {
                         RoR2.CharacterBody body = dealerPassives.Body;
-                        float drm = dealerPassives.CriticalDamageBonus(dealerKind) - dealerPassives.CriticalDamageBonus(DeltaSourceKind.Normal);
+                        float extraCriticalDamage = dealerPassives.CriticalDamageBonus(dealerKind) - dealerPassives.CriticalDamageBonus(DeltaSourceKind.Normal);
                         float criticalMultiplier = body ? Mathf.Max(.01f, body.critMultiplier) : 2f;
-                        info.damage *= (criticalMultiplier + drm) / criticalMultiplier;
+                        info.damage *= (criticalMultiplier + extraCriticalDamage) / criticalMultiplier;
                     }
                 }
             }
@@ -220,7 +220,7 @@ namespace FendaVel
             }
             else if (DeltaFracture.IsAffected(body))
             {
-                moveSpeedProperty.SetValue(body, body.moveSpeed * .2f, null);
+                moveSpeedProperty.SetValue(body, body.moveSpeed * DeltaFracture.LocalTimeScaleAdaptation, null);
             }
             DeltaPassives passives = body.GetComponent<DeltaPassives>();
             DeltaController controller = body.GetComponent<DeltaController>();
