@@ -62,8 +62,7 @@ namespace FendaVel
             DeltaCombatAudio.LoadOriginalSfx();
             BodyPrefab.AddComponent<DeltaCombatAudio>();
             var sfx = BodyPrefab.GetComponent<SfxLocator>(); if (sfx) { sfx.barkSound = ""; sfx.deathSound = ""; }
-            var machines = BodyPrefab.GetComponents<EntityStateMachine>();
-            foreach (var machine in machines)
+            foreach (var machine in BodyPrefab.GetComponents<EntityStateMachine>())
             {
                 if (machine.customName == "Body")
                 {
@@ -104,12 +103,12 @@ namespace FendaVel
         }
         private static BuffDef MeterBuff(string name, Color color)
         {
-            var b = ScriptableObject.CreateInstance<BuffDef>(); b.name = name; b.buffColor = color; b.canStack = true; b.isDebuff = false; b.iconSprite = DeltaAssets.GetSkillIcon("PASSIVE"); return b;
+            var buff = ScriptableObject.CreateInstance<BuffDef>(); buff.name = name; buff.buffColor = color; buff.canStack = true; buff.isDebuff = false; buff.iconSprite = DeltaAssets.GetSkillIcon("PASSIVE"); return buff;
         }
         private void BuildSkills(GameObject body)
         {
             var locator = body.GetComponent<SkillLocator>();
-            foreach (var generic in body.GetComponents<GenericSkill>()) UnityEngine.Object.DestroyImmediate(generic);
+            foreach (var oldSkill in body.GetComponents<GenericSkill>()) UnityEngine.Object.DestroyImmediate(oldSkill);
             var primary = MakeSkill<DeltaPrimarySkillDef>("PRIMARY", typeof(DeltaPrimary), "Weapon", 0f, 1);
             primary.stockToConsume = 0; primary.mustKeyPress = true; primary.cancelSprintingOnActivation = true; primary.interruptPriority = InterruptPriority.Any;
             var secondary = MakeSkill<SkillDef>("SECONDARY", typeof(DeltaDodge), "Body", CorePlugin.Positive(CorePlugin.DodgeCooldown, .1f), 2);
@@ -123,13 +122,13 @@ namespace FendaVel
         }
         private SkillDef MakeSkill<T>(string slot, Type state, string machine, float cooldown, int stocks) where T : SkillDef
         {
-            var s = ScriptableObject.CreateInstance<T>(); ((UnityEngine.Object)s).name = "FendaVelDelta" + slot; s.skillName = "FendaVelDelta" + slot; s.skillNameToken = "DELTA_" + slot + "_NAME"; s.skillDescriptionToken = "DELTA_" + slot + "_DESC"; s.activationState = new SerializableEntityStateType(state);
-            s.activationStateMachineName = machine; s.baseRechargeInterval = cooldown; s.baseMaxStock = stocks; s.rechargeStock = 1; s.requiredStock = 1; s.stockToConsume = 1;
-            s.fullRestockOnAssign = true; s.resetCooldownTimerOnUse = false; s.beginSkillCooldownOnSkillEnd = false; s.cancelSprintingOnActivation = true; s.interruptPriority = InterruptPriority.Skill; s.isCombatSkill = true; s.mustKeyPress = true; s.keywordTokens = new string[0]; s.icon = DeltaAssets.GetSkillIcon(slot); return s;
+            var skill = ScriptableObject.CreateInstance<T>(); skill.name = "FendaVelDelta" + slot; skill.skillName = "FendaVelDelta" + slot; skill.skillNameToken = "DELTA_" + slot + "_NAME"; skill.skillDescriptionToken = "DELTA_" + slot + "_DESC"; skill.activationState = new SerializableEntityStateType(state);
+            skill.activationStateMachineName = machine; skill.baseRechargeInterval = cooldown; skill.baseMaxStock = stocks; skill.rechargeStock = 1; skill.requiredStock = 1; skill.stockToConsume = 1;
+            skill.fullRestockOnAssign = true; skill.resetCooldownTimerOnUse = false; skill.beginSkillCooldownOnSkillEnd = false; skill.cancelSprintingOnActivation = true; skill.interruptPriority = InterruptPriority.Skill; skill.isCombatSkill = true; skill.mustKeyPress = true; skill.keywordTokens = new string[0]; skill.icon = DeltaAssets.GetSkillIcon(slot); return skill;
         }
         private GenericSkill AddSlot(GameObject body, SkillDef skill)
         {
-            var slot = body.AddComponent<GenericSkill>(); slot.skillName = skill.skillName; var family = ScriptableObject.CreateInstance<SkillFamily>(); ((UnityEngine.Object)family).name = skill.skillName + "Family"; family.variants = new SkillFamily.Variant[] { new SkillFamily.Variant { skillDef = skill, unlockableDef = null } };
+            var slot = body.AddComponent<GenericSkill>(); slot.skillName = skill.skillName; var family = ScriptableObject.CreateInstance<SkillFamily>(); family.name = skill.skillName + "Family"; family.variants = new SkillFamily.Variant[] { new SkillFamily.Variant { skillDef = skill, unlockableDef = null } };
             typeof(GenericSkill).GetField("_skillFamily", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(slot, family); pack.skillFamilies.Add(new[] { family }); return slot;
         }
         private static void AssignNetworkId(GameObject prefab, string stableId)
@@ -151,8 +150,8 @@ namespace FendaVel
     {
         public override bool IsReady(GenericSkill slot)
         {
-            var c = slot.GetComponent<DeltaController>();
-            return base.IsReady(slot) && DeltaSkillReadiness.BodyReady(slot) && c && c.Meters.Sp >= CorePlugin.Positive(CorePlugin.SpecialSp, .0f);
+            var controller = slot.GetComponent<DeltaController>();
+            return base.IsReady(slot) && DeltaSkillReadiness.BodyReady(slot) && controller && controller.Meters.Sp >= CorePlugin.Positive(CorePlugin.SpecialSp, .0f);
         }
         public override bool CanExecute(GenericSkill slot) => base.CanExecute(slot) && IsReady(slot);
     }
