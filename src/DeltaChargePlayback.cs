@@ -151,8 +151,7 @@ internal static class DeltaChargePlayback
         var locator = body.GetComponent<R2.ModelLocator>();
         if (!locator || !locator.modelTransform)
             return body.GetComponentInChildren<DeltaRig>(true);
-        var rig = locator.modelTransform.GetComponent<DeltaRig>();
-        return rig;
+        return locator.modelTransform.GetComponent<DeltaRig>();
     }
 
     internal static void ApplyReadyEntrance(DeltaRig rig, Entrance entry)
