@@ -276,19 +276,19 @@ namespace FendaVel
             animationBusyUntil = Time.time + duration;
             locomotionClip = null;
             DeltaChargePlayback.Entrance chargeEntrance = default(DeltaChargePlayback.Entrance);
-            DeltaRig charge = DeltaChargePlayback.GetRig(gameObject);
+            DeltaRig rig = DeltaChargePlayback.GetRig(gameObject);
             // The charge rig's motion key and play rate are read before the new clip starts, so
             // the branches below can map from the clip being left.
-            bool releaseFromSource = clip == "chargeRelease" && charge
-                && DeltaChargePlayback.TryGetNormalEntrance(charge.CurrentMotionKey, out chargeEntrance);
-            bool sourceCharge = charge && (charge.CurrentMotionKey == "charge" || charge.CurrentMotionKey == "chargeRelease");
-            float sourcePlayRate = charge ? charge.CurrentPlayRate : 1f;
+            bool releaseFromSource = clip == "chargeRelease" && rig
+                && DeltaChargePlayback.TryGetNormalEntrance(rig.CurrentMotionKey, out chargeEntrance);
+            bool sourceCharge = rig && (rig.CurrentMotionKey == "charge" || rig.CurrentMotionKey == "chargeRelease");
+            float sourcePlayRate = rig ? rig.CurrentPlayRate : 1f;
             DeltaAssets.PlayAnimation(gameObject, clip, rate, duration);
-            if (releaseFromSource) DeltaChargePlayback.ApplyReadyEntrance(charge, chargeEntrance);
-            else if (charge && clip == "chargeRelease") DeltaChargePlayback.MapBlendToSourceClock(charge, charge.CurrentPlayRate);
-            else if (sourceCharge) DeltaChargePlayback.MapBlendToSourceClock(charge, sourcePlayRate);
+            if (releaseFromSource) DeltaChargePlayback.ApplyReadyEntrance(rig, chargeEntrance);
+            else if (rig && clip == "chargeRelease") DeltaChargePlayback.MapBlendToSourceClock(rig, rig.CurrentPlayRate);
+            else if (sourceCharge) DeltaChargePlayback.MapBlendToSourceClock(rig, sourcePlayRate);
             // A negative sourceTime, the default, skips restoring the source clock.
-            if (sourceTime >= 0f && charge) DeltaSkillAnimationSnapshot.RestoreSourceClock(charge, sourceTime, charge.CurrentPlayRate);
+            if (sourceTime >= 0f && rig) DeltaSkillAnimationSnapshot.RestoreSourceClock(rig, sourceTime, rig.CurrentPlayRate);
             DeltaEffects.TryPlay(body, clip, rate);
             DeltaCombatAudio.BeginAnimationTimeline(body, clip);
             DeltaVoice.TryPlay(body, clip);
@@ -440,7 +440,7 @@ namespace FendaVel
             // Only the first blocked hit per parry counts. It is perfect if it lands within
             // ParryPerfectWindow of the start, prelude included, and it queues a counter on an
             // active DeltaParry.
-            if (parry && !parryHit) { parryHit = true; parryPerfect = Time.fixedTime - parryStarted <= CorePlugin.Positive(CorePlugin.ParryPerfectWindow, 0f); DeltaParryEffects.NotifySuccess(body); EntityStateMachine w = EntityStateMachine.FindByCustomName(gameObject, "Weapon"); if (w && w.state is DeltaParry active) active.QueueCounterFromHit(); }
+            if (parry && !parryHit) { parryHit = true; parryPerfect = Time.fixedTime - parryStarted <= CorePlugin.Positive(CorePlugin.ParryPerfectWindow, 0f); DeltaParryEffects.NotifySuccess(body); EntityStateMachine weapon = EntityStateMachine.FindByCustomName(gameObject, "Weapon"); if (weapon && weapon.state is DeltaParry active) active.QueueCounterFromHit(); }
             // The perfect dodge reward fires at most once per dodge, for a hit within
             // DodgePerfectWindow of the dodge start.
             if (dodge && !dodgePerfectTriggered && Time.fixedTime - dodgeStarted <= CorePlugin.Positive(CorePlugin.DodgePerfectWindow, 0f)) {
