@@ -159,11 +159,11 @@ namespace FendaVel
             UpdatePassiveCharge();
             if (Time.time < animationBusyUntil) return;
             if (DeltaAirbornePresentation.TryUpdate(body)) { locomotionClip = null; return; }
-            var grounded = motor && new Vector2(motor.velocity.x, motor.velocity.z).sqrMagnitude > 0.4f;
-            var desired = grounded ? "run" : "idle";
-            var renderedIdle = DeltaLocomotion.Select(body, desired == "run");
-            renderedIdle |= DeltaIdlePresentation.Select(body, desired == "run");
-            if (desired != locomotionClip || renderedIdle)
+            var moving = motor && new Vector2(motor.velocity.x, motor.velocity.z).sqrMagnitude > 0.4f;
+            var desired = moving ? "run" : "idle";
+            var preservePhase = DeltaLocomotion.Select(body, desired == "run");
+            preservePhase |= DeltaIdlePresentation.Select(body, desired == "run");
+            if (desired != locomotionClip || preservePhase)
             {
                 locomotionClip = desired;
                 DeltaLocomotion.Play(body, desired, 1);
@@ -474,9 +474,9 @@ namespace FendaVel
             for (var teamIndex = 0; teamIndex < 6; teamIndex++)
             {
                 if (teamIndex == (int)body.teamComponent.teamIndex || teamIndex == (int)TeamIndex.Neutral) continue;
-                foreach (var team in TeamComponent.GetTeamMembers((TeamIndex)teamIndex))
+                foreach (var member in TeamComponent.GetTeamMembers((TeamIndex)teamIndex))
                 {
-                    var target = team ? team.GetComponent<CharacterBody>() : null;
+                    var target = member ? member.GetComponent<CharacterBody>() : null;
                     if (!target || (target.corePosition - body.corePosition).sqrMagnitude > radius * radius) continue;
                     DeltaFracture.Apply(target, duration);
                     if (immobilize) DeltaFracture.ApplyImmobilize(target, 4);
