@@ -35,8 +35,8 @@ namespace FendaVel
             while(nextHit < plan.events.Length && SourceClipTime >= plan.events[nextHit].clipSeconds)
             {
                 var hit = plan.events[nextHit++];
-                int damage = Blade(hit.Coefficient * coefficientScale, 1, 30, frenzy, frenzy ? DeltaSourceKind.Frenzy : DeltaSourceKind.Normal);
-                if(delta && !spRecorded && damage > 0) { delta.RecordNormalHit(index, damage, frenzy); spRecorded = true; }
+                int count = Blade(hit.Coefficient * coefficientScale, 1, 30, frenzy, frenzy ? DeltaSourceKind.Frenzy : DeltaSourceKind.Normal);
+                if(delta && !spRecorded && count > 0) { delta.RecordNormalHit(index, count, frenzy); spRecorded = true; }
             }
             if(isAuthority)
             {
@@ -97,7 +97,7 @@ namespace FendaVel
 
         public override void OnEnter()
         {
-            base.OnEnter(); float start = CorePlugin.Positive(CorePlugin.DodgeDuration, .05f);
+            base.OnEnter(); float held = CorePlugin.Positive(CorePlugin.DodgeDuration, .05f);
             if(isAuthority && characterBody)
             {
                 float baseSpeed=characterBody.baseMoveSpeed;
@@ -107,15 +107,15 @@ namespace FendaVel
             }
             if(isAuthority) { direction = inputBank.moveVector; if(direction.sqrMagnitude < .1f) direction = inputBank.aimDirection; direction.y = 0; direction.Normalize(); }
             if(direction.sqrMagnitude < .01f) direction = Vector3.forward;
-            Vector3 source = characterDirection ? characterDirection.forward : inputBank.aimDirection; source.y=0; source.Normalize(); if(source.sqrMagnitude<.01f) source=Vector3.forward;
-            bool backward = Vector3.Dot(direction,source)< -.25f;
-            sourceDirection = backward ? -source : source;
+            Vector3 sourceForward = characterDirection ? characterDirection.forward : inputBank.aimDirection; sourceForward.y=0; sourceForward.Normalize(); if(sourceForward.sqrMagnitude<.01f) sourceForward=Vector3.forward;
+            bool backward = Vector3.Dot(direction,sourceForward)< -.25f;
+            sourceDirection = backward ? -sourceForward : sourceForward;
             string id = backward ? "dodgeBackward" : "dodge"; DeltaActionData action = DeltaAssets.Action(id);
-            duration = Mathf.Max(start, action.FullSeconds(1) * action.recoveryNormalized);
-            moveAt = Mathf.Max(start, action.FullSeconds(1) * action.moveNormalized);
-            skillCancelAt = Mathf.Max(start, action.ChainSeconds(1));
+            duration = Mathf.Max(held, action.FullSeconds(1) * action.recoveryNormalized);
+            moveAt = Mathf.Max(held, action.FullSeconds(1) * action.moveNormalized);
+            skillCancelAt = Mathf.Max(held, action.ChainSeconds(1));
             AnimateAction(id, 1, duration); duration=RemainingSeconds(duration); moveAt=RemainingSeconds(moveAt); skillCancelAt=RemainingSeconds(skillCancelAt);
-            if(delta) delta.BeginDodge(RemainingSeconds(start));
+            if(delta) delta.BeginDodge(RemainingSeconds(held));
             var weapon = EntityStateMachine.FindByCustomName(gameObject, "Weapon");
             if(isAuthority && weapon) weapon.SetNextStateToMain();
         }
