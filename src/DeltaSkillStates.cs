@@ -33,7 +33,7 @@ public sealed class DeltaPrimary:DeltaSkillState{
  /// hit. Chaining needs a press that was buffered after a release, and movement input only cancels
  /// the swing after moveAt.
  /// </summary>
- public override void FixedUpdate(){base.FixedUpdate();while(nextHit<plan.events.Length&&SourceClipTime>=plan.events[nextHit].clipSeconds){var hit=plan.events[nextHit++];bool crack=!frenzy&&(index==3||index==4);int count=Blade(hit.Coefficient*coefficientScale,1,30,frenzy,frenzy?DeltaSourceKind.Frenzy:DeltaSourceKind.Normal,crack);if(delta&&!spRecorded&&count>0){delta.RecordNormalHit(index,count,frenzy);spRecorded=true;}}if(!isAuthority){return;}if(fixedAge>=chainAt&&ConsumePrimaryPress()){outer.SetNextState(new DeltaPrimary());return;}if(fixedAge>=duration||(fixedAge>=moveAt&&inputBank.moveVector.sqrMagnitude>.01f)){outer.SetNextStateToMain();}}
+ public override void FixedUpdate(){base.FixedUpdate();while(nextHit<plan.events.Length&&SourceClipTime>=plan.events[nextHit].clipSeconds){var hit=plan.events[nextHit++];bool fullCircle=!frenzy&&(index==3||index==4);int count=Blade(hit.Coefficient*coefficientScale,1,30,frenzy,frenzy?DeltaSourceKind.Frenzy:DeltaSourceKind.Normal,fullCircle);if(delta&&!spRecorded&&count>0){delta.RecordNormalHit(index,count,frenzy);spRecorded=true;}}if(!isAuthority){return;}if(fixedAge>=chainAt&&ConsumePrimaryPress()){outer.SetNextState(new DeltaPrimary());return;}if(fixedAge>=duration||(fixedAge>=moveAt&&inputBank.moveVector.sqrMagnitude>.01f)){outer.SetNextStateToMain();}}
  /// <summary>
  /// Index and frenzy are sent so remote copies play the same clip and hit plan that the authority
  /// chose.
