@@ -36,7 +36,7 @@ namespace FendaVel
           float cosine=Mathf.Cos(Mathf.Clamp(CorePlugin.MeleeAngle.Value,10f,180f)*Mathf.Deg2Rad);
           var passives=GetComponent<DeltaPassives>();
           float sourceCritical=passives?passives.CriticalChanceBonus(kind)-passives.CriticalChanceBonus(DeltaSourceKind.Normal):0f;
-          BlastAttack attack=new BlastAttack{attacker=gameObject,inflictor=gameObject,teamIndex=GetTeam(),attackerFiltering=AttackerFiltering.NeverHitSelf|AttackerFiltering.AlwaysHit,position=origin,radius=range,baseDamage=damageStat*coefficient,baseForce=force,bonusForce=Vector3.zero,crit=Util.CheckRoll(characterBody.crit+sourceCritical,characterBody.master),procCoefficient=1f,damageType=(DamageTypeCombo)GetSkillDamageSource(),falloffModel=BlastAttack.FalloffModel.None};
+          BlastAttack attack=new BlastAttack{attacker=gameObject,inflictor=gameObject,teamIndex=GetTeam(),attackerFiltering=AttackerFiltering.NeverHitSelf|AttackerFiltering.AlwaysHit,position=origin,radius=range,baseDamage=damageStat*coefficient,baseForce=force,bonusForce=Vector3.zero,crit=Util.CheckRoll(characterBody.crit+sourceCritical,characterBody.master),procCoefficient=1f,damageType=GetSkillDamageSource(),falloffModel=BlastAttack.FalloffModel.None};
           attack.filterCallback=(BlastAttack.BlastAttackFilterStruct hit)=> hit.healthComponent && hit.healthComponent.body && hit.healthComponent!=characterBody.healthComponent && DeltaMeleeGeometry.Intersects(hit.healthComponent,origin,forward,range,cosine);
           using(DeltaImpactEffects.BeginStrike(characterBody,kind)){ if(delta) using(delta.BeginSourceDamage(kind)) return attack.Fire().hitCount; return attack.Fire().hitCount; }
         }
