@@ -46,15 +46,15 @@ namespace FendaVel
 
         private void Update()
         {
-            PlaceAtOrigin();
+            MoveFrame();
         }
 
         private void LateUpdate()
         {
-            PlaceAtOrigin();
+            MoveFrame();
         }
 
-        private void PlaceAtOrigin()
+        private void MoveFrame()
         {
             if (simulationFrame)
                 simulationFrame.position = transform.position;
