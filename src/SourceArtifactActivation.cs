@@ -125,12 +125,12 @@ namespace FendaVel
 			bool weaponCharge=sourceName=="Avatar_Twins_BS_AF01_Trail_Branch_01_Charge"||sourceName=="Avatar_Twins_BS_AF01_Trail_Branch_02_Charge";
 			bool h29=sourceName=="Twins_Weapon_Skill_ClaymoreH29_SelfAttackHint"||sourceName=="Twins_Weapon_Skill_ClaymoreH29_Buff";
 			if(!weaponCharge&&!h29)return;
-			ParticleSystem[] all=effect.GetComponentsInChildren<ParticleSystem>(true);
-			bool world=false;
-			foreach(ParticleSystem particle in all)
-				if(particle.main.simulationSpace==ParticleSystemSimulationSpace.World){world=true;break;}
+			ParticleSystem[] particles=effect.GetComponentsInChildren<ParticleSystem>(true);
+			bool anyWorldSpace=false;
+			foreach(ParticleSystem particle in particles)
+				if(particle.main.simulationSpace==ParticleSystemSimulationSpace.World){anyWorldSpace=true;break;}
 			// An effect with no world-space particles needs no frame.
-			if(!world)return;
+			if(!anyWorldSpace)return;
 			var follow=effect.AddComponent<DeltaWeaponEffectFollow>();
 			// The frame takes the effect's position with identity rotation and unit scale, so it
 			// passes on movement only, never rotation.
@@ -140,7 +140,7 @@ namespace FendaVel
 			frame.transform.position=effect.transform.position;
 			frame.transform.rotation=Quaternion.identity;
 			frame.transform.localScale=Vector3.one;
-			foreach(ParticleSystem particle in all)
+			foreach(ParticleSystem particle in particles)
 			{
 				ParticleSystem.MainModule main=particle.main;
 				if(main.simulationSpace!=ParticleSystemSimulationSpace.World)continue;
