@@ -25,14 +25,14 @@ namespace FendaVel
         internal static DeltaModelDocument Document { get { EnsureLoaded(); return document; } }
         internal static DeltaAnimationAliases Aliases { get { EnsureLoaded(); return aliases; } }
         public static Texture2D GetPortrait() { EnsureLoaded(); return portrait; }
-        internal static DeltaActionData Action(string key) { EnsureLoaded(); DeltaActionData a; if (!actions.TryGetValue(key, out a)) throw new InvalidDataException("Original controller action missing: " + key); return a; }
+        internal static DeltaActionData Action(string key) { EnsureLoaded(); DeltaActionData action; if (!actions.TryGetValue(key, out action)) throw new InvalidDataException("Original controller action missing: " + key); return action; }
         internal static Sprite GetSkillIcon(string slot)
         {
             EnsureLoaded();
             Sprite existing;
             if (skillIcons.TryGetValue(slot, out existing)) return existing;
-            string n = slot == "SECONDARY" ? "003" : slot == "SPECIAL" ? "004" : slot == "PASSIVE" ? "005" : "001";
-            Texture2D texture = LoadTexture(slot == "UTILITY" ? "Icons/SleepDreamWeapon.png" : "Icons/Skill_Twins_BS_AF01_" + n + ".png", "DeltaSkill" + slot);
+            string iconNumber = slot == "SECONDARY" ? "003" : slot == "SPECIAL" ? "004" : slot == "PASSIVE" ? "005" : "001";
+            Texture2D texture = LoadTexture(slot == "UTILITY" ? "Icons/SleepDreamWeapon.png" : "Icons/Skill_Twins_BS_AF01_" + iconNumber + ".png", "DeltaSkill" + slot);
             Sprite created = Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), new Vector2(.5f, .5f));
             skillIcons[slot] = created;
             return created;
@@ -67,9 +67,9 @@ namespace FendaVel
                 foreach (JObject material in sourceMetadata["materials"])
                     foreach (JObject texture in material["textures"])
                     {
-                        JToken name = texture["modelTextureFiles"];
-                        if (name == null) name = new JArray();
-                        foreach (JToken value in name)
+                        JToken files = texture["modelTextureFiles"];
+                        if (files == null) files = new JArray();
+                        foreach (JToken value in files)
                             if ((string)value == data.file) metadata = texture;
                     }
                 Texture2D loaded = LoadTexture(data.file, data.name, metadata);
@@ -78,8 +78,8 @@ namespace FendaVel
             }
             DeltaSourceMaterials.Configure(assetDirectory);
             LoadOriginalMaterialTextures(sourceTextures);
-            Shader hg = Addressables.LoadAssetAsync<Shader>("RoR2/Base/Shaders/HGStandard.shader").WaitForCompletion();
-            if (!hg) throw new InvalidDataException("Current game HGStandard shader unavailable.");
+            Shader hgStandard = Addressables.LoadAssetAsync<Shader>("RoR2/Base/Shaders/HGStandard.shader").WaitForCompletion();
+            if (!hgStandard) throw new InvalidDataException("Current game HGStandard shader unavailable.");
             Material[] materialsByIndex = new Material[(doc.materials ?? new DeltaMaterialData[0]).Length];
             Dictionary<string, int> materialLookup = new Dictionary<string, int>(StringComparer.Ordinal);
             HashSet<string> referenced = new HashSet<string>(StringComparer.Ordinal);
@@ -102,7 +102,7 @@ namespace FendaVel
                 if (!referenced.Contains(data.name)) continue;
                 Material sourceMaterial = DeltaSourceMaterials.TryBuild(data.name, sourceTextures);
                 if (sourceMaterial) { materialsByIndex[materialIndex] = sourceMaterial; continue; }
-                Material material = new Material(hg);
+                Material material = new Material(hgStandard);
                 material.name = "Delta_" + data.name;
                 material.SetColor("_Color", data.diffuse != null && data.diffuse.Length >= 4 ? new Color(data.diffuse[0], data.diffuse[1], data.diffuse[2], data.diffuse[3]) : Color.white);
                 material.SetFloat("_Smoothness", 0); material.SetFloat("_SpecularStrength", 0); material.SetFloat("_NormalStrength", 0);
@@ -116,12 +116,12 @@ namespace FendaVel
                 material.SetTexture("_MainTex", sourceTextures[chosen.name]);
                 material.SetTextureOffset("_MainTex", V2(chosen.offset, Vector2.zero));
                 material.SetTextureScale("_MainTex", V2(chosen.scale, Vector2.one));
-                foreach (DeltaMaterialOverride o in map.materialOverrides ?? new DeltaMaterialOverride[0])
+                foreach (DeltaMaterialOverride materialOverride in map.materialOverrides ?? new DeltaMaterialOverride[0])
                 {
-                    if (o.material != data.name) continue;
-                    if (o.scale != null) material.SetTextureScale("_MainTex", V2(o.scale, Vector2.one));
-                    if (o.offset != null) material.SetTextureOffset("_MainTex", V2(o.offset, Vector2.zero));
-                    if (o.cutout) { material.SetFloat("_EnableCutout", 1); material.EnableKeyword("CUTOUT"); }
+                    if (materialOverride.material != data.name) continue;
+                    if (materialOverride.scale != null) material.SetTextureScale("_MainTex", V2(materialOverride.scale, Vector2.one));
+                    if (materialOverride.offset != null) material.SetTextureOffset("_MainTex", V2(materialOverride.offset, Vector2.zero));
+                    if (materialOverride.cutout) { material.SetFloat("_EnableCutout", 1); material.EnableKeyword("CUTOUT"); }
                 }
                 materialsByIndex[materialIndex] = material;
             }
@@ -362,8 +362,8 @@ namespace FendaVel
             CharacterBody body = bodyObject.GetComponent<CharacterBody>();
             Transform chest = model.GetComponent<ChildLocator>().FindChild("Chest");
             body.overrideCoreTransform = chest; body.aimOriginTransform = chest;
-            CameraTargetParams camera = bodyObject.GetComponent<CameraTargetParams>();
-            if (camera && camera.cameraPivotTransform && (camera.cameraPivotTransform == old || camera.cameraPivotTransform.IsChildOf(old))) camera.cameraPivotTransform = chest;
+            CameraTargetParams cameraParams = bodyObject.GetComponent<CameraTargetParams>();
+            if (cameraParams && cameraParams.cameraPivotTransform && (cameraParams.cameraPivotTransform == old || cameraParams.cameraPivotTransform.IsChildOf(old))) cameraParams.cameraPivotTransform = chest;
             UnityEngine.Object.DestroyImmediate(old.gameObject);
             model.SetActive(true);
         }
@@ -571,10 +571,10 @@ namespace FendaVel
 
         private static Transform Anchor(Transform parent, string name, Vector3 local)
         {
-            GameObject o = new GameObject(name);
-            o.transform.SetParent(parent, false);
-            o.transform.localPosition = local;
-            return o.transform;
+            GameObject anchor = new GameObject(name);
+            anchor.transform.SetParent(parent, false);
+            anchor.transform.localPosition = local;
+            return anchor.transform;
         }
         private static bool IsHiddenMesh(string name, DeltaAnimationAliases map)
         {
