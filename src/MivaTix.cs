@@ -57,48 +57,47 @@ namespace FendaVel {
         /// </summary>
         public static bool Select(RoR2.CharacterBody body, bool moving) {
             if (!body) return false;
-            DeltaRig candidate = DeltaEffects.GetBodyRig(body);
-            if (!candidate) return false;
-            DeltaLocomotion owner = candidate.GetComponent<DeltaLocomotion>();
-            if (!owner) owner = candidate.gameObject.AddComponent<DeltaLocomotion>();
-            return owner.SelectInstance(body, moving);
+            DeltaRig rig = DeltaEffects.GetBodyRig(body);
+            if (!rig) return false;
+            DeltaLocomotion locomotion = rig.GetComponent<DeltaLocomotion>();
+            if (!locomotion) locomotion = rig.gameObject.AddComponent<DeltaLocomotion>();
+            return locomotion.SelectInstance(body, moving);
         }
         public static void Play(RoR2.CharacterBody body, string key, float rate) {
             Load();
-            DeltaRig candidate = DeltaEffects.GetBodyRig(body);
+            DeltaRig rig = DeltaEffects.GetBodyRig(body);
             float syncedRun = 0f;
-            DeltaAnimationData currentRun = candidate
-                ? (DeltaAnimationData)typeof(DeltaRig).GetField("current", fields).GetValue(candidate)
+            DeltaAnimationData currentRun = rig
+                ? (DeltaAnimationData)typeof(DeltaRig).GetField("current", fields).GetValue(rig)
                 : null;
             // A run-to-run blend only applies when the rig is already playing "run" and its
             // current clip is one of the two clips named in the JSON, so the phase can carry over
             // between them.
-            bool fastRunBlend = candidate && key == "run" && candidate.CurrentMotionKey == "run" &&
+            bool fastRunBlend = rig && key == "run" && rig.CurrentMotionKey == "run" &&
                 currentRun != null && (currentRun.name == (string)source["normal"]["clip"] ||
                 currentRun.name == (string)source["sprint"]["clip"]);
-            bool chargeBlend = candidate && (candidate.CurrentMotionKey == "charge" ||
-                candidate.CurrentMotionKey == "chargeRelease");
+            bool chargeBlend = rig && (rig.CurrentMotionKey == "charge" ||
+                rig.CurrentMotionKey == "chargeRelease");
             // Read before PlayAnimation, so this is the rate in effect before the switch.
-            float sourcePlayRate = candidate ? candidate.CurrentPlayRate : 1f;
-            DeltaChargePlayback.Entrance chargeExit;
-            chargeExit = default;
+            float sourcePlayRate = rig ? rig.CurrentPlayRate : 1f;
+            DeltaChargePlayback.Entrance chargeExit = default;
             // A matching charge exit takes precedence over the generic charge blend at the else
             // branch.
-            bool hasChargeExit = candidate && DeltaChargePlayback.TryGetExit(
-                candidate.CurrentMotionKey, key, out chargeExit);
+            bool hasChargeExit = rig && DeltaChargePlayback.TryGetExit(
+                rig.CurrentMotionKey, key, out chargeExit);
             // Phase is a fraction of one loop. For example, a clip time of 1.5 s on a 1.0 s clip
             // gives Repeat(1.5, 1) = 0.5.
-            if (fastRunBlend) syncedRun = Mathf.Repeat(candidate.CurrentClipTime / currentRun.duration, 1f);
+            if (fastRunBlend) syncedRun = Mathf.Repeat(rig.CurrentClipTime / currentRun.duration, 1f);
             DeltaAssets.PlayAnimation(body.gameObject, key, rate);
-            if (hasChargeExit) DeltaChargePlayback.ApplyExit(candidate, chargeExit, sourcePlayRate);
+            if (hasChargeExit) DeltaChargePlayback.ApplyExit(rig, chargeExit, sourcePlayRate);
             else if (chargeBlend) DeltaChargePlayback.MapBlendToSourceClock(
-                candidate, sourcePlayRate);
+                rig, sourcePlayRate);
             // The clip read here is the newly selected one and may have a different loop duration.
             // A phase of 0.5 on a 0.8 s clip sets both clip time and start offset to 0.4 s.
             if (fastRunBlend) {
-                DeltaAnimationData selected = (DeltaAnimationData)typeof(DeltaRig).GetField("current", fields).GetValue(candidate);
-                typeof(DeltaRig).GetField("clipTime", fields).SetValue(candidate, syncedRun * selected.duration);
-                typeof(DeltaRig).GetField("startClipOffset", fields).SetValue(candidate, syncedRun * selected.duration);
+                DeltaAnimationData selected = (DeltaAnimationData)typeof(DeltaRig).GetField("current", fields).GetValue(rig);
+                typeof(DeltaRig).GetField("clipTime", fields).SetValue(rig, syncedRun * selected.duration);
+                typeof(DeltaRig).GetField("startClipOffset", fields).SetValue(rig, syncedRun * selected.duration);
             }
         }
         /// <summary>
@@ -113,24 +112,24 @@ namespace FendaVel {
             if (!candidate) return false;
             if (rig != candidate || map == null) {
                 rig = candidate;
-                System.Reflection.FieldInfo field = typeof(DeltaRig).GetField("aliases", fields);
-                DeltaAnimationAliases original = (DeltaAnimationAliases)field.GetValue(rig);
+                System.Reflection.FieldInfo aliasField = typeof(DeltaRig).GetField("aliases", fields);
+                DeltaAnimationAliases original = (DeltaAnimationAliases)aliasField.GetValue(rig);
                 map = new DeltaAnimationAliases();
                 // Copies every public instance field, so edits to run and frenzyRun below do not
                 // touch the alias object the rig held before.
-                foreach (System.Reflection.FieldInfo copy in typeof(DeltaAnimationAliases).GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public)) copy.SetValue(map, copy.GetValue(original));
-                field.SetValue(rig, map);
+                foreach (System.Reflection.FieldInfo field in typeof(DeltaAnimationAliases).GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public)) field.SetValue(map, field.GetValue(original));
+                aliasField.SetValue(rig, map);
                 System.Collections.Generic.Dictionary<string, DeltaAnimationData> clips = (System.Collections.Generic.Dictionary<string, DeltaAnimationData>)typeof(DeltaRig).GetField("clips", fields).GetValue(rig);
                 foreach (string sourceKey in new[] { "normal", "sprint" }) {
                     string clipName = (string)source[sourceKey]["clip"];
                     float seconds = (float)source[sourceKey]["loopDuration"];
-                    DeltaAnimationData original2;
+                    DeltaAnimationData existing;
                     // A non-positive loop duration or a clip missing from the rig's table throws
                     // instead of selecting a broken loop.
-                    if (seconds <= 0 || !clips.TryGetValue(clipName, out original2)) throw new System.IO.InvalidDataException("Original locomotion clip unavailable: " + clipName);
+                    if (seconds <= 0 || !clips.TryGetValue(clipName, out existing)) throw new System.IO.InvalidDataException("Original locomotion clip unavailable: " + clipName);
                     // The new clip data shares the old tracks and sample rate; only duration
                     // changes, which sets how long one loop lasts.
-                    clips[clipName] = new DeltaAnimationData { name = original2.name, sampleRate = original2.sampleRate, duration = seconds, tracks = original2.tracks };
+                    clips[clipName] = new DeltaAnimationData { name = existing.name, sampleRate = existing.sampleRate, duration = seconds, tracks = existing.tracks };
                 }
                 offhandRenderer = null;
                 // Inactive children are searched too, and the first MeshRenderer with this exact
