@@ -65,9 +65,9 @@ namespace FendaVel {
                 foreach (FieldInfo field in typeof(DeltaAnimationAliases).GetFields(BindingFlags.Public | BindingFlags.Instance)) field.SetValue(map, field.GetValue(original));
                 aliasField.SetValue(rig, map);
                 var clips = (System.Collections.Generic.Dictionary<string, DeltaAnimationData>)typeof(DeltaRig).GetField("clips", fields).GetValue(rig);
-                foreach (string action in new[] { "normal", "sprint" }) {
-                    string clip = (string)source[action]["clip"];
-                    float duration = (float)source[action]["loopDuration"];
+                foreach (string sourceKey in new[] { "normal", "sprint" }) {
+                    string clip = (string)source[sourceKey]["clip"];
+                    float duration = (float)source[sourceKey]["loopDuration"];
                     DeltaAnimationData existing;
                     if (duration <= 0f || !clips.TryGetValue(clip, out existing)) throw new InvalidDataException("Original locomotion clip unavailable: " + clip);
                     clips[clip] = new DeltaAnimationData { name = existing.name, sampleRate = existing.sampleRate, duration = duration, tracks = existing.tracks };
@@ -79,9 +79,9 @@ namespace FendaVel {
             }
             bool sprint = moving && body.isSprinting;
             bool playbackRestart = !selected || sprint != previousSprint;
-            string parameter = (string)source[sprint ? "sprint" : "normal"]["clip"];
-            map.run = parameter;
-            map.frenzyRun = parameter;
+            string runClip = (string)source[sprint ? "sprint" : "normal"]["clip"];
+            map.run = runClip;
+            map.frenzyRun = runClip;
             previousSprint = sprint;
             selected = true;
             return playbackRestart;
