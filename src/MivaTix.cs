@@ -424,15 +424,15 @@ namespace FendaVel {
                 return false;
             // The vector runs from the origin to the collider's nearest point, so large targets
             // are reached by their surface. A range of 3 compares the squared length against 9.
-            Vector3 closest = collider.ClosestPoint(origin) - origin;
-            if (closest.sqrMagnitude > range * range) return false;
+            Vector3 offset = collider.ClosestPoint(origin) - origin;
+            if (offset.sqrMagnitude > range * range) return false;
             if (fullCircle) return true;
             // Anything within 0.5 units, squared 0.25, counts as hit in any direction.
-            if (closest.sqrMagnitude < 0.25f) return true;
+            if (offset.sqrMagnitude < 0.25f) return true;
             // The angle is tested in the horizontal plane. A point within 0.1 units horizontally,
             // such as one straight above the origin, counts as hit.
-            closest.y = 0;
-            return closest.sqrMagnitude < 0.01f || Vector3.Dot(forward, closest.normalized) >= cosine;
+            offset.y = 0;
+            return offset.sqrMagnitude < 0.01f || Vector3.Dot(forward, offset.normalized) >= cosine;
         }
     }
 }
