@@ -458,9 +458,9 @@ namespace FendaVel
             // 0.52, 0.39, 1).
             if (displayColor)
             {
-                var a = source.GetColor("_Color");
-                surface.SetColor("_Color", new Color(a.r * SelectionExposure,
-                    a.g * SelectionExposure, a.b * SelectionExposure, a.a));
+                var color = source.GetColor("_Color");
+                surface.SetColor("_Color", new Color(color.r * SelectionExposure,
+                    color.g * SelectionExposure, color.b * SelectionExposure, color.a));
             }
             // The log line below is written once per newly created copy, because later calls
             // return from the cache.
