@@ -73,7 +73,7 @@ namespace FendaVel
     internal sealed class DeltaSubmeshData
     {
         /// <summary>
-        /// Declared as object, so the shown code fixes no type here; readers must check the runtime
+        /// Declared as object, so no type is fixed here; readers must check the runtime
         /// type before using it.
         /// </summary>
         public object material;
