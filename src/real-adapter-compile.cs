@@ -73,7 +73,7 @@ namespace FendaVel
     internal sealed class DeltaSubmeshData
     {
         /// <summary>
-        /// Declared as object, so the shown code fixes no type here; readers must check the runtime
+        /// Declared as object, so no type is fixed here; readers must check the runtime
         /// type before using it.
         /// </summary>
         public object material;
@@ -458,9 +458,9 @@ namespace FendaVel
             // 0.52, 0.39, 1).
             if (displayColor)
             {
-                var a = source.GetColor("_Color");
-                surface.SetColor("_Color", new Color(a.r * SelectionExposure,
-                    a.g * SelectionExposure, a.b * SelectionExposure, a.a));
+                var color = source.GetColor("_Color");
+                surface.SetColor("_Color", new Color(color.r * SelectionExposure,
+                    color.g * SelectionExposure, color.b * SelectionExposure, color.a));
             }
             // The log line below is written once per newly created copy, because later calls
             // return from the cache.
