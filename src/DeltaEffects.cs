@@ -44,10 +44,10 @@ namespace FendaVel {
       prefabs.Clear(); materials.Clear(); textures.Clear(); meshes.Clear();
       ParticleCount = 0; MeshTransformCompatibilityCount = 0;
       document = JObject.Parse(File.ReadAllText(manifest));
-      var color = JObject.Parse(File.ReadAllText(Path.Combine(directory,
+      var compatibility = JObject.Parse(File.ReadAllText(Path.Combine(directory,
         "source-rendering-compatibility.json")));
-      if (S(color["status"]) != "ORIGINAL_GAMMA_SAMPLING_RECOVERED" ||
-          I(color["sourceActiveColorSpace"]) != (int)ColorSpace.Gamma)
+      if (S(compatibility["status"]) != "ORIGINAL_GAMMA_SAMPLING_RECOVERED" ||
+          I(compatibility["sourceActiveColorSpace"]) != (int)ColorSpace.Gamma)
         throw new InvalidDataException("Original FX project color space evidence is unavailable.");
       sourceGammaSampling = true;
       var recovery = JObject.Parse(File.ReadAllText(Path.Combine(directory,
@@ -78,22 +78,22 @@ namespace FendaVel {
       holder.SetActive(false);
       UnityEngine.Object.DontDestroyOnLoad(holder);
       foreach (JObject texture in document["textures"]) {
-        var loaded = new Texture2D(2, 2, TextureFormat.RGBA32, false,
+        var loadedTexture = new Texture2D(2, 2, TextureFormat.RGBA32, false,
           sourceGammaSampling || I(texture["colorSpace"]) == (int)ColorSpace.Gamma);
-        if (!ImageConversion.LoadImage(loaded, File.ReadAllBytes(Path.Combine(directory,
+        if (!ImageConversion.LoadImage(loadedTexture, File.ReadAllBytes(Path.Combine(directory,
           S(texture["file"])))))
           throw new InvalidDataException("Original effect texture could not be loaded");
-        loaded.name = S(texture["name"]);
+        loadedTexture.name = S(texture["name"]);
         var source = texture["settings"] as JObject;
         if (source != null) {
-          loaded.wrapModeU = (TextureWrapMode)I(source["m_WrapU"]);
-          loaded.wrapModeV = (TextureWrapMode)I(source["m_WrapV"]);
-          loaded.wrapModeW = (TextureWrapMode)I(source["m_WrapW"]);
-          loaded.filterMode = (FilterMode)I(source["m_FilterMode"]);
-          loaded.anisoLevel = I(source["m_Aniso"]);
-          loaded.mipMapBias = F(source["m_MipBias"]);
+          loadedTexture.wrapModeU = (TextureWrapMode)I(source["m_WrapU"]);
+          loadedTexture.wrapModeV = (TextureWrapMode)I(source["m_WrapV"]);
+          loadedTexture.wrapModeW = (TextureWrapMode)I(source["m_WrapW"]);
+          loadedTexture.filterMode = (FilterMode)I(source["m_FilterMode"]);
+          loadedTexture.anisoLevel = I(source["m_Aniso"]);
+          loadedTexture.mipMapBias = F(source["m_MipBias"]);
         }
-        textures[S(texture["id"])] = loaded;
+        textures[S(texture["id"])] = loadedTexture;
       }
       foreach (JObject mesh in document["meshes"]) meshes[S(mesh["id"])] = BuildMesh(mesh);
       foreach (JObject material in document["materials"]) materials[S(material["id"])] = BuildMaterial(material);
@@ -564,12 +564,12 @@ namespace FendaVel {
       if (Mathf.Abs(x) < .00002f || Mathf.Abs(y) < .00002f || Mathf.Abs(z) < .00002f) return;
       var rotationOverLifetime = particle.rotationOverLifetime;
       var rotationBySpeed = particle.rotationBySpeed;
-      bool x3 = main.startRotation3D && !SourceRotationIsZero(main.startRotationX) ||
+      bool xRotation = main.startRotation3D && !SourceRotationIsZero(main.startRotationX) ||
         rotationOverLifetime.enabled && rotationOverLifetime.separateAxes &&
         !SourceRotationIsZero(rotationOverLifetime.x) ||
         rotationBySpeed.enabled && rotationBySpeed.separateAxes &&
         !SourceRotationIsZero(rotationBySpeed.x);
-      bool y3 = main.startRotation3D && !SourceRotationIsZero(main.startRotationY) ||
+      bool yRotation = main.startRotation3D && !SourceRotationIsZero(main.startRotationY) ||
         rotationOverLifetime.enabled && rotationOverLifetime.separateAxes &&
         !SourceRotationIsZero(rotationOverLifetime.y) ||
         rotationBySpeed.enabled && rotationBySpeed.separateAxes &&
@@ -581,10 +581,10 @@ namespace FendaVel {
       var noise = particle.noise;
       if ((shape.enabled && particle.shape.alignToDirection) ||
           noise.enabled && !SourceRotationIsZero(particle.noise.rotationAmount)) return;
-      if (x3 && !EqualScaleMagnitude(y, z, .00002f) ||
-          y3 && !EqualScaleMagnitude(x, z, .00002f) ||
+      if (xRotation && !EqualScaleMagnitude(y, z, .00002f) ||
+          yRotation && !EqualScaleMagnitude(x, z, .00002f) ||
           zRotation && !EqualScaleMagnitude(x, y, .00002f)) return;
-      bool nx = x3 && y * z < 0f, ny = y3 && x * z < 0f, nz = zRotation && x * y < 0f;
+      bool nx = xRotation && y * z < 0f, ny = yRotation && x * z < 0f, nz = zRotation && x * y < 0f;
       if (!nx && !ny && !nz) return;
       if (nx) main.startRotationX = NegateSourceRotation(main.startRotationX);
       if (ny) main.startRotationY = NegateSourceRotation(main.startRotationY);
