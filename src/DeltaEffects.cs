@@ -713,8 +713,7 @@ namespace FendaVel {
       emit.rateOverDistance = Curve(emission["rateOverDistance"]);
       var bursts = new List<ParticleSystem.Burst>();
       foreach (JObject source in emission["m_Bursts"]) {
-        var burst = new ParticleSystem.Burst(F(source["time"]), Curve(source["countCurve"]), I(source["cycleCount"]), F(source["repeatInterval"]));
-        bursts.Add(burst);
+        bursts.Add(new ParticleSystem.Burst(F(source["time"]), Curve(source["countCurve"]), I(source["cycleCount"]), F(source["repeatInterval"])));
       }
       emit.SetBursts(bursts.ToArray());
 
