@@ -55,11 +55,11 @@ namespace FendaVel
 			Vector3[] originalPositions = new Vector3[nodes.Length];
 			Vector3[] originalScales = new Vector3[nodes.Length];
 			Quaternion[] originalRotations = new Quaternion[nodes.Length];
-			for (int em = 0; em < nodes.Length; em++)
+			for (int i = 0; i < nodes.Length; i++)
 			{
-				originalPositions[em] = nodes[em].localPosition;
-				originalRotations[em] = nodes[em].localRotation;
-				originalScales[em] = nodes[em].localScale;
+				originalPositions[i] = nodes[i].localPosition;
+				originalRotations[i] = nodes[i].localRotation;
+				originalScales[i] = nodes[i].localScale;
 			}
 			try
 			{
@@ -145,11 +145,11 @@ namespace FendaVel
 			}
 			finally
 			{
-				for (int em = 0; em < nodes.Length; em++)
+				for (int i = 0; i < nodes.Length; i++)
 				{
-					nodes[em].localPosition = originalPositions[em];
-					nodes[em].localRotation = originalRotations[em];
-					nodes[em].localScale = originalScales[em];
+					nodes[i].localPosition = originalPositions[i];
+					nodes[i].localRotation = originalRotations[i];
+					nodes[i].localScale = originalScales[i];
 				}
 			}
 		}
