@@ -82,15 +82,15 @@ namespace FendaVel
 					{
 						throw new FileNotFoundException("The original Delta Avatar bundle is required; a reconstructed avatar cannot silently replace its original axes.");
 					}
-					avatar = AvatarBuilder.BuildHumanAvatar(((Component)root).gameObject, BuildDescription());
+					avatar = AvatarBuilder.BuildHumanAvatar(root.gameObject, BuildDescription());
 					ownsAvatar = true;
 				}
 				if (!avatar || !avatar!.isValid || !avatar!.isHuman)
 				{
 					throw new InvalidDataException("Original Delta human rig did not produce a valid humanoid Avatar.");
 				}
-				Animator measurement = ((Component)root).gameObject.AddComponent<Animator>();
-				((Behaviour)measurement).enabled = false;
+				Animator measurement = root.gameObject.AddComponent<Animator>();
+				measurement.enabled = false;
 				try
 				{
 					measurement.avatar = avatar!;
@@ -98,7 +98,7 @@ namespace FendaVel
 				}
 				finally
 				{
-					UnityEngine.Object.DestroyImmediate((UnityEngine.Object)(object)measurement);
+					UnityEngine.Object.DestroyImmediate(measurement);
 				}
 				handler = new HumanPoseHandler(avatar!, root!);
 				string[] names = HumanTrait.MuscleName;
@@ -356,7 +356,7 @@ namespace FendaVel
 		{
 			foreach (Transform node in nodes)
 			{
-				if ((bool)node && ((UnityEngine.Object)node).name == name)
+				if ((bool)node && node.name == name)
 				{
 					return node;
 				}
@@ -454,7 +454,7 @@ namespace FendaVel
 			}
 			if (ownsAvatar && (bool)avatar)
 			{
-				UnityEngine.Object.Destroy((UnityEngine.Object)(object)avatar);
+				UnityEngine.Object.Destroy(avatar);
 			}
 			avatar = null;
 			ownsAvatar = false;
