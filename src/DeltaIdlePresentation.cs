@@ -166,7 +166,7 @@ namespace FendaVel
 			else
 			{
 				idleSeconds += Time.deltaTime;
-				if (!(idleSeconds < 7f))
+				if (!(idleSeconds < IdleDelay))
 				{
 					idleSeconds = 0f;
 					playingFlourish = true;
