@@ -35,10 +35,10 @@ namespace FendaVel
 			{
 				return false;
 			}
-			DeltaIdlePresentation presentation = ((Component)deltaRig).GetComponent<DeltaIdlePresentation>();
+			DeltaIdlePresentation presentation = deltaRig.GetComponent<DeltaIdlePresentation>();
 			if (!presentation)
 			{
-				presentation = ((Component)deltaRig).gameObject.AddComponent<DeltaIdlePresentation>();
+				presentation = deltaRig.gameObject.AddComponent<DeltaIdlePresentation>();
 			}
 			presentation.Bind(body, deltaRig);
 			if (moving || !presentation.IsStationaryGrounded())
@@ -64,7 +64,7 @@ namespace FendaVel
 				DeltaRig deltaRig = DeltaEffects.GetBodyRig(body);
 				if ((bool)deltaRig)
 				{
-					DeltaIdlePresentation presentation = ((Component)deltaRig).GetComponent<DeltaIdlePresentation>();
+					DeltaIdlePresentation presentation = deltaRig.GetComponent<DeltaIdlePresentation>();
 					if ((bool)presentation)
 					{
 						presentation.Reset();
