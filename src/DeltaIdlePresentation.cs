@@ -73,11 +73,11 @@ namespace FendaVel
 			}
 		}
 
-		private void Bind(CharacterBody owner, DeltaRig actual)
+		private void Bind(CharacterBody owner, DeltaRig deltaRig)
 		{
 			body = owner;
-			rig = actual;
-			DeltaAnimationAliases owned = (DeltaAnimationAliases)AliasesField.GetValue(actual);
+			rig = deltaRig;
+			DeltaAnimationAliases owned = (DeltaAnimationAliases)AliasesField.GetValue(deltaRig);
 			if ((object)aliases == owned)
 			{
 				return;
@@ -87,12 +87,12 @@ namespace FendaVel
 				throw new InvalidOperationException("Delta idle requires the per-model locomotion aliases first.");
 			}
 			aliases = owned;
-			System.Collections.Generic.Dictionary<string, DeltaAnimationData> original = (System.Collections.Generic.Dictionary<string, DeltaAnimationData>)ClipsField.GetValue(actual);
-			if (!original.TryGetValue(Standby, out DeltaAnimationData standby) || !original.TryGetValue(Flourish, out DeltaAnimationData flourish))
+			System.Collections.Generic.Dictionary<string, DeltaAnimationData> clips = (System.Collections.Generic.Dictionary<string, DeltaAnimationData>)ClipsField.GetValue(deltaRig);
+			if (!clips.TryGetValue(Standby, out DeltaAnimationData standby) || !clips.TryGetValue(Flourish, out DeltaAnimationData flourish))
 			{
 				throw new InvalidOperationException("Original Delta standby and idle clips are required.");
 			}
-			original[Standby] = new DeltaAnimationData
+			clips[Standby] = new DeltaAnimationData
 			{
 				name = standby.name,
 				sampleRate = standby.sampleRate,
