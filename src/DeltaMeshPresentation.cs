@@ -53,7 +53,7 @@ public sealed class DeltaMeshPresentation:MonoBehaviour {
     {
         if(initialized) return;
         model=GetComponent<CharacterModel>(); if(!model || !GetComponent<DeltaRig>()) throw new InvalidOperationException("CPU mesh presentation requires this instance's Delta CharacterModel and rig.");
-        var oldProxy=model.visibilityChecker; if(oldProxy) {hadVisibility=true;visibilityWasVisible=oldProxy.isVisible;visibilityShouldUpdate=oldProxy.shouldUpdateVisuals;visibilityDistance=oldProxy.approxDistance;visibilityAnimator=oldProxy.animatorToUpdateOnceWhenVisible;mainSource=oldProxy.GetComponent<SkinnedMeshRenderer>();}
+        var oldChecker=model.visibilityChecker; if(oldChecker) {hadVisibility=true;visibilityWasVisible=oldChecker.isVisible;visibilityShouldUpdate=oldChecker.shouldUpdateVisuals;visibilityDistance=oldChecker.approxDistance;visibilityAnimator=oldChecker.animatorToUpdateOnceWhenVisible;mainSource=oldChecker.GetComponent<SkinnedMeshRenderer>();}
         foreach(var r in GetComponentsInChildren<SkinnedMeshRenderer>(true))
         {
             // A renderer qualifies only with a mesh and at least one matching material, checked by
@@ -83,7 +83,7 @@ public sealed class DeltaMeshPresentation:MonoBehaviour {
         if(bindings.Count==0) throw new InvalidOperationException("No original Delta skinned surfaces were available for CPU presentation.");
         // The old checker is removed before the proxy checker is installed, then the renderer
         // infos are pointed at the proxies.
-        if(oldProxy) UnityEngine.Object.DestroyImmediate(oldProxy); InstallProxyVisibility(); RepairRendererBindings();
+        if(oldChecker) UnityEngine.Object.DestroyImmediate(oldChecker); InstallProxyVisibility(); RepairRendererBindings();
         foreach(var b in bindings){DeltaRenderBridge.Unregister(b.Source);b.Source.enabled=false;b.Source.forceRenderingOff=true;DeltaRenderBridge.Register(b.Proxy);b.ProxyObject.SetActive(true);}
         // initialized is set before subscribing so OnSkinApplied passes its guard.
         initialized=true; BindSkinLifecycle(); RequestNativeRefresh(); CorePlugin.LogInfo("Delta CPU mesh presentation: "+bindings.Count+" original skin surfaces now use per-instance ordinary MeshRenderers.");
