@@ -147,10 +147,10 @@ public sealed class DeltaMeshPresentation:MonoBehaviour {
     void SuppressSources(){foreach(var b in bindings) if(b.Source){if(b.Source.enabled)b.Source.enabled=false;if(!b.Source.forceRenderingOff)b.Source.forceRenderingOff=true;}}
     static void Bake(Binding binding,bool validate)
     {
-        var source=binding.Source.sharedMesh; if(!source) throw new InvalidOperationException("Original source skin mesh disappeared: "+binding.Source.name);
+        var sourceMesh=binding.Source.sharedMesh; if(!sourceMesh) throw new InvalidOperationException("Original source skin mesh disappeared: "+binding.Source.name);
         // BakeMesh reuses the same mesh each frame; bounds are recalculated afterward so they
         // follow the current pose.
-        binding.Source.BakeMesh(binding.Baked,false); if(validate&&(binding.Baked.vertexCount!=source.vertexCount || binding.Baked.subMeshCount!=source.subMeshCount)) throw new InvalidOperationException("CPU snapshot changed the original vertex/submesh layout: "+binding.Source.name);
+        binding.Source.BakeMesh(binding.Baked,false); if(validate&&(binding.Baked.vertexCount!=sourceMesh.vertexCount || binding.Baked.subMeshCount!=sourceMesh.subMeshCount)) throw new InvalidOperationException("CPU snapshot changed the original vertex/submesh layout: "+binding.Source.name);
         binding.Baked.RecalculateBounds();
     }
     /// <summary>
