@@ -239,7 +239,7 @@ namespace FendaVel
                 phases[(string)phase["name"]] = phase;
             }
             Dictionary<string, SourceClip> clips = new Dictionary<string, SourceClip>(StringComparer.Ordinal);
-            Dictionary<string, SourceClip> sources = new Dictionary<string, SourceClip>(StringComparer.Ordinal);
+            Dictionary<string, SourceClip> states = new Dictionary<string, SourceClip>(StringComparer.Ordinal);
             foreach (JObject item in clipDocument["clips"])
             {
                 SourceClip clip = new SourceClip();
@@ -268,7 +268,7 @@ namespace FendaVel
                     throw new InvalidDataException("Incomplete original airborne clip: " + clip.Key);
                 }
                 clips.Add(clip.Key, clip);
-                sources.Add(clip.State, clip);
+                states.Add(clip.State, clip);
             }
             foreach (string key in new[] { "jumpLocal", "jumpMove", "fall", "landIdle", "landMove" })
             {
@@ -277,7 +277,7 @@ namespace FendaVel
                     throw new InvalidDataException("Missing original airborne stage: " + key);
                 }
             }
-            sourceStates = sources;
+            sourceStates = states;
             sourceClips = clips;
         }
 
