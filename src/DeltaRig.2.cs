@@ -65,11 +65,11 @@ namespace FendaVel
             position = Vector3.zero;
             rotation = Quaternion.identity;
             if (!initialised || humanoid == null) return false;
-            string name = aliases.Get(key);
+            string clipName = aliases.Get(key);
             bool frenzy = controller && controller.IsFrenzy;
-            if (frenzy && key == "idle" && !string.IsNullOrEmpty(aliases.frenzyIdle)) name = aliases.frenzyIdle;
-            if (frenzy && key == "run" && !string.IsNullOrEmpty(aliases.frenzyRun)) name = aliases.frenzyRun;
-            return !string.IsNullOrEmpty(name) && humanoid.GetEffectiveSourceMotion(name, time, out position, out rotation);
+            if (frenzy && key == "idle" && !string.IsNullOrEmpty(aliases.frenzyIdle)) clipName = aliases.frenzyIdle;
+            if (frenzy && key == "run" && !string.IsNullOrEmpty(aliases.frenzyRun)) clipName = aliases.frenzyRun;
+            return !string.IsNullOrEmpty(clipName) && humanoid.GetEffectiveSourceMotion(clipName, time, out position, out rotation);
         }
 
         public Vector3 SourceMotionDeltaToWorld(Vector3 normalizedDelta)
@@ -217,17 +217,17 @@ namespace FendaVel
             foreach (Renderer renderer in sourceRenderers)
             {
                 if (!renderer) continue;
-                bool enabled = true;
+                bool visible = true;
                 bool classified = false;
-                foreach (string tag in aliases.frenzyOnlyMeshes ?? new string[0])
+                foreach (string token in aliases.frenzyOnlyMeshes ?? new string[0])
                 {
-                    if (renderer.name.IndexOf(tag, StringComparison.OrdinalIgnoreCase) >= 0) { enabled = frenzy; classified = true; }
+                    if (renderer.name.IndexOf(token, StringComparison.OrdinalIgnoreCase) >= 0) { visible = frenzy; classified = true; }
                 }
-                foreach (string tag in aliases.normalOnlyMeshes ?? new string[0])
+                foreach (string token in aliases.normalOnlyMeshes ?? new string[0])
                 {
-                    if (renderer.name.IndexOf(tag, StringComparison.OrdinalIgnoreCase) >= 0) { enabled = !frenzy; classified = true; }
+                    if (renderer.name.IndexOf(token, StringComparison.OrdinalIgnoreCase) >= 0) { visible = !frenzy; classified = true; }
                 }
-                if (classified && renderer.gameObject.activeSelf != enabled) renderer.gameObject.SetActive(enabled);
+                if (classified && renderer.gameObject.activeSelf != visible) renderer.gameObject.SetActive(visible);
             }
         }
 
