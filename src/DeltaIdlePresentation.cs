@@ -78,7 +78,7 @@ namespace FendaVel
 			body = owner;
 			rig = deltaRig;
 			DeltaAnimationAliases owned = (DeltaAnimationAliases)AliasesField.GetValue(deltaRig);
-			if ((object)aliases == owned)
+			if (aliases == owned)
 			{
 				return;
 			}
