@@ -55,11 +55,11 @@ namespace FendaVel
 			Vector3[] originalPositions = new Vector3[nodes.Length];
 			Vector3[] originalScales = new Vector3[nodes.Length];
 			Quaternion[] originalRotations = new Quaternion[nodes.Length];
-			for (int em = 0; em < nodes.Length; em++)
+			for (int i = 0; i < nodes.Length; i++)
 			{
-				originalPositions[em] = nodes[em].localPosition;
-				originalRotations[em] = nodes[em].localRotation;
-				originalScales[em] = nodes[em].localScale;
+				originalPositions[i] = nodes[i].localPosition;
+				originalRotations[i] = nodes[i].localRotation;
+				originalScales[i] = nodes[i].localScale;
 			}
 			try
 			{
@@ -82,15 +82,15 @@ namespace FendaVel
 					{
 						throw new FileNotFoundException("The original Delta Avatar bundle is required; a reconstructed avatar cannot silently replace its original axes.");
 					}
-					avatar = AvatarBuilder.BuildHumanAvatar(((Component)root).gameObject, BuildDescription());
+					avatar = AvatarBuilder.BuildHumanAvatar(root.gameObject, BuildDescription());
 					ownsAvatar = true;
 				}
 				if (!avatar || !avatar!.isValid || !avatar!.isHuman)
 				{
 					throw new InvalidDataException("Original Delta human rig did not produce a valid humanoid Avatar.");
 				}
-				Animator measurement = ((Component)root).gameObject.AddComponent<Animator>();
-				((Behaviour)measurement).enabled = false;
+				Animator measurement = root.gameObject.AddComponent<Animator>();
+				measurement.enabled = false;
 				try
 				{
 					measurement.avatar = avatar!;
@@ -98,7 +98,7 @@ namespace FendaVel
 				}
 				finally
 				{
-					UnityEngine.Object.DestroyImmediate((UnityEngine.Object)(object)measurement);
+					UnityEngine.Object.DestroyImmediate(measurement);
 				}
 				handler = new HumanPoseHandler(avatar!, root!);
 				string[] names = HumanTrait.MuscleName;
@@ -145,11 +145,11 @@ namespace FendaVel
 			}
 			finally
 			{
-				for (int em = 0; em < nodes.Length; em++)
+				for (int i = 0; i < nodes.Length; i++)
 				{
-					nodes[em].localPosition = originalPositions[em];
-					nodes[em].localRotation = originalRotations[em];
-					nodes[em].localScale = originalScales[em];
+					nodes[i].localPosition = originalPositions[i];
+					nodes[i].localRotation = originalRotations[i];
+					nodes[i].localScale = originalScales[i];
 				}
 			}
 		}
@@ -356,7 +356,7 @@ namespace FendaVel
 		{
 			foreach (Transform node in nodes)
 			{
-				if ((bool)node && ((UnityEngine.Object)node).name == name)
+				if ((bool)node && node.name == name)
 				{
 					return node;
 				}
@@ -454,7 +454,7 @@ namespace FendaVel
 			}
 			if (ownsAvatar && (bool)avatar)
 			{
-				UnityEngine.Object.Destroy((UnityEngine.Object)(object)avatar);
+				UnityEngine.Object.Destroy(avatar);
 			}
 			avatar = null;
 			ownsAvatar = false;

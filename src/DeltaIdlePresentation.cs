@@ -35,10 +35,10 @@ namespace FendaVel
 			{
 				return false;
 			}
-			DeltaIdlePresentation presentation = ((Component)deltaRig).GetComponent<DeltaIdlePresentation>();
+			DeltaIdlePresentation presentation = deltaRig.GetComponent<DeltaIdlePresentation>();
 			if (!presentation)
 			{
-				presentation = ((Component)deltaRig).gameObject.AddComponent<DeltaIdlePresentation>();
+				presentation = deltaRig.gameObject.AddComponent<DeltaIdlePresentation>();
 			}
 			presentation.Bind(body, deltaRig);
 			if (moving || !presentation.IsStationaryGrounded())
@@ -64,7 +64,7 @@ namespace FendaVel
 				DeltaRig deltaRig = DeltaEffects.GetBodyRig(body);
 				if ((bool)deltaRig)
 				{
-					DeltaIdlePresentation presentation = ((Component)deltaRig).GetComponent<DeltaIdlePresentation>();
+					DeltaIdlePresentation presentation = deltaRig.GetComponent<DeltaIdlePresentation>();
 					if ((bool)presentation)
 					{
 						presentation.Reset();
@@ -73,12 +73,12 @@ namespace FendaVel
 			}
 		}
 
-		private void Bind(CharacterBody owner, DeltaRig actual)
+		private void Bind(CharacterBody owner, DeltaRig deltaRig)
 		{
 			body = owner;
-			rig = actual;
-			DeltaAnimationAliases owned = (DeltaAnimationAliases)AliasesField.GetValue(actual);
-			if ((object)aliases == owned)
+			rig = deltaRig;
+			DeltaAnimationAliases owned = (DeltaAnimationAliases)AliasesField.GetValue(deltaRig);
+			if (aliases == owned)
 			{
 				return;
 			}
@@ -87,12 +87,12 @@ namespace FendaVel
 				throw new InvalidOperationException("Delta idle requires the per-model locomotion aliases first.");
 			}
 			aliases = owned;
-			System.Collections.Generic.Dictionary<string, DeltaAnimationData> original = (System.Collections.Generic.Dictionary<string, DeltaAnimationData>)ClipsField.GetValue(actual);
-			if (!original.TryGetValue(Standby, out DeltaAnimationData standby) || !original.TryGetValue(Flourish, out DeltaAnimationData flourish))
+			System.Collections.Generic.Dictionary<string, DeltaAnimationData> clips = (System.Collections.Generic.Dictionary<string, DeltaAnimationData>)ClipsField.GetValue(deltaRig);
+			if (!clips.TryGetValue(Standby, out DeltaAnimationData standby) || !clips.TryGetValue(Flourish, out DeltaAnimationData flourish))
 			{
 				throw new InvalidOperationException("Original Delta standby and idle clips are required.");
 			}
-			original[Standby] = new DeltaAnimationData
+			clips[Standby] = new DeltaAnimationData
 			{
 				name = standby.name,
 				sampleRate = standby.sampleRate,
@@ -166,7 +166,7 @@ namespace FendaVel
 			else
 			{
 				idleSeconds += Time.deltaTime;
-				if (!(idleSeconds < 7f))
+				if (!(idleSeconds < IdleDelay))
 				{
 					idleSeconds = 0f;
 					playingFlourish = true;

@@ -53,7 +53,7 @@ public sealed class DeltaMeshPresentation:MonoBehaviour {
     {
         if(initialized) return;
         model=GetComponent<CharacterModel>(); if(!model || !GetComponent<DeltaRig>()) throw new InvalidOperationException("CPU mesh presentation requires this instance's Delta CharacterModel and rig.");
-        var oldProxy=model.visibilityChecker; if(oldProxy) {hadVisibility=true;visibilityWasVisible=oldProxy.isVisible;visibilityShouldUpdate=oldProxy.shouldUpdateVisuals;visibilityDistance=oldProxy.approxDistance;visibilityAnimator=oldProxy.animatorToUpdateOnceWhenVisible;mainSource=oldProxy.GetComponent<SkinnedMeshRenderer>();}
+        var oldChecker=model.visibilityChecker; if(oldChecker) {hadVisibility=true;visibilityWasVisible=oldChecker.isVisible;visibilityShouldUpdate=oldChecker.shouldUpdateVisuals;visibilityDistance=oldChecker.approxDistance;visibilityAnimator=oldChecker.animatorToUpdateOnceWhenVisible;mainSource=oldChecker.GetComponent<SkinnedMeshRenderer>();}
         foreach(var r in GetComponentsInChildren<SkinnedMeshRenderer>(true))
         {
             // A renderer qualifies only with a mesh and at least one matching material, checked by
@@ -83,7 +83,7 @@ public sealed class DeltaMeshPresentation:MonoBehaviour {
         if(bindings.Count==0) throw new InvalidOperationException("No original Delta skinned surfaces were available for CPU presentation.");
         // The old checker is removed before the proxy checker is installed, then the renderer
         // infos are pointed at the proxies.
-        if(oldProxy) UnityEngine.Object.DestroyImmediate(oldProxy); InstallProxyVisibility(); RepairRendererBindings();
+        if(oldChecker) UnityEngine.Object.DestroyImmediate(oldChecker); InstallProxyVisibility(); RepairRendererBindings();
         foreach(var b in bindings){DeltaRenderBridge.Unregister(b.Source);b.Source.enabled=false;b.Source.forceRenderingOff=true;DeltaRenderBridge.Register(b.Proxy);b.ProxyObject.SetActive(true);}
         // initialized is set before subscribing so OnSkinApplied passes its guard.
         initialized=true; BindSkinLifecycle(); RequestNativeRefresh(); CorePlugin.LogInfo("Delta CPU mesh presentation: "+bindings.Count+" original skin surfaces now use per-instance ordinary MeshRenderers.");
@@ -147,10 +147,10 @@ public sealed class DeltaMeshPresentation:MonoBehaviour {
     void SuppressSources(){foreach(var b in bindings) if(b.Source){if(b.Source.enabled)b.Source.enabled=false;if(!b.Source.forceRenderingOff)b.Source.forceRenderingOff=true;}}
     static void Bake(Binding binding,bool validate)
     {
-        var source=binding.Source.sharedMesh; if(!source) throw new InvalidOperationException("Original source skin mesh disappeared: "+binding.Source.name);
+        var sourceMesh=binding.Source.sharedMesh; if(!sourceMesh) throw new InvalidOperationException("Original source skin mesh disappeared: "+binding.Source.name);
         // BakeMesh reuses the same mesh each frame; bounds are recalculated afterward so they
         // follow the current pose.
-        binding.Source.BakeMesh(binding.Baked,false); if(validate&&(binding.Baked.vertexCount!=source.vertexCount || binding.Baked.subMeshCount!=source.subMeshCount)) throw new InvalidOperationException("CPU snapshot changed the original vertex/submesh layout: "+binding.Source.name);
+        binding.Source.BakeMesh(binding.Baked,false); if(validate&&(binding.Baked.vertexCount!=sourceMesh.vertexCount || binding.Baked.subMeshCount!=sourceMesh.subMeshCount)) throw new InvalidOperationException("CPU snapshot changed the original vertex/submesh layout: "+binding.Source.name);
         binding.Baked.RecalculateBounds();
     }
     /// <summary>
