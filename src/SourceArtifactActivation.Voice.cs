@@ -101,35 +101,35 @@ namespace FendaVel {
 			// A dead Delta must not play a death voice over its silent-death pose.
 			if(key=="death")return false;
 			if(!owner||!Run.instance||UnityEngine.Application.isBatchMode||!CorePlugin.VoicesEnabled.Value)return false;
-			DeltaVoice dv=owner.GetComponent<DeltaVoice>(); if(!dv||!dv.isActiveAndEnabled)return false;
+			DeltaVoice voice=owner.GetComponent<DeltaVoice>(); if(!voice||!voice.isActiveAndEnabled)return false;
 			// Load runs once and throws on bad assets; the catch below turns that into a false
 			// return.
-			try{ Load(); string[] choices_;
-				if(!events.TryGetValue(key,out choices_)||choices_.Length==0)return false;
+			try{ Load(); string[] sequence;
+				if(!events.TryGetValue(key,out sequence)||sequence.Length==0)return false;
 				// The appear and hurt cooldowns are set before the priority and volume checks, so
 				// a line refused there still uses up its cooldown.
-				int p=Priority(key); if(key=="appear"){if(Time.unscaledTime<dv.nextAppear)return false;dv.nextAppear=Time.unscaledTime+3f;}
-				if(key=="hurt"){if(Time.unscaledTime<dv.nextHurt)return false; dv.nextHurt=Time.unscaledTime+1.2f;}
+				int candidatePriority=Priority(key); if(key=="appear"){if(Time.unscaledTime<voice.nextAppear)return false;voice.nextAppear=Time.unscaledTime+3f;}
+				if(key=="hurt"){if(Time.unscaledTime<voice.nextHurt)return false; voice.nextHurt=Time.unscaledTime+1.2f;}
 				// A line is refused only while a higher-ranked one is still inside its endTime.
 				// Example: a counter (5) until t=12.5 blocks a hurt (4) at t=11, but an equal rank
 				// interrupts.
-				if(dv.playingId!=0&&Time.unscaledTime<dv.endTime&&dv.priority>p)return false;
+				if(voice.playingId!=0&&Time.unscaledTime<voice.endTime&&voice.priority>candidatePriority)return false;
 				if(RelativeVolume<=0f)return false;
 				// The emitter is made once per component and parented with worldPositionStays
 				// false, so it sits at the body's origin.
-				EnsureNativeBank(); if(!dv.emitter){dv.emitter=new GameObject("DeltaOriginalVoiceEmitter");dv.emitter.transform.SetParent(owner.transform,false);
-					if(AkSoundEngine.RegisterGameObj(dv.emitter,"Delta original Artifact voices")!=AKRESULT.AK_Success)throw new InvalidOperationException("Native voice emitter registration failed.");}
+				EnsureNativeBank(); if(!voice.emitter){voice.emitter=new GameObject("DeltaOriginalVoiceEmitter");voice.emitter.transform.SetParent(owner.transform,false);
+					if(AkSoundEngine.RegisterGameObj(voice.emitter,"Delta original Artifact voices")!=AKRESULT.AK_Success)throw new InvalidOperationException("Native voice emitter registration failed.");}
 				// With 3 clips, a cursor of 0 plays clip 0 and stores 1, then 2, then wraps to 0;
 				// the modulo on reading keeps the index in range.
-				int i; choices.TryGetValue(key,out i); choices[key]=(i+1)%choices_.Length; string clipId=choices_[i%choices_.Length];
+				int i; choices.TryGetValue(key,out i); choices[key]=(i+1)%sequence.Length; string clipId=sequence[i%sequence.Length];
 				// The old line is stopped before the new one is posted, so each body plays at most
 				// one voice line.
-				dv.Stop();
-				if(!dv.RefreshEmitterVolume())return false;
-				dv.playingId=AkSoundEngine.PostEvent(nativeEvents[clipId],dv.emitter,(uint)AkCallbackType.AK_EnableGetSourcePlayPosition,(AkCallbackManager.EventCallback)null,null); if(dv.playingId==0)throw new InvalidOperationException("Native voice event did not post: "+clipId);
+				voice.Stop();
+				if(!voice.RefreshEmitterVolume())return false;
+				voice.playingId=AkSoundEngine.PostEvent(nativeEvents[clipId],voice.emitter,(uint)AkCallbackType.AK_EnableGetSourcePlayPosition,(AkCallbackManager.EventCallback)null,null); if(voice.playingId==0)throw new InvalidOperationException("Native voice event did not post: "+clipId);
 				// endTime is the manifest duration plus 0.1 s; a 2.4 s clip started at t=10 holds
 				// its priority until t=12.5.
-				dv.priority=p; dv.endTime=Time.unscaledTime+Duration(clipId)+.1f; return true;
+				voice.priority=candidatePriority; voice.endTime=Time.unscaledTime+Duration(clipId)+.1f; return true;
 			}catch(Exception e){ if(!reported){reported=true;CorePlugin.LogInfo("Delta voice playback unavailable: "+e.Message);} return false; }
 		}
 		/// <summary>
@@ -153,49 +153,49 @@ namespace FendaVel {
 		static void Load(){ if(manifest!=null)return;
 			// Runtime playback uses the Wwise path; only validation builds an AudioClip
 			// from a verified file.
-			directory=Path.Combine(Path.GetDirectoryName(typeof(CorePlugin).Assembly.Location),"Assets","Audio"); JObject m=JObject.Parse(File.ReadAllText(Path.Combine(directory,"voices.json")));
-			if((int)m["schemaVersion"]!=1||(string)m["status"]!="SOURCE_ARTIFACT_VOICES_RECOVERED")throw new InvalidDataException("Original Delta voice provenance missing.");
+			directory=Path.Combine(Path.GetDirectoryName(typeof(CorePlugin).Assembly.Location),"Assets","Audio"); JObject document=JObject.Parse(File.ReadAllText(Path.Combine(directory,"voices.json")));
+			if((int)document["schemaVersion"]!=1||(string)document["status"]!="SOURCE_ARTIFACT_VOICES_RECOVERED")throw new InvalidDataException("Original Delta voice provenance missing.");
 			Dictionary<string,byte[]> loaded=new Dictionary<string,byte[]>();
 			// A duplicate id or a hash mismatch aborts the whole load before anything reaches
 			// waves.
-			foreach(JObject asset in (JArray)m["clips"]){string id=(string)asset["id"];byte[]data=File.ReadAllBytes(AssetPath((string)asset["file"]));if(loaded.ContainsKey(id)||Sha(data)!=(string)asset["sha256"])throw new InvalidDataException("Original voice identity/hash mismatch: "+id);loaded[id]=data;}
+			foreach(JObject asset in (JArray)document["clips"]){string id=(string)asset["id"];byte[]data=File.ReadAllBytes(AssetPath((string)asset["file"]));if(loaded.ContainsKey(id)||Sha(data)!=(string)asset["sha256"])throw new InvalidDataException("Original voice identity/hash mismatch: "+id);loaded[id]=data;}
 			// Every clip an event names must be a verified clip, so TryPlay never picks an id
 			// without media.
-			foreach(JProperty ev in ((JObject)m["events"]).Properties()){List<string> clips=new List<string>();foreach(JToken c in (JArray)ev.Value){string id=(string)c;if(!loaded.ContainsKey(id))throw new InvalidDataException("Voice event references missing media: "+ev.Name);clips.Add(id);}events[ev.Name]=clips.ToArray();}
-			foreach(KeyValuePair<string,byte[]> clip in loaded)waves[clip.Key]=clip.Value; manifest=m; CorePlugin.LogInfo("Delta original voice assets: "+waves.Count+" verified same-character PCM files, "+(string)manifest["language"]+"; native Wwise playback, scoped Volume RTPC / continuous local listener distance 5m-40m.");
+			foreach(JProperty ev in ((JObject)document["events"]).Properties()){List<string> clips=new List<string>();foreach(JToken c in (JArray)ev.Value){string id=(string)c;if(!loaded.ContainsKey(id))throw new InvalidDataException("Voice event references missing media: "+ev.Name);clips.Add(id);}events[ev.Name]=clips.ToArray();}
+			foreach(KeyValuePair<string,byte[]> clip in loaded)waves[clip.Key]=clip.Value; manifest=document; CorePlugin.LogInfo("Delta original voice assets: "+waves.Count+" verified same-character PCM files, "+(string)manifest["language"]+"; native Wwise playback, scoped Volume RTPC / continuous local listener distance 5m-40m.");
 		}
 		public static void LoadOriginalVoices(){Load();}
 		/// <summary>
 		/// Needs Load first for directory and waves, and Wwise must already be initialized.
 		/// </summary>
 		public static void EnsureNativeBank(){Load();if(bankLoaded)return;if(!AkSoundEngine.IsInitialized())throw new InvalidOperationException("Native Wwise is not initialized.");
-			JObject n=JObject.Parse(File.ReadAllText(Path.Combine(directory,"native-bank.json")));
-			if((int)n["schemaVersion"]!=1||(string)n["status"]!="NATIVE_VERSION_150_VOICE_BANK"||(int)n["bankVersion"]!=150)throw new InvalidDataException("Current-format private voice bank evidence missing.");
+			JObject bank=JObject.Parse(File.ReadAllText(Path.Combine(directory,"native-bank.json")));
+			if((int)bank["schemaVersion"]!=1||(string)bank["status"]!="NATIVE_VERSION_150_VOICE_BANK"||(int)bank["bankVersion"]!=150)throw new InvalidDataException("Current-format private voice bank evidence missing.");
 			// The recorded RTPC name, id and floor must match these constants, and Wwise's own
 			// hash of the name must give the same id.
-			if((string)n["distanceGainRtpcName"]!="DeltaPrivateDistanceGain_v147"||n["distanceGainRtpcId"]==null||(uint)n["distanceGainRtpcId"]!=501545601u||n["distanceGainRtpcFloorDb"]==null||(float)n["distanceGainRtpcFloorDb"]!=-96f||AkSoundEngine.GetIDFromString("DeltaPrivateDistanceGain_v147")!=501545601u)throw new InvalidDataException("Private emitter gain bank contract missing.");
+			if((string)bank["distanceGainRtpcName"]!="DeltaPrivateDistanceGain_v147"||bank["distanceGainRtpcId"]==null||(uint)bank["distanceGainRtpcId"]!=501545601u||bank["distanceGainRtpcFloorDb"]==null||(float)bank["distanceGainRtpcFloorDb"]!=-96f||AkSoundEngine.GetIDFromString("DeltaPrivateDistanceGain_v147")!=501545601u)throw new InvalidDataException("Private emitter gain bank contract missing.");
 			// Reads the game's Init bank header: a 4-byte tag, one skipped 32-bit field, then a
 			// version that must equal the private bank's.
 			string init=Path.Combine(UnityEngine.Application.streamingAssetsPath,"Audio","GeneratedSoundBanks","Windows","Init.bnk");using(BinaryReader r=new BinaryReader(File.OpenRead(init))){if(Encoding.ASCII.GetString(r.ReadBytes(4))!="BKHD")throw new InvalidDataException("Native Init bank header missing.");r.ReadUInt32();if(r.ReadUInt32()!=150)throw new InvalidDataException("Native Wwise bank version changed; voice bank needs regeneration.");}
 			// The bank must be between 64 bytes and 16,000,000 bytes and match its recorded hash.
-			byte[]data=File.ReadAllBytes(AssetPath((string)n["file"]));if(data.Length<64||data.Length>16000000||Sha(data)!=(string)n["sha256"])throw new InvalidDataException("Private voice bank size/hash mismatch.");
+			byte[]data=File.ReadAllBytes(AssetPath((string)bank["file"]));if(data.Length<64||data.Length>16000000||Sha(data)!=(string)bank["sha256"])throw new InvalidDataException("Private voice bank size/hash mismatch.");
 			// Each bank clip must be a verified wave and appear only once, and its event name must
 			// hash to the recorded eventId; with the count check below, bank and waves map one to
 			// one.
-			Dictionary<string,uint> loaded=new Dictionary<string,uint>();foreach(JObject clip in (JArray)n["clips"]){string id=(string)clip["id"],ev=(string)clip["eventName"];uint eventId=(uint)clip["eventId"];if(!waves.ContainsKey(id)||AkSoundEngine.GetIDFromString(ev)!=eventId||loaded.ContainsKey(id))throw new InvalidDataException("Private voice event identity mismatch.");loaded[id]=eventId;}
+			Dictionary<string,uint> loaded=new Dictionary<string,uint>();foreach(JObject clip in (JArray)bank["clips"]){string id=(string)clip["id"],eventName=(string)clip["eventName"];uint eventId=(uint)clip["eventId"];if(!waves.ContainsKey(id)||AkSoundEngine.GetIDFromString(eventName)!=eventId||loaded.ContainsKey(id))throw new InvalidDataException("Private voice event identity mismatch.");loaded[id]=eventId;}
 			if(loaded.Count!=waves.Count)throw new InvalidDataException("Private voice bank is incomplete.");
 			// Allocates 15 extra bytes so the pointer can be rounded up to a 16-byte boundary.
 			// Example: an address ending in 0x08 plus 15 gives 0x17, and masking gives 0x10.
 			IntPtr raw=Marshal.AllocHGlobal(data.Length+15);
 			// LoadBankMemoryCopy copies the data, which is why the buffer can be freed in the
 			// finally block.
-			try{IntPtr aligned=new IntPtr((raw.ToInt64()+15)&~15L);Marshal.Copy(data,0,aligned,data.Length);AKRESULT r=AkSoundEngine.LoadBankMemoryCopy(aligned,(uint)data.Length,out bankId);nativeLoadResult=r;
+			try{IntPtr aligned=new IntPtr((raw.ToInt64()+15)&~15L);Marshal.Copy(data,0,aligned,data.Length);AKRESULT result=AkSoundEngine.LoadBankMemoryCopy(aligned,(uint)data.Length,out bankId);nativeLoadResult=result;
 				// A load that succeeds but yields an unexpected bank id is unloaded again before
 				// throwing.
-				if(r!=AKRESULT.AK_Success||bankId!=(uint)n["bankId"]){if(r==AKRESULT.AK_Success)AkSoundEngine.UnloadBank(bankId,IntPtr.Zero);throw new InvalidOperationException("Native private voice bank load failed: "+r);}
+				if(result!=AKRESULT.AK_Success||bankId!=(uint)bank["bankId"]){if(result==AKRESULT.AK_Success)AkSoundEngine.UnloadBank(bankId,IntPtr.Zero);throw new InvalidOperationException("Native private voice bank load failed: "+result);}
 				// nativeEvents is filled only after a successful load, so a failed attempt leaves
 				// it unchanged.
-				foreach(KeyValuePair<string,uint> e in loaded)nativeEvents[e.Key]=e.Value;native=n;bankLoaded=true;CorePlugin.LogInfo("Delta private voice bank loaded: version150 / "+nativeEvents.Count+" original media / native SFX bus / private emitter gain RTPC.");
+				foreach(KeyValuePair<string,uint> e in loaded)nativeEvents[e.Key]=e.Value;native=bank;bankLoaded=true;CorePlugin.LogInfo("Delta private voice bank loaded: version150 / "+nativeEvents.Count+" original media / native SFX bus / private emitter gain RTPC.");
 			}finally{Marshal.FreeHGlobal(raw);}
 		}
 		/// <summary>
@@ -248,6 +248,6 @@ namespace FendaVel {
 		/// Stops every live instance before unloading the bank, then clears all static state so the
 		/// next Load reads everything from disk again.
 		/// </summary>
-		public static void Shutdown(){foreach(DeltaVoice v in UnityEngine.Object.FindObjectsOfType<DeltaVoice>())v.Stop();if(bankLoaded&&AkSoundEngine.IsInitialized())AkSoundEngine.UnloadBank(bankId,IntPtr.Zero);bankLoaded=false;nativeEvents.Clear();native=null;foreach(AudioClip c in auditClips.Values)if(c)UnityEngine.Object.Destroy(c);auditClips.Clear();waves.Clear();events.Clear();choices.Clear();manifest=null;}
+		public static void Shutdown(){foreach(DeltaVoice voice in UnityEngine.Object.FindObjectsOfType<DeltaVoice>())voice.Stop();if(bankLoaded&&AkSoundEngine.IsInitialized())AkSoundEngine.UnloadBank(bankId,IntPtr.Zero);bankLoaded=false;nativeEvents.Clear();native=null;foreach(AudioClip c in auditClips.Values)if(c)UnityEngine.Object.Destroy(c);auditClips.Clear();waves.Clear();events.Clear();choices.Clear();manifest=null;}
 	}
 }
