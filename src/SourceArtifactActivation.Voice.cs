@@ -206,17 +206,17 @@ namespace FendaVel {
 			JArray clips=new JArray();
 			foreach (JObject clip in (JArray)manifest["clips"]) {
 				clips.Add(new JObject(
-					new JProperty("id",(JToken)clip["id"].DeepClone()),
-					new JProperty("samples",(JToken)clip["sampleFrames"].DeepClone()),
-					new JProperty("channels",(JToken)clip["channels"].DeepClone()),
-					new JProperty("frequency",(JToken)clip["sampleRate"].DeepClone()),
-					new JProperty("length",(JToken)clip["durationSeconds"].DeepClone())));
+					new JProperty("id",clip["id"].DeepClone()),
+					new JProperty("samples",clip["sampleFrames"].DeepClone()),
+					new JProperty("channels",clip["channels"].DeepClone()),
+					new JProperty("frequency",clip["sampleRate"].DeepClone()),
+					new JProperty("length",clip["durationSeconds"].DeepClone())));
 			}
 			return new JObject(
 				new JProperty("status","SOURCE_PCM16_VOICES_READY"),
-				new JProperty("language",(JToken)manifest["language"].DeepClone()),
+				new JProperty("language",manifest["language"].DeepClone()),
 				new JProperty("clips",clips),
-				new JProperty("events",(JToken)manifest["events"].DeepClone()),
+				new JProperty("events",manifest["events"].DeepClone()),
 				new JProperty("unityAudioUsedForPlayback",false)).ToString(); }
 		// Native validation checks imported media identity/shape without PlayOneShot.
 		public static AudioClip GetClipForValidation(string id){ Load(); AudioClip c; if(auditClips.TryGetValue(id,out c))return c; byte[]b=waves[id]; int ch=0,rate=0,bits=0,format=0,dataOff=0,dataLen=0;
@@ -243,7 +243,7 @@ namespace FendaVel {
 				new JProperty("bankId",bankId),
 				new JProperty("bankVersion",150),
 				new JProperty("media",nativeEvents.Count),
-				new JProperty("sha256",(JToken)native["sha256"].DeepClone())).ToString(); }
+				new JProperty("sha256",native["sha256"].DeepClone())).ToString(); }
 		/// <summary>
 		/// Stops every live instance before unloading the bank, then clears all static state so the
 		/// next Load reads everything from disk again.
