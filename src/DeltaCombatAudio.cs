@@ -422,7 +422,7 @@ public sealed class DeltaCombatAudio : MonoBehaviour {
         if ((int)bank["schemaVersion"] != 1 || (string)bank["status"] != "NATIVE_VERSION_150_COMBAT_SFX_BANK" || (int)bank["bankVersion"] != 150 || (string)bank["bankName"] != "LocalDelta_Artifact_Combat_PrivateSfx") throw new InvalidDataException("Expected private current-format combat bank.");
         // The bank must declare the expected distance-gain RTPC with its id and a -96 dB floor,
         // and that id must equal the hash of the RTPC name in this engine.
-        if ((string)bank["distanceGainRtpcName"] != "DeltaPrivateDistanceGain_v147" || bank["distanceGainRtpcId"] == null || (uint)bank["distanceGainRtpcId"] != 501545601u || bank["distanceGainRtpcFloorDb"] == null || (float)bank["distanceGainRtpcFloorDb"] != -96f || AkSoundEngine.GetIDFromString("DeltaPrivateDistanceGain_v147") != 501545601u) throw new InvalidDataException("Private emitter gain bank contract missing.");
+        if ((string)bank["distanceGainRtpcName"] != "DeltaPrivateDistanceGain_v147" || bank["distanceGainRtpcId"] == null || (uint)bank["distanceGainRtpcId"] != DeltaAudioGain.RtpcId || bank["distanceGainRtpcFloorDb"] == null || (float)bank["distanceGainRtpcFloorDb"] != DeltaAudioGain.FloorDb || AkSoundEngine.GetIDFromString("DeltaPrivateDistanceGain_v147") != DeltaAudioGain.RtpcId) throw new InvalidDataException("Private emitter gain bank contract missing.");
         string init = Path.Combine(Application.streamingAssetsPath, "Audio", "GeneratedSoundBanks", "Windows", "Init.bnk");
         // Reads the Init bank header: a four-byte tag, one skipped uint, then a version that must
         // be 150 to match the private bank.
@@ -489,8 +489,8 @@ public sealed class DeltaCombatAudio : MonoBehaviour {
             || !(bool)bank["sourceNodePropertiesPreserved"] || (bool)bank["sourceWemBytesChanged"])
             throw new InvalidDataException("Expected source AF01 dodge supplement.");
         if ((string)bank["distanceGainRtpcName"] != "DeltaPrivateDistanceGain_v147" || bank["distanceGainRtpcId"] == null
-            || (uint)bank["distanceGainRtpcId"] != 501545601u || bank["distanceGainRtpcFloorDb"] == null
-            || (float)bank["distanceGainRtpcFloorDb"] != -96f || AkSoundEngine.GetIDFromString("DeltaPrivateDistanceGain_v147") != 501545601u)
+            || (uint)bank["distanceGainRtpcId"] != DeltaAudioGain.RtpcId || bank["distanceGainRtpcFloorDb"] == null
+            || (float)bank["distanceGainRtpcFloorDb"] != DeltaAudioGain.FloorDb || AkSoundEngine.GetIDFromString("DeltaPrivateDistanceGain_v147") != DeltaAudioGain.RtpcId)
             throw new InvalidDataException("Private emitter gain bank contract missing.");
         // The bank must record the expected switch group, value and node for the selected source
         // branch, with the switch bypassed locally.
