@@ -442,7 +442,7 @@ public sealed class DeltaCombatAudio : MonoBehaviour {
         if (observed.Count != clips.Count) throw new InvalidDataException("Combat bank media incomplete.");
         if ((int)bank["sourceGraphVersion"] != 1 || bank["sourceEvents"] == null || !(bool)bank["sourceGraph"]["originalNodePropertiesPreserved"]) throw new InvalidDataException("Original combat event graph and sound properties missing.");
         var observedEvents = new Dictionary<string, uint>();
-        var loops = new HashSet<string>();
+        var loopSet = new HashSet<string>();
         foreach (JObject source in (JArray)bank["sourceEvents"]) {
             string name = (string)source["sourceEvent"], eventName = (string)source["eventName"];
             uint sourceId = (uint)source["sourceEventId"], eventId = (uint)source["eventId"];
@@ -450,7 +450,7 @@ public sealed class DeltaCombatAudio : MonoBehaviour {
             // must be named after that id and hash to its own id; names must be unique.
             if (string.IsNullOrEmpty(name) || AkSoundEngine.GetIDFromString(name) != sourceId || eventName != "PlayGraph_LocalDelta_Artifact_Combat_" + sourceId || AkSoundEngine.GetIDFromString(eventName) != eventId || observedEvents.ContainsKey(name)) throw new InvalidDataException("Original/private source event identity mismatch.");
             observedEvents.Add(name, eventId);
-            if ((bool)source["containsInfiniteSourceLoop"]) loops.Add(name);
+            if ((bool)source["containsInfiniteSourceLoop"]) loopSet.Add(name);
         }
         // Every effect and animation binding must point at a source event in this bank, so
         // Dispatch lookups for manifest bindings cannot miss.
@@ -469,7 +469,7 @@ public sealed class DeltaCombatAudio : MonoBehaviour {
         if (loadResult != AKRESULT.AK_Success || bankId != (uint)bank["bankId"]) { if (loadResult == AKRESULT.AK_Success) AkSoundEngine.UnloadBank(bankId, IntPtr.Zero); throw new InvalidOperationException("Combat bank load failed: " + loadResult); }
         foreach (var pair in observed) events[pair.Key] = pair.Value;
         foreach (var pair in observedEvents) sourceEvents[pair.Key] = pair.Value;
-        foreach (string name in loops) loopingEvents.Add(name);
+        foreach (string name in loopSet) loopingEvents.Add(name);
         native = bank; loaded = true;
         CorePlugin.LogInfo("Delta combat private emitter gain RTPC ready: continuous local listener distance 5m-40m.");
     }
