@@ -26,10 +26,10 @@ namespace FendaVel{
         void LateUpdate(){if(!body||!body.healthComponent||!body.healthComponent.alive||!CorePlugin.CombatAudioEnabled.Value){StopOwned();return;}
             for(int i=pending.Count-1;i>=0;i--){var p=pending[i];if(!p.Effect||!p.Effect.activeInHierarchy)pending.RemoveAt(i);else if(Time.time>=p.Due){pending.RemoveAt(i);Dispatch(p.Binding,p.Effect,null,null);}}
             var stale=new List<uint>();
-            foreach(var kv in loops){var t=kv.Value;if(t.StopRequested){if(Time.unscaledTime>=t.StopAfter)stale.Add(kv.Key);continue;}
-                bool gameplayEnded=t.ByEffect?(!t.Effect||!t.Effect.activeInHierarchy):(!t.Rig||t.Rig.CurrentMotionKey!=t.Key);
-                if(t.CancelWithParry){var weapon=EntityStateMachine.FindByCustomName(gameObject,"Weapon");gameplayEnded|=!weapon||weapon.state as DeltaParry==null;}
-                if(gameplayEnded&&!RequestFadedStop(t))stale.Add(kv.Key);}
+            foreach(var kv in loops){var track=kv.Value;if(track.StopRequested){if(Time.unscaledTime>=track.StopAfter)stale.Add(kv.Key);continue;}
+                bool gameplayEnded=track.ByEffect?(!track.Effect||!track.Effect.activeInHierarchy):(!track.Rig||track.Rig.CurrentMotionKey!=track.Key);
+                if(track.CancelWithParry){var weapon=EntityStateMachine.FindByCustomName(gameObject,"Weapon");gameplayEnded|=!weapon||weapon.state as DeltaParry==null;}
+                if(gameplayEnded&&!RequestFadedStop(track))stale.Add(kv.Key);}
             foreach(var id in stale){if(AkSoundEngine.IsInitialized())AkSoundEngine.StopPlayingID(id);loops.Remove(id);playing.Remove(id);}
             if(emitter){AkSoundEngine.SetObjectPosition(emitter,body.transform);AkSoundEngine.SetGameObjectOutputBusVolume(emitter,null,Volume);}
             if(Time.unscaledTime>=nextSweep){
@@ -48,35 +48,35 @@ namespace FendaVel{
 
         public static void BeginAnimationTimeline(CharacterBody owner,string key){
             if(!Session||!owner||!CorePlugin.CombatAudioEnabled.Value)return;
-            var track=owner.GetComponent<DeltaCombatAudio>();if(!track||!track.isActiveAndEnabled)return;
-            try{LoadOriginalSfx();track.animation=null;List<JObject>cues;if(!animationBindings.TryGetValue(key,out cues))return;
+            var audio=owner.GetComponent<DeltaCombatAudio>();if(!audio||!audio.isActiveAndEnabled)return;
+            try{LoadOriginalSfx();audio.animation=null;List<JObject>cues;if(!animationBindings.TryGetValue(key,out cues))return;
                 var rig=DeltaEffects.GetBodyRig(owner);if(!rig)throw new InvalidDataException("Animation audio rig missing.");
                 var driver=rig.GetComponent<DeltaEffectTimelineDriver>();if(!driver)driver=rig.gameObject.AddComponent<DeltaEffectTimelineDriver>();
                 driver.Body=owner;
-                track.animation=new AnimationPending{Rig=rig,Key=key,Cues=cues};
+                audio.animation=new AnimationPending{Rig=rig,Key=key,Cues=cues};
             }catch(Exception error){Report(error);}}
         public static void AdvanceAnimationTimeline(CharacterBody owner){
             if(!Session||!owner||!CorePlugin.CombatAudioEnabled.Value)return;
-            var track=owner.GetComponent<DeltaCombatAudio>();if(!track||!track.isActiveAndEnabled||track.animation==null)return;
-            var pending=track.animation;if(!pending.Rig||pending.Rig.CurrentMotionKey!=pending.Key){track.animation=null;return;}
-            while(pending.Next<pending.Cues.Count&&(float)pending.Cues[pending.Next]["clipSeconds"]<=pending.Rig.CurrentClipTime)
-                track.Dispatch(pending.Cues[pending.Next++],null,pending.Rig,pending.Key);
-            if(pending.Next==pending.Cues.Count)track.animation=null;}
+            var audio=owner.GetComponent<DeltaCombatAudio>();if(!audio||!audio.isActiveAndEnabled||audio.animation==null)return;
+            var track=audio.animation;if(!track.Rig||track.Rig.CurrentMotionKey!=track.Key){audio.animation=null;return;}
+            while(track.Next<track.Cues.Count&&(float)track.Cues[track.Next]["clipSeconds"]<=track.Rig.CurrentClipTime)
+                audio.Dispatch(track.Cues[track.Next++],null,track.Rig,track.Key);
+            if(track.Next==track.Cues.Count)audio.animation=null;}
         public static void CancelAnimationTimeline(CharacterBody owner){
-            if(!owner)return;var track=owner.GetComponent<DeltaCombatAudio>();if(!track)return;
-            track.animation=null;
+            if(!owner)return;var audio=owner.GetComponent<DeltaCombatAudio>();if(!audio)return;
+            audio.animation=null;
             var stale=new List<uint>();
-            foreach(var kv in track.loops)if(!kv.Value.ByEffect||kv.Value.CancelWithParry)stale.Add(kv.Key);
-            foreach(var id in stale){if(!track.RequestFadedStop(track.loops[id])){if(AkSoundEngine.IsInitialized())AkSoundEngine.StopPlayingID(id);track.loops.Remove(id);track.playing.Remove(id);}}}
+            foreach(var kv in audio.loops)if(!kv.Value.ByEffect||kv.Value.CancelWithParry)stale.Add(kv.Key);
+            foreach(var id in stale){if(!audio.RequestFadedStop(audio.loops[id])){if(AkSoundEngine.IsInitialized())AkSoundEngine.StopPlayingID(id);audio.loops.Remove(id);audio.playing.Remove(id);}}}
         public static void TryPlayEffect(CharacterBody owner,GameObject effect,string prefab,float rate,float warmedSourceSeconds){
             if(!Session||!owner||!effect||!CorePlugin.CombatAudioEnabled.Value)return;
-            var track=owner.GetComponent<DeltaCombatAudio>();if(!track||!track.isActiveAndEnabled)return;
-            try{LoadOriginalSfx();List<JObject>cues;if(!bindings.TryGetValue(prefab,out cues))return;
-                foreach(var binding in cues){
-                    float source=binding["delaySeconds"]==null?0:(float)binding["delaySeconds"];
-                    float due=(source-Mathf.Max(0,warmedSourceSeconds))/Mathf.Max(.01f,rate);
-                    if(due<=0)track.Dispatch(binding,effect,null,null);
-                    else track.pending.Add(new Pending{Effect=effect,Binding=binding,Due=Time.time+due});}
+            var audio=owner.GetComponent<DeltaCombatAudio>();if(!audio||!audio.isActiveAndEnabled)return;
+            try{LoadOriginalSfx();List<JObject>eventBindings;if(!bindings.TryGetValue(prefab,out eventBindings))return;
+                foreach(var binding in eventBindings){
+                    float delay=binding["delaySeconds"]==null?0:(float)binding["delaySeconds"];
+                    float realDelay=(delay-Mathf.Max(0,warmedSourceSeconds))/Mathf.Max(.01f,rate);
+                    if(realDelay<=0)audio.Dispatch(binding,effect,null,null);
+                    else audio.pending.Add(new Pending{Effect=effect,Binding=binding,Due=Time.time+realDelay});}
             }catch(Exception e){Report(e);}}
         void Dispatch(JObject binding,GameObject effect,DeltaRig rig,string key){
             try{EnsureNativeBank();
@@ -97,8 +97,7 @@ namespace FendaVel{
             if(!full.StartsWith(Path.GetFullPath(directory)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("Combat audio path escapes its own assets.");
             return full;}
         public static void LoadOriginalSfx(){if(manifest!=null)return;
-            string self=typeof(CorePlugin).Assembly.Location;
-            directory=Path.Combine(Path.GetDirectoryName(self),"Assets","Audio","Combat");
+            directory=Path.Combine(Path.GetDirectoryName(typeof(CorePlugin).Assembly.Location),"Assets","Audio","Combat");
             var root=JObject.Parse(File.ReadAllText(Path.Combine(directory,"combat.json")));
             if((int)root["schemaVersion"]!=1||(string)root["status"]!="SOURCE_DELTA_COMBAT_SFX_RECOVERED")throw new InvalidDataException("Recovered original combat audio bindings missing.");
             var media=new Dictionary<string,JObject>();
@@ -116,30 +115,30 @@ namespace FendaVel{
                     if(ids==null||ids.Count==0||(selection!="all"&&selection!="random"&&selection!="sequence"))throw new InvalidDataException("Unsupported source audio selection.");
                     if(weights!=null&&weights.Count!=ids.Count)throw new InvalidDataException("Source audio weights missing.");
                     double total=0;for(int i=0;i<ids.Count;i++){if(!media.ContainsKey((string)ids[i]))throw new InvalidDataException("Source binding references unknown media.");double w=weights==null?1:(double)weights[i];if(double.IsNaN(w)||double.IsInfinity(w)||w<0)throw new InvalidDataException("Invalid source audio weight.");total+=w;}if(total<=0)throw new InvalidDataException("Source audio selection is empty.");}
-                List<JObject> cues;if(!grouped.TryGetValue(prefab,out cues))grouped[prefab]=cues=new List<JObject>();cues.Add(binding);}
+                List<JObject> list;if(!grouped.TryGetValue(prefab,out list))grouped[prefab]=list=new List<JObject>();list.Add(binding);}
             foreach(var pair in media)clips[pair.Key]=pair.Value;foreach(var pair in grouped)bindings[pair.Key]=pair.Value;
-            var animation=root["animationBindings"] as JArray;if(animation==null)throw new InvalidDataException("Audited animation audio candidates missing.");
-            foreach(JObject cue in animation)
+            var animations=root["animationBindings"] as JArray;if(animations==null)throw new InvalidDataException("Audited animation audio candidates missing.");
+            foreach(JObject cue in animations)
             {var key=(string)cue["key"];var sourceEvent=(string)cue["sourceEvent"];var clipSeconds=(float)cue["clipSeconds"];
                 if(string.IsNullOrEmpty(key)||string.IsNullOrEmpty(sourceEvent)||float.IsNaN(clipSeconds)||float.IsInfinity(clipSeconds)||clipSeconds<0||cue["triggerEvidence"]==null)throw new InvalidDataException("Animation audio candidate has no source/timing evidence.");
                 List<JObject> cues;if(!animationBindings.TryGetValue(key,out cues))animationBindings[key]=cues=new List<JObject>();
                 foreach(JObject existing in cues)if((string)existing["sourceEvent"]==sourceEvent&&(float)existing["clipSeconds"]==clipSeconds)throw new InvalidDataException("Duplicate animation audio candidate.");
                 cues.Add(cue);}
             foreach(var cues in animationBindings.Values)cues.Sort((a,b)=>((float)a["clipSeconds"]).CompareTo((float)b["clipSeconds"]));
-            manifest=root;CorePlugin.LogInfo("Delta original combat SFX: "+clips.Count+" media / "+bindings.Count+" exact effect-audio bindings / "+animation.Count+" inferred animation audio bindings.");}
+            manifest=root;CorePlugin.LogInfo("Delta original combat SFX: "+clips.Count+" media / "+bindings.Count+" exact effect-audio bindings / "+animations.Count+" inferred animation audio bindings.");}
         public static void EnsureNativeBank(){LoadOriginalSfx();if(loaded)return;if(!AkSoundEngine.IsInitialized())throw new InvalidOperationException("Native Wwise is not ready.");
             var bank=JObject.Parse(File.ReadAllText(Path.Combine(directory,"native-bank.json")));
             if((int)bank["schemaVersion"]!=1||(string)bank["status"]!="NATIVE_VERSION_150_COMBAT_SFX_BANK"||(int)bank["bankVersion"]!=150||(string)bank["bankName"]!="LocalDelta_Artifact_Combat_PrivateSfx")throw new InvalidDataException("Expected private current-format combat bank.");
-            string loadedInit=Path.Combine(Application.streamingAssetsPath,"Audio","GeneratedSoundBanks","Windows","Init.bnk");
-            using(var init=new BinaryReader(File.OpenRead(loadedInit))){if(Encoding.ASCII.GetString(init.ReadBytes(4))!="BKHD")throw new InvalidDataException("Native Init header missing.");init.ReadUInt32();if(init.ReadUInt32()!=150)throw new InvalidDataException("Native soundbank version changed.");}
+            string init=Path.Combine(Application.streamingAssetsPath,"Audio","GeneratedSoundBanks","Windows","Init.bnk");
+            using(var reader=new BinaryReader(File.OpenRead(init))){if(Encoding.ASCII.GetString(reader.ReadBytes(4))!="BKHD")throw new InvalidDataException("Native Init header missing.");reader.ReadUInt32();if(reader.ReadUInt32()!=150)throw new InvalidDataException("Native soundbank version changed.");}
             var data=File.ReadAllBytes(AssetPath((string)bank["file"]));
             if(data.Length<64||data.Length>16000000||data.Length!=(int)bank["bytes"]||Hash(data)!=(string)bank["sha256"]||AkSoundEngine.GetIDFromString((string)bank["bankName"])!=(uint)bank["bankId"])throw new InvalidDataException("Combat bank identity/hash mismatch.");
-            var native=new Dictionary<string,uint>();
+            var observed=new Dictionary<string,uint>();
             foreach(JObject clip in bank["clips"])
             {var id=(string)clip["id"];var name=(string)clip["eventName"];var eventId=(uint)clip["eventId"];
-                if(!clips.ContainsKey(id)||native.ContainsKey(id)||name!="Play_LocalDelta_Artifact_Combat_"+id||AkSoundEngine.GetIDFromString(name)!=eventId||(string)clip["sourceMediaSha256"]!=(string)clips[id]["sourceMediaSha256"])throw new InvalidDataException("Private combat event/media mismatch.");
-                native[id]=eventId;}
-            if(native.Count!=clips.Count)throw new InvalidDataException("Combat bank media incomplete.");
+                if(!clips.ContainsKey(id)||observed.ContainsKey(id)||name!="Play_LocalDelta_Artifact_Combat_"+id||AkSoundEngine.GetIDFromString(name)!=eventId||(string)clip["sourceMediaSha256"]!=(string)clips[id]["sourceMediaSha256"])throw new InvalidDataException("Private combat event/media mismatch.");
+                observed[id]=eventId;}
+            if(observed.Count!=clips.Count)throw new InvalidDataException("Combat bank media incomplete.");
             if((int)bank["sourceGraphVersion"]!=1||bank["sourceEvents"]==null||!(bool)bank["sourceGraph"]["originalNodePropertiesPreserved"])
                 throw new InvalidDataException("Original combat event graph and sound properties missing.");
             var sourceMap=new Dictionary<string,uint>();var loopSet=new HashSet<string>();
@@ -157,8 +156,8 @@ namespace FendaVel{
                 loadResult=AkSoundEngine.LoadBankMemoryCopy(aligned,(uint)data.Length,out bankId);
             }finally{Marshal.FreeHGlobal(unmanaged);}
             if(loadResult!=AKRESULT.AK_Success||bankId!=(uint)bank["bankId"]){if(loadResult==AKRESULT.AK_Success)AkSoundEngine.UnloadBank(bankId,IntPtr.Zero);throw new InvalidOperationException("Combat bank load failed: "+loadResult);}
-            foreach(var item in native)events[item.Key]=item.Value;foreach(var item in sourceMap)sourceEvents[item.Key]=item.Value;foreach(var id in loopSet)loopingEvents.Add(id);
-            DeltaCombatAudio.native=bank;loaded=true;}
+            foreach(var item in observed)events[item.Key]=item.Value;foreach(var item in sourceMap)sourceEvents[item.Key]=item.Value;foreach(var name in loopSet)loopingEvents.Add(name);
+            native=bank;loaded=true;}
         public static uint BeginNativeValidationPlayback(GameObject emitter,string id){EnsureNativeBank();return AkSoundEngine.PostEvent(events[id],emitter,(uint)AkCallbackType.AK_EnableGetSourcePlayPosition,null,null);}
         public static uint BeginNativeSourceEventValidationPlayback(GameObject emitter,string sourceEvent){EnsureNativeBank();return AkSoundEngine.PostEvent(sourceEvents[sourceEvent],emitter,(uint)AkCallbackType.AK_EnableGetSourcePlayPosition,null,null);}
         public static string ValidateNativeBank(){EnsureNativeBank();
