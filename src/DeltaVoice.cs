@@ -184,8 +184,8 @@ namespace FendaVel
             }
             if (ids.Count != waves.Count) throw new InvalidDataException("Private voice bank is incomplete.");
             IntPtr raw = Marshal.AllocHGlobal(data.Length + 15);
-            AKRESULT result; IntPtr aligned;
-            try { aligned = new IntPtr(raw.ToInt64() + 15 & ~15L); Marshal.Copy(data, 0, aligned, data.Length); result = AkSoundEngine.LoadBankMemoryCopy(aligned, (uint)data.Length, out bankId); }
+            AKRESULT result;
+            try { IntPtr aligned = new IntPtr(raw.ToInt64() + 15 & ~15L); Marshal.Copy(data, 0, aligned, data.Length); result = AkSoundEngine.LoadBankMemoryCopy(aligned, (uint)data.Length, out bankId); }
             finally { Marshal.FreeHGlobal(raw); }
             nativeLoadResult = result;
             if (result != AKRESULT.AK_Success || bankId != (uint)bank["bankId"]) { if (result == AKRESULT.AK_Success) AkSoundEngine.UnloadBank(bankId, IntPtr.Zero); throw new InvalidOperationException("Native private voice bank load failed: " + result); }
@@ -225,10 +225,10 @@ namespace FendaVel
                 offset += 8 + chunk + (chunk & 1);
             }
             if (format != 1 || bits != 16 || channels < 1 || channels > 2 || rate < 8000 || rate > 96000 || pcmLength < channels * 2 || pcmLength % (channels * 2) != 0 || pcmLength > 32000000) throw new InvalidDataException("Expected bounded PCM16 original WAV.");
-            float[] us = new float[pcmLength / 2];
-            for (int index = 0; index < us.Length; index++) us[index] = BitConverter.ToInt16(data, pcmOffset + index * 2) / 32768f;
-            AudioClip clip = AudioClip.Create("DeltaOriginalAudit_" + id, us.Length / channels, channels, rate, false);
-            if (!clip.SetData(us, 0)) { Destroy(clip); throw new InvalidDataException("Native PCM audit upload failed."); }
+            float[] samples = new float[pcmLength / 2];
+            for (int index = 0; index < samples.Length; index++) samples[index] = BitConverter.ToInt16(data, pcmOffset + index * 2) / 32768f;
+            AudioClip clip = AudioClip.Create("DeltaOriginalAudit_" + id, samples.Length / channels, channels, rate, false);
+            if (!clip.SetData(samples, 0)) { Destroy(clip); throw new InvalidDataException("Native PCM audit upload failed."); }
             auditClips[id] = clip;
             return clip;
         }
