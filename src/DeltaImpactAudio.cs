@@ -61,10 +61,10 @@ namespace FendaVel
                 !expected.ContainsKey("armor_physics") || !expected.ContainsKey("armor_energy") || !expected.ContainsKey("other"))
                 throw new InvalidDataException("Original impact material branches incomplete.");
             IntPtr raw = Marshal.AllocHGlobal(bytes.Length + 15);
-            AKRESULT result; IntPtr aligned;
+            AKRESULT result;
             try
             {
-                aligned = new IntPtr((raw.ToInt64() + 15) & ~(long)15);
+                IntPtr aligned = new IntPtr((raw.ToInt64() + 15) & ~(long)15);
                 Marshal.Copy(bytes, 0, aligned, bytes.Length);
                 result = AkSoundEngine.LoadBankMemoryCopy(aligned, (uint)bytes.Length, out bankId);
             }
