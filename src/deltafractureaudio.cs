@@ -166,7 +166,7 @@ public sealed class DeltaFractureAudio : MonoBehaviour {
         HashSet<string> ids = new HashSet<string>();
         // Clip IDs must come from the fixed set of four with no repeats; the count check after the
         // loop rejects a list missing any of them.
-        foreach (JObject entry in (IEnumerable<JToken>)manifest["clips"]) {
+        foreach (JObject entry in manifest["clips"]) {
             string clipId = (string)entry["id"];
             if ((clipId != "9058358" && clipId != "9909444" && clipId != "26313275" && clipId != "155176434") || !ids.Add(clipId)) throw new InvalidDataException("Original time-fracture media inventory mismatch.");
         }
@@ -177,13 +177,12 @@ public sealed class DeltaFractureAudio : MonoBehaviour {
         if (data.Length < 64 || data.Length > 262144 || data.Length != (int)manifest["bytes"] || Hash(data) != (string)manifest["sha256"])
             throw new InvalidDataException("Time-fracture private bank integrity mismatch.");
         IntPtr raw = Marshal.AllocHGlobal(data.Length + 15);
-        IntPtr ptr = default(IntPtr);
         uint id;
         AKRESULT result;
         // The pointer is rounded up to a 16-byte boundary inside a block 15 bytes larger. Example:
         // raw 0x1003 plus 15 is 0x1012, masked to 0x1010. The block is freed in finally whether or
         // not the load throws.
-        try { ptr = new IntPtr((raw.ToInt64() + 15L) & ~15L); Marshal.Copy(data, 0, ptr, data.Length); result = AkSoundEngine.LoadBankMemoryCopy(ptr, (uint)data.Length, out id); }
+        try { IntPtr ptr = new IntPtr((raw.ToInt64() + 15L) & ~15L); Marshal.Copy(data, 0, ptr, data.Length); result = AkSoundEngine.LoadBankMemoryCopy(ptr, (uint)data.Length, out id); }
         finally { Marshal.FreeHGlobal(raw); }
         if (result != AKRESULT.AK_Success || id != (uint)manifest["bankId"]) {
             // A bank that loaded under an unexpected ID is unloaded before throwing, so no stray
