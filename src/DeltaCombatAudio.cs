@@ -422,7 +422,7 @@ public sealed class DeltaCombatAudio : MonoBehaviour {
         if ((int)bank["schemaVersion"] != 1 || (string)bank["status"] != "NATIVE_VERSION_150_COMBAT_SFX_BANK" || (int)bank["bankVersion"] != 150 || (string)bank["bankName"] != "LocalDelta_Artifact_Combat_PrivateSfx") throw new InvalidDataException("Expected private current-format combat bank.");
         // The bank must declare the expected distance-gain RTPC with its id and a -96 dB floor,
         // and that id must equal the hash of the RTPC name in this engine.
-        if ((string)bank["distanceGainRtpcName"] != "DeltaPrivateDistanceGain_v147" || bank["distanceGainRtpcId"] == null || (uint)bank["distanceGainRtpcId"] != 501545601u || bank["distanceGainRtpcFloorDb"] == null || (float)bank["distanceGainRtpcFloorDb"] != -96f || AkSoundEngine.GetIDFromString("DeltaPrivateDistanceGain_v147") != 501545601u) throw new InvalidDataException("Private emitter gain bank contract missing.");
+        if ((string)bank["distanceGainRtpcName"] != "DeltaPrivateDistanceGain_v147" || bank["distanceGainRtpcId"] == null || (uint)bank["distanceGainRtpcId"] != DeltaAudioGain.RtpcId || bank["distanceGainRtpcFloorDb"] == null || (float)bank["distanceGainRtpcFloorDb"] != DeltaAudioGain.FloorDb || AkSoundEngine.GetIDFromString("DeltaPrivateDistanceGain_v147") != DeltaAudioGain.RtpcId) throw new InvalidDataException("Private emitter gain bank contract missing.");
         string init = Path.Combine(Application.streamingAssetsPath, "Audio", "GeneratedSoundBanks", "Windows", "Init.bnk");
         // Reads the Init bank header: a four-byte tag, one skipped uint, then a version that must
         // be 150 to match the private bank.
@@ -442,7 +442,7 @@ public sealed class DeltaCombatAudio : MonoBehaviour {
         if (observed.Count != clips.Count) throw new InvalidDataException("Combat bank media incomplete.");
         if ((int)bank["sourceGraphVersion"] != 1 || bank["sourceEvents"] == null || !(bool)bank["sourceGraph"]["originalNodePropertiesPreserved"]) throw new InvalidDataException("Original combat event graph and sound properties missing.");
         var observedEvents = new Dictionary<string, uint>();
-        var loops = new HashSet<string>();
+        var loopSet = new HashSet<string>();
         foreach (JObject source in (JArray)bank["sourceEvents"]) {
             string name = (string)source["sourceEvent"], eventName = (string)source["eventName"];
             uint sourceId = (uint)source["sourceEventId"], eventId = (uint)source["eventId"];
@@ -450,7 +450,7 @@ public sealed class DeltaCombatAudio : MonoBehaviour {
             // must be named after that id and hash to its own id; names must be unique.
             if (string.IsNullOrEmpty(name) || AkSoundEngine.GetIDFromString(name) != sourceId || eventName != "PlayGraph_LocalDelta_Artifact_Combat_" + sourceId || AkSoundEngine.GetIDFromString(eventName) != eventId || observedEvents.ContainsKey(name)) throw new InvalidDataException("Original/private source event identity mismatch.");
             observedEvents.Add(name, eventId);
-            if ((bool)source["containsInfiniteSourceLoop"]) loops.Add(name);
+            if ((bool)source["containsInfiniteSourceLoop"]) loopSet.Add(name);
         }
         // Every effect and animation binding must point at a source event in this bank, so
         // Dispatch lookups for manifest bindings cannot miss.
@@ -469,7 +469,7 @@ public sealed class DeltaCombatAudio : MonoBehaviour {
         if (loadResult != AKRESULT.AK_Success || bankId != (uint)bank["bankId"]) { if (loadResult == AKRESULT.AK_Success) AkSoundEngine.UnloadBank(bankId, IntPtr.Zero); throw new InvalidOperationException("Combat bank load failed: " + loadResult); }
         foreach (var pair in observed) events[pair.Key] = pair.Value;
         foreach (var pair in observedEvents) sourceEvents[pair.Key] = pair.Value;
-        foreach (string name in loops) loopingEvents.Add(name);
+        foreach (string name in loopSet) loopingEvents.Add(name);
         native = bank; loaded = true;
         CorePlugin.LogInfo("Delta combat private emitter gain RTPC ready: continuous local listener distance 5m-40m.");
     }
@@ -489,8 +489,8 @@ public sealed class DeltaCombatAudio : MonoBehaviour {
             || !(bool)bank["sourceNodePropertiesPreserved"] || (bool)bank["sourceWemBytesChanged"])
             throw new InvalidDataException("Expected source AF01 dodge supplement.");
         if ((string)bank["distanceGainRtpcName"] != "DeltaPrivateDistanceGain_v147" || bank["distanceGainRtpcId"] == null
-            || (uint)bank["distanceGainRtpcId"] != 501545601u || bank["distanceGainRtpcFloorDb"] == null
-            || (float)bank["distanceGainRtpcFloorDb"] != -96f || AkSoundEngine.GetIDFromString("DeltaPrivateDistanceGain_v147") != 501545601u)
+            || (uint)bank["distanceGainRtpcId"] != DeltaAudioGain.RtpcId || bank["distanceGainRtpcFloorDb"] == null
+            || (float)bank["distanceGainRtpcFloorDb"] != DeltaAudioGain.FloorDb || AkSoundEngine.GetIDFromString("DeltaPrivateDistanceGain_v147") != DeltaAudioGain.RtpcId)
             throw new InvalidDataException("Private emitter gain bank contract missing.");
         // The bank must record the expected switch group, value and node for the selected source
         // branch, with the switch bypassed locally.
