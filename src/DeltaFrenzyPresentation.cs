@@ -144,8 +144,8 @@ namespace FendaVel
                 bool isFrenzy = delta.IsFrenzy;
                 // Normal hair shows only outside enraged state and only if it was active at bind;
                 // if it started inactive it stays hidden either way.
-                bool normalAfterCast = !isFrenzy && normalHairOriginallyActive;
-                if (normalHair.activeSelf != normalAfterCast) normalHair.SetActive(normalAfterCast);
+                bool showNormalHair = !isFrenzy && normalHairOriginallyActive;
+                if (normalHair.activeSelf != showNormalHair) normalHair.SetActive(showNormalHair);
                 if (hair.activeSelf != isFrenzy) hair.SetActive(isFrenzy);
                 // A missing CharacterModel counts as visible; invisible, cloaked or any positive
                 // invisibilityCount hides the paints.
@@ -194,16 +194,16 @@ namespace FendaVel
             model = rig ? rig.GetComponent<CharacterModel>() : null;
             if (!rig) return;
             SkinnedMeshRenderer frenzyHair = null;
-            GameObject cast = null, mobile = null;
+            GameObject frenzyHairObject = null, normalHairObject = null;
             // Includes inactive renderers; if several share a name, the last one found wins.
             foreach (SkinnedMeshRenderer renderer in rig.GetComponentsInChildren<SkinnedMeshRenderer>(true))
             {
-                if (renderer.name == contract.hairObject) { cast = renderer.gameObject; frenzyHair = renderer; }
-                else if (renderer.name == "Hair1_Part0") mobile = renderer.gameObject;
+                if (renderer.name == contract.hairObject) { frenzyHairObject = renderer.gameObject; frenzyHair = renderer; }
+                else if (renderer.name == "Hair1_Part0") normalHairObject = renderer.gameObject;
             }
             // Throwing here leaves hair and normalHair null, so LateUpdate retries the bind every
             // frame until the pair exists.
-            if (!cast || !mobile) throw new InvalidDataException("The original ponytail Hair1/HairEffect source pair is missing.");
+            if (!frenzyHairObject || !normalHairObject) throw new InvalidDataException("The original ponytail Hair1/HairEffect source pair is missing.");
             DeltaHairRibbonMotion motion = rig.GetComponent<DeltaHairRibbonMotion>();
             if (!motion) motion = rig.gameObject.AddComponent<DeltaHairRibbonMotion>();
             // If Configure throws, the ribbon motion is suspended and the exception continues up,
@@ -211,7 +211,7 @@ namespace FendaVel
             try { motion.Configure(body, frenzyHair); } catch { motion.Suspend(); throw; }
             // Originals are captured only after a successful configure, so RestoreHair never
             // applies states from a half-finished bind.
-            hair = cast; hairOriginallyActive = hair.activeSelf; normalHair = mobile; normalHairOriginallyActive = normalHair.activeSelf; hairMotion = motion;
+            hair = frenzyHairObject; hairOriginallyActive = hair.activeSelf; normalHair = normalHairObject; normalHairOriginallyActive = normalHair.activeSelf; hairMotion = motion;
         }
 
         /// <summary>
