@@ -25,9 +25,9 @@ namespace FendaVel {
 
         public static void Register(Renderer renderer) {
             if (!renderer || !registered.Add(renderer)) return;
-            DeltaRenderBridgeLifetime owner = renderer.GetComponent<DeltaRenderBridgeLifetime>();
-            if (!owner) owner = renderer.gameObject.AddComponent<DeltaRenderBridgeLifetime>();
-            owner.Track(renderer);
+            DeltaRenderBridgeLifetime lifetime = renderer.GetComponent<DeltaRenderBridgeLifetime>();
+            if (!lifetime) lifetime = renderer.gameObject.AddComponent<DeltaRenderBridgeLifetime>();
+            lifetime.Track(renderer);
             if (subscribed) return;
             Camera.onPreRender += BeforeCamera;
             Camera.onPostRender += AfterCamera;
@@ -70,10 +70,10 @@ namespace FendaVel {
                     bool neutralEffect = false, neutralLight = false;
                     foreach (var material in materials) { neutralEffect |= AuditedEffectMultiplier(material); neutralLight |= AuditedLightMultiplier(material); }
                     Apply(frame, renderer, -1, neutralEffect, neutralLight, materials, vp, size);
-                    for (int material = 0; material < materials.Length; material++) {
+                    for (int i = 0; i < materials.Length; i++) {
                         var block = new MaterialPropertyBlock();
-                        renderer.GetPropertyBlock(block, material);
-                        if (!block.isEmpty) Apply(frame, renderer, material, AuditedEffectMultiplier(materials[material]), AuditedLightMultiplier(materials[material]), materials, vp, size);
+                        renderer.GetPropertyBlock(block, i);
+                        if (!block.isEmpty) Apply(frame, renderer, i, AuditedEffectMultiplier(materials[i]), AuditedLightMultiplier(materials[i]), materials, vp, size);
                     }
                 }
             } catch (Exception error) {
