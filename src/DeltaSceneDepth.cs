@@ -154,14 +154,14 @@ namespace FendaVel
             materialAttempted = true;
             Shader shader = null;
             string source = "GraphicsSettings.DepthNormals";
-            string fastFailure = null;
+            string lookupFailure = null;
             try
             {
                 shader = GraphicsSettings.GetCustomShader(BuiltinShaderType.DepthNormals);
             }
             catch (Exception ex)
             {
-                fastFailure = ex.Message;
+                lookupFailure = ex.Message;
             }
             if (!IsDepthShader(shader))
             {
@@ -173,7 +173,7 @@ namespace FendaVel
                 }
                 catch (Exception ex)
                 {
-                    fastFailure = ex.GetBaseException().Message;
+                    lookupFailure = ex.GetBaseException().Message;
                 }
             }
             if (!IsDepthShader(shader))
@@ -181,7 +181,7 @@ namespace FendaVel
                 if (!reportedFailure)
                 {
                     reportedFailure = true;
-                    Debug.LogWarning("[FendaVel] Native opaque depth shader unavailable after one built-in lookup; original color materials retained." + (string.IsNullOrEmpty(fastFailure) ? string.Empty : " " + fastFailure));
+                    Debug.LogWarning("[FendaVel] Native opaque depth shader unavailable after one built-in lookup; original color materials retained." + (string.IsNullOrEmpty(lookupFailure) ? string.Empty : " " + lookupFailure));
                 }
                 return false;
             }
